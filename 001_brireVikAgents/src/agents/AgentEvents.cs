@@ -1,0 +1,25 @@
+using System.Text.Json;
+
+namespace brireVik.Agents;
+
+/// <summary>A tool call started or updated status.</summary>
+public sealed record ToolCall(
+    string SessionId, string CallId, string Title, string Kind, string Status, string Detail,
+    IReadOnlyList<string> Files, string? Parent = null) : AgentEvent(SessionId);
+
+public sealed record PlanUpdate(string SessionId, IReadOnlyList<(string description, string status)> Entries)
+    : AgentEvent(SessionId);
+
+public sealed record PlanProposed(string SessionId, string Text) : AgentEvent(SessionId);
+
+public sealed record PermissionAsked(string SessionId, string RequestId, string Title, string Kind, string? Detail)
+    : AgentEvent(SessionId);
+
+public sealed record QuestionAsked(
+    string SessionId, string RequestId, string Title, IReadOnlyList<QuestionField> Fields)
+    : AgentEvent(SessionId);
+
+public sealed record RequestClosed(string SessionId, string RequestId) : AgentEvent(SessionId);
+
+public sealed record ContextUsage(string SessionId, double? Used, double? Size, double? Cost)
+    : AgentEvent(SessionId);

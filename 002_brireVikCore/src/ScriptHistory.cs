@@ -1,0 +1,4 @@
+namespace brireVik.Core;
+
+/// <summary>Per-script numeric range override.</summary>
+public sealed record NumericRange(double Min, double Max, double Step);

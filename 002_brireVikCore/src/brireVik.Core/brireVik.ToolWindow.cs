@@ -1,0 +1,166 @@
+namespace brireVik.Core;
+
+sealed record ProjectReference(string Path, Microsoft.CodeAnalysis.MetadataReference Reference);
+public sealed class ScriptCompilerService : IDisposable
+{
+    private readonly string[] extraReferences;
+    private bool disposed;
+    private readonly Dictionary<string, CompiledProject> cache = new(StringComparer.OrdinalIgnoreCase);
+    private readonly bool debug = Environment.GetEnvironmentVariable("BRIREVIK_DEBUG") == "1";
+    internal object Gate { get; } = new();
+    public IReadOnlyList<string> Messages { get; private set; } = Array.Empty<string>();
+    public IReadOnlyList<string> LastReferences { get; private set; } = Array.Empty<string>();
+    public ScriptCompilerService(params string[] extraReferences) => this.extraReferences = extraReferences.ToArray();
+
+    public CompiledProject CompileProject(string projectFolder)
+    {
+        lock (Gate)
+        {
+            ObjectDisposedException.ThrowIf(disposed, this);
+            projectFolder = Path.GetFullPath(projectFolder);
+            var projectFile = FindProjectFile(projectFolder);
+            var stamp = GetProjectStamp(projectFolder, projectFile);
+            if (cache.TryGetValue(projectFolder, out var compiled) && compiled.LastWriteUtc == stamp) return compiled;
+            if (cache.Remove(projectFolder, out var stale)) stale.Dispose();
+            var fresh = Compile(projectFolder, projectFile, stamp);
+            cache[projectFolder] = fresh;
+            return fresh;
+        }
+    }
+    public CompiledProject CompileUncached(string projectFolder)
+    {
+        lock (Gate)
+        {
+            ObjectDisposedException.ThrowIf(disposed, this);
+            projectFolder = Path.GetFullPath(projectFolder);
+            var projectFile = FindProjectFile(projectFolder);
+            return Compile(projectFolder, projectFile, GetProjectStamp(projectFolder, projectFile));
+        }
+    }
+    private static string FindProjectFile(string projectFolder) => Directory.GetFiles(projectFolder, "*.csproj").FirstOrDefault() ?? throw new FileNotFoundException("No .csproj found in project folder.", projectFolder);
+    private CompiledProject Compile(string projectFolder, string projectFile, DateTime stamp)
+    {
+        var files = Directory.GetFiles(projectFolder, "*.cs", SearchOption.AllDirectories).Where(p => !IsBuildOutput(p)).ToArray();
+        if (files.Length == 0) throw new InvalidOperationException("Project contains no .cs files.");
+        var options = Microsoft.CodeAnalysis.CSharp.CSharpParseOptions.Default.WithLanguageVersion(Microsoft.CodeAnalysis.CSharp.LanguageVersion.Latest);
+        var trees = files.Select(p =>
+        {
+            using var stream = File.OpenRead(p);
+            return Microsoft.CodeAnalysis.CSharp.CSharpSyntaxTree.ParseText(Microsoft.CodeAnalysis.Text.SourceText.From(stream, checksumAlgorithm: Microsoft.CodeAnalysis.Text.SourceHashAlgorithm.Sha1, canBeEmbedded: debug), options, p);
+        }).ToArray();
+        var messages = new List<string>();
+        var assemblies = BuildBaseReferences();
+        foreach (var reference in ReadProjectReferences(projectFile, messages, assemblies).ToArray()) assemblies.Add(reference.Path);
+        LastReferences = assemblies.Order(StringComparer.OrdinalIgnoreCase).ToArray();
+        if (!assemblies.Any(p => Path.GetFileName(p).Equals("Grasshopper.dll", StringComparison.OrdinalIgnoreCase)))
+            messages.Add("Grasshopper.dll not found in host/install references; GH-dependent scripts may not compile.");
+        Messages = messages.ToArray();
+        var compilation = Microsoft.CodeAnalysis.CSharp.CSharpCompilation.Create(
+            $"brireVik.Script.{Guid.NewGuid():N}", trees,
+            assemblies.Select(p => Microsoft.CodeAnalysis.MetadataReference.CreateFromFile(p)),
+            new Microsoft.CodeAnalysis.CSharp.CSharpCompilationOptions(
+                Microsoft.CodeAnalysis.OutputKind.DynamicallyLinkedLibrary,
+                optimizationLevel: debug ? Microsoft.CodeAnalysis.OptimizationLevel.Debug : Microsoft.CodeAnalysis.OptimizationLevel.Release));
+        using var output = new MemoryStream();
+        var result = debug
+            ? compilation.Emit(output, options: new Microsoft.CodeAnalysis.Emit.EmitOptions(debugInformationFormat: Microsoft.CodeAnalysis.Emit.DebugInformationFormat.Embedded), embeddedTexts: trees.Select(tree => Microsoft.CodeAnalysis.EmbeddedText.FromSource(tree.FilePath, tree.GetText())))
+            : compilation.Emit(output);
+        if (!result.Success) throw new ScriptCompileException(string.Join(Environment.NewLine,
+            result.Diagnostics.Where(d => d.Severity is Microsoft.CodeAnalysis.DiagnosticSeverity.Error or Microsoft.CodeAnalysis.DiagnosticSeverity.Warning)));
+        output.Position = 0;
+        var context = new ScriptAssemblyLoadContext(assemblies);
+        try
+        {
+            var assembly = context.LoadFromStream(output);
+            var components = new Dictionary<string, IReadOnlyList<string>>(StringComparer.OrdinalIgnoreCase);
+            foreach (var tree in trees)
+            {
+                string[] types = tree.GetRoot().DescendantNodes().OfType<Microsoft.CodeAnalysis.CSharp.Syntax.ClassDeclarationSyntax>()
+                    .Where(c => c.Members.OfType<Microsoft.CodeAnalysis.CSharp.Syntax.MethodDeclarationSyntax>().Any(m => m.Identifier.ValueText == "Run"))
+                    .Select(GetFullTypeName).ToArray();
+                components[Path.GetRelativePath(projectFolder, tree.FilePath).Replace('\\', '/')] = types;
+                components[Path.GetFileName(tree.FilePath)] = types;
+            }
+            return new(projectFolder, assembly, context, stamp, components);
+        }
+        catch { context.Unload(); throw; }
+    }
+    public void Invalidate(string projectFolder)
+    {
+        lock (Gate) if (cache.Remove(Path.GetFullPath(projectFolder), out var p)) p.Dispose();
+    }
+    private static DateTime GetProjectStamp(string folder, string projectFile)
+    {
+        var stamp = File.GetLastWriteTimeUtc(projectFile);
+        foreach (var file in Directory.GetFiles(folder, "*.cs", SearchOption.AllDirectories))
+            if (!IsBuildOutput(file) && File.GetLastWriteTimeUtc(file) > stamp) stamp = File.GetLastWriteTimeUtc(file);
+        return stamp;
+    }
+    internal static bool IsBuildOutput(string path) => path.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Any(p => p.Equals("bin", StringComparison.OrdinalIgnoreCase) || p.Equals("obj", StringComparison.OrdinalIgnoreCase));
+    private HashSet<string> BuildBaseReferences()
+    {
+        var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var p in (AppContext.GetData("TRUSTED_PLATFORM_ASSEMBLIES") as string ?? "").Split(Path.PathSeparator)) AddPath(paths, p);
+        foreach (var asm in AppDomain.CurrentDomain.GetAssemblies())
+        {
+            if (asm.IsDynamic || System.Runtime.Loader.AssemblyLoadContext.GetLoadContext(asm)?.IsCollectible == true) continue;
+            AddPath(paths, asm.Location);
+            if (asm.GetName().Name == "RhinoCommon")
+            {
+                var directory = Path.GetDirectoryName(asm.Location)!;
+                if (Path.GetFileName(directory).Equals("netcore", StringComparison.OrdinalIgnoreCase)) directory = Path.GetDirectoryName(directory)!;
+                AddPath(paths, Path.GetFullPath(Path.Combine(directory, "..", "Plug-ins", "Grasshopper", "Grasshopper.dll")));
+                AddPath(paths, Path.GetFullPath(Path.Combine(directory, "..", "Plug-ins", "Grasshopper", "GH_IO.dll")));
+            }
+        }
+        foreach (var p in extraReferences) AddPath(paths, p);
+        return paths;
+    }
+    private static void AddPath(HashSet<string> paths, string path)
+    {
+        if (File.Exists(path) && !Path.GetFileNameWithoutExtension(path).Equals("Rhino3dm",StringComparison.OrdinalIgnoreCase)) paths.Add(Path.GetFullPath(path));
+    }
+    private static IEnumerable<ProjectReference> ReadProjectReferences(
+        string projectFile,
+        List<string> messages,
+        HashSet<string> hostReferences)
+    {
+        foreach (var reference in System.Xml.Linq.XDocument.Load(projectFile).Descendants().Where(e => e.Name.LocalName == "Reference"))
+        {
+            var name = reference.Attribute("Include")?.Value.Split(',')[0];
+            var hint = reference.Elements().FirstOrDefault(e => e.Name.LocalName == "HintPath")?.Value;
+            if (string.IsNullOrWhiteSpace(hint)) continue;
+            var expanded = System.Text.RegularExpressions.Regex.Replace(
+                hint.Trim(),
+                @"\$\(([A-Za-z_][A-Za-z0-9_]*)\)",
+                match => Environment.GetEnvironmentVariable(match.Groups[1].Value) ?? match.Value);
+            if (expanded.Contains("$(", StringComparison.Ordinal))
+            {
+                if (!hostReferences.Any(path => Path.GetFileNameWithoutExtension(path).Equals(name, StringComparison.OrdinalIgnoreCase)))
+                    messages.Add("Unresolved reference HintPath: " + hint);
+                continue;
+            }
+            var path = Path.GetFullPath(Environment.ExpandEnvironmentVariables(expanded), Path.GetDirectoryName(projectFile)!);
+            if (File.Exists(path))
+                yield return new(path, Microsoft.CodeAnalysis.MetadataReference.CreateFromFile(path));
+            else
+                messages.Add("Reference HintPath not found: " + path);
+        }
+    }
+    private static string GetFullTypeName(Microsoft.CodeAnalysis.CSharp.Syntax.ClassDeclarationSyntax type)
+    {
+        var names = type.AncestorsAndSelf().OfType<Microsoft.CodeAnalysis.CSharp.Syntax.ClassDeclarationSyntax>().Reverse().Select(c => c.Identifier.ValueText);
+        var ns = string.Join(".", type.Ancestors().OfType<Microsoft.CodeAnalysis.CSharp.Syntax.BaseNamespaceDeclarationSyntax>().Reverse().Select(n => n.Name.ToString()));
+        return (ns.Length == 0 ? "" : ns + ".") + string.Join("+", names);
+    }
+    public void Dispose()
+    {
+        lock (Gate)
+        {
+            if (disposed) return;
+            disposed = true;
+            foreach (var project in cache.Values) project.Dispose();
+            cache.Clear();
+        }
+    }
+}

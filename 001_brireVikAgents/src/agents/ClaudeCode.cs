@@ -454,8 +454,8 @@ public sealed class ClaudeCode: IAgentHarness, IDisposable
                         Emit(new ReasoningDelta(sid, "\n\n"));
                     break;
                 }
-                if (Json.Obj(line, "event") is not { } streamed || Json.Str(streamed, "type") != "content_block_delta") break;
-                if (Json.Obj(streamed, "delta") is not { } delta) break;
+                if (Json.Obj(line, "event") is not { ValueKind: JsonValueKind.Object } streamed || Json.Str(streamed, "type") != "content_block_delta") break;
+                if (Json.Obj(streamed, "delta") is not { ValueKind: JsonValueKind.Object } delta) break;
                 if (Json.Str(delta, "type") == "text_delta") Emit(new TextDelta(sid, Json.Str(delta, "text") ?? ""));
                 else if (Json.Str(delta, "type") == "thinking_delta") Emit(new ReasoningDelta(sid, Json.Str(delta, "thinking") ?? ""));
                 break;
@@ -562,7 +562,7 @@ public sealed class ClaudeCode: IAgentHarness, IDisposable
 
         if (Json.Obj(result, "usage") is { ValueKind: JsonValueKind.Object } usage)
             Emit(new TurnUsage(sid, new(Json.Num(usage, "input_tokens") ?? 0, Json.Num(usage, "output_tokens") ?? 0,
-                                        ReasoningTokens: 0, Json.Num(usage, "cache_read_input_tokens") ?? 0,
+                                        Reasoning: 0, Json.Num(usage, "cache_read_input_tokens") ?? 0,
                                         Json.Num(usage, "cache_creation_input_tokens") ?? 0)));
 
         var stop = current.Cancelled ? "cancelled"

@@ -3,7 +3,7 @@ using brireVik.Agents;
 
 namespace brireVik.Agents;
 
-public sealed record QuestionOption(string Value, string Label, string Description);
+public sealed record QuestionOption(string Value, string Label, string? Description = null);
 
 public sealed record QuestionField(
     string Key,
@@ -11,8 +11,8 @@ public sealed record QuestionField(
     string Description,
     string Type,
     IReadOnlyList<QuestionOption> Options,
-    bool Custom,
-    bool Required);
+    bool Custom = false,
+    bool Required = false);
 
 public abstract record AgentEvent(string SessionId);
 

@@ -77,7 +77,7 @@ public sealed record AgentCatalog(
     bool LoadsConversations = true);
 
 /// <summary>How a turn ended, and any error surfaced verbatim (the reviewer never invents one).</summary>
-public sealed record TurnResult(string Stop, string? Error)
+public sealed record TurnResult(string Stop, string? Error = null)
 {
     /// <summary>The raw error with a provider's embedded {"error":{"message":…}} JSON removed, for
     /// display. Keeps the surrounding text — a numeric code or "Failed to invoke model:" prefix can

@@ -9,7 +9,7 @@ public sealed record SavedScriptState(
     Dictionary<string, SavedPick> Picks,
     string[] HiddenPreview,
     string[] OmittedInputs,
-    SingleScriptRunRecord LastRun)
+    SingleScriptRunRecord? LastRun)
 {
     /// <summary>Numeric ranges (min, max, step) per input.</summary>
     public Dictionary<string, NumericRange> NumericRanges { get; init; }

@@ -12,7 +12,7 @@ public enum ToolKind { Read, Edit, Delete, Move, Search, Execute, Think, Fetch, 
 
 public enum ToolStatus { Pending, InProgress, Completed, Failed }
 
-public sealed record PlanUpdate(string SessionId, IReadOnlyList<(string description, string status)> Entries)
+public sealed record PlanUpdate(string SessionId, IReadOnlyList<(string Status, string Content)> Entries)
     : AgentEvent(SessionId);
 
 public sealed record PlanProposed(string SessionId, string Text) : AgentEvent(SessionId);

@@ -4,7 +4,7 @@ namespace brireVik.Core;
 
 /// <summary>Optional per-object preview overrides. All fields are nullable; an unset
 /// field means no override.</summary>
-public sealed record PreviewStyle(string? Color, int? Weight, int? Size, int? Shading)
+public sealed record PreviewStyle(string? Color = null, int? Weight = null, int? Size = null, int? Shading = null)
 {
     /// <summary>Hex color check with 0..32 / 0..64 / 0..100 inclusive ranges for
     /// the numeric fields.</summary>

@@ -135,7 +135,9 @@ public static class SingleScriptWorkspaceStore
         foreach (var value in state.Inputs.Values)
         {
             if (value is null) throw new InvalidDataException("Invalid saved input.");
-            value.Restore();
+            try { value.Restore(); }
+            catch (Exception e) when (e is FormatException or OverflowException or ArgumentException)
+            { throw new InvalidDataException("Invalid saved input.", e); } // so Append moves such a file aside like any unreadable one
         }
         foreach (var pick in state.Picks.Values)
         {

@@ -985,7 +985,7 @@ internal sealed class AgentHost
                     break;
                 }
                 case Rewound rewind:
-                    rewound = rewind with { Text = AgentPrompt.Parse(rewind.Text).Text.Trim() };
+                    rewound = rewind with { Text = AgentPrompt.Parse(rewind.Text).Display.Trim() };
                     break;
                 case TextDelta delta:
                     Append("assistant", delta.Text);

@@ -131,12 +131,12 @@ public sealed class ExtensionScripts
         var geometry = GeometryVocabulary.Resolve(element);
         bool Right(object? item) => item is not null
             && (item.GetType().FullName == element || geometry?.IsInstanceOfType(item) == true);
-        if (port.Access == PortAccess.Scalar)
+        if (port.Access == PortAccess.Item)
         {
             if (value is int i && element == "System.Double") return (double)i;
             if (Right(value)) return value;
         }
         else if (value is Array list && list.Cast<object?>().All(Right)) return value;
-        throw new ArgumentException($"{port.Name} takes {(port.Access == PortAccess.Scalar ? element : $"an array of {element}")}, not {value.GetType().FullName}.");
+        throw new ArgumentException($"{port.Name} takes {(port.Access == PortAccess.Item ? element : $"an array of {element}")}, not {value.GetType().FullName}.");
     }
 }

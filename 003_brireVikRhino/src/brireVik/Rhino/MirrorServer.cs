@@ -8,7 +8,6 @@ using System.Text.Json;
 using Rhino;
 using Rhino.DocObjects;
 using brireVik.Agents;
-using brireVik.Agents.Execution;
 using brireVik.Core;
 using brireVik.Extensions;
 using Rhino.Display;
@@ -115,7 +114,7 @@ internal static class MirrorServer
     public static string? PageUrl(ExtensionWindow window) =>
         window.Page.Contains("://", StringComparison.Ordinal)
             ? null
-            : $"/{token}/ext/{Uri.EscapeDataString(Path.GetFileName(window.Folder))}/{string.Join('/', window.Page.Replace('\\', '/').Split('/').Select(Uri.EscapeDataString))}?brirevik-window={Uri.EscapeDataString(window.Name)}";
+            : $"/{token}/ext/{Uri.EscapeDataString(Path.GetFileName(window.Folder))}/{string.Join('/', Path.GetRelativePath(window.Folder, Path.GetFullPath(window.Page, window.Folder)).Replace('\\', '/').Split('/').Select(Uri.EscapeDataString))}?brirevik-window={Uri.EscapeDataString(window.Name)}";
 
     static async Task Accept(HttpListener server)
     {

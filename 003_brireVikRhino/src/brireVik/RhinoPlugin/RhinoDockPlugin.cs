@@ -14,7 +14,6 @@ using Rhino.PlugIns;
 using Rhino.UI;
 using Rhino.UI.Controls;
 using brireVik.Agents;
-using brireVik.Agents.Execution;
 using brireVik.Core;
 using brireVik.Extensions;
 

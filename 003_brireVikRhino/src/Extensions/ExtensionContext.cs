@@ -64,6 +64,8 @@ public sealed class ExtensionContext
         ObjectDisposedException.ThrowIf(retired, this);
         ExtensionView view = new(this, host.Window(this, title, page));
         Views.Add(view);
+        // Opened after activation (from a handler): the reload's hand-over of windows to views has already run.
+        if (host.IsActive(this)) view.Window!.View = view;
         return view;
     }
 

@@ -229,6 +229,8 @@ internal sealed class ExtensionHost : IDisposable
         }
     }
 
+    internal bool IsActive(ExtensionContext context) => entries.Any(e => e.Context == context);
+
     Entry? Find(string name) => entries.FirstOrDefault(e => e.Name.Equals(name, StringComparison.OrdinalIgnoreCase));
 
     void Load(string folder)

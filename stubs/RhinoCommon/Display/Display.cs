@@ -58,7 +58,8 @@ public class CalculateBoundingBoxEventArgs : DrawEventArgs
 public enum PointStyle { Simple, ControlPoint, RoundControlPoint, ActivePoint, RoundActivePoint, X, Square, Circle }
 
 /// <param name="Method">The draw call, e.g. "DrawCurve".</param>
-public sealed record DrawCall(string Method, object Geometry, Color Color);
+/// <param name="Size">Its thickness, point radius or point size; 0 for a call that takes none.</param>
+public sealed record DrawCall(string Method, object Geometry, Color Color, float Size = 0);
 
 /// <summary>Records what it is asked to draw.</summary>
 public sealed class DisplayPipeline
@@ -67,26 +68,27 @@ public sealed class DisplayPipeline
     public IReadOnlyList<DrawCall> Drawn => drawn;
     public BoundingBox Bounds { get; internal set; } = BoundingBox.Empty;
 
-    void Add(string method, object geometry, Color color) => drawn.Add(new(method, geometry, color));
-    public void DrawCurve(Curve curve, Color color, int thickness) => Add(nameof(DrawCurve), curve, color);
-    public void DrawLine(Line line, Color color, int thickness) => Add(nameof(DrawLine), line, color);
+    void Add(string method, object geometry, Color color, float size = 0) => drawn.Add(new(method, geometry, color, size));
+    public void DrawCurve(Curve curve, Color color, int thickness) => Add(nameof(DrawCurve), curve, color, thickness);
+    public void DrawLine(Line line, Color color, int thickness) => Add(nameof(DrawLine), line, color, thickness);
     public void DrawArrow(Line line, Color color) => Add(nameof(DrawArrow), line, color);
-    public void DrawPoint(Point3d point, PointStyle style, int radius, Color color) => Add(nameof(DrawPoint), point, color);
-    public void DrawPointCloud(PointCloud cloud, float size, Color color) => Add(nameof(DrawPointCloud), cloud, color);
-    public void DrawMeshWires(Mesh mesh, Color color, int thickness) => Add(nameof(DrawMeshWires), mesh, color);
+    public void DrawPoint(Point3d point, PointStyle style, int radius, Color color) => Add(nameof(DrawPoint), point, color, radius);
+    public void DrawPointCloud(PointCloud cloud, float size, Color color) => Add(nameof(DrawPointCloud), cloud, color, size);
+    public void DrawMeshWires(Mesh mesh, Color color, int thickness) => Add(nameof(DrawMeshWires), mesh, color, thickness);
     public void DrawMeshShaded(Mesh mesh, DisplayMaterial material) => Add(nameof(DrawMeshShaded), mesh, material.Diffuse);
     public void DrawMeshFalseColors(Mesh mesh) => Add(nameof(DrawMeshFalseColors), mesh, Color.Empty);
     public void DrawBrepShaded(Brep brep, DisplayMaterial material) => Add(nameof(DrawBrepShaded), brep, material.Diffuse);
     public void DrawBrepWires(Brep brep, Color color, int wireDensity) => Add(nameof(DrawBrepWires), brep, color);
     public void DrawSubDShaded(SubD subd, DisplayMaterial material) => Add(nameof(DrawSubDShaded), subd, material.Diffuse);
-    public void DrawSubDWires(SubD subd, Color color, float thickness) => Add(nameof(DrawSubDWires), subd, color);
+    public void DrawSubDWires(SubD subd, Color color, float thickness) => Add(nameof(DrawSubDWires), subd, color, thickness);
     public void DrawLight(Light light, Color wireframeColor) => Add(nameof(DrawLight), light, wireframeColor);
     public void DrawAnnotation(AnnotationBase annotation, Color color) => Add(nameof(DrawAnnotation), annotation, color);
     public void DrawDot(TextDot dot, Color fillColor, Color textColor, Color borderColor) => Add(nameof(DrawDot), dot, fillColor);
 
-    /// <summary>One line: how many of each draw call, and the conduits' box.</summary>
+    /// <summary>One line: how many of each draw call in each color and size (e.g. "3 DrawCurve #40E0D0 2px"), and the conduits' box.</summary>
     public string Summary() => drawn.Count == 0 ? "Redraw: nothing drawn by conduits." :
-        $"Redraw: {string.Join(", ", drawn.GroupBy(d => d.Method).Select(g => $"{g.Count()} {g.Key}"))}" +
+        $"Redraw: {string.Join(", ", drawn.GroupBy(d => (d.Method, d.Color.ToArgb(), d.Size)).Select(g =>
+            $"{g.Count()} {g.Key.Method}" + (g.First().Color.IsEmpty ? "" : $" #{g.Key.Item2 & 0xFFFFFF:X6}") + (g.Key.Size > 0 ? $" {g.Key.Size}px" : "")))}" +
         (Bounds.IsValid ? $"; box {Bounds.Min} to {Bounds.Max}." : ".");
 }
 

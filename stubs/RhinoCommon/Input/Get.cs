@@ -104,6 +104,11 @@ namespace Rhino.Input.Custom
                     return Result = GetResult.Object;
                 }
             }
+            // There is no viewport to click in: the command line lists what a click could take.
+            var takes = doc.Objects.Where(Accepts).ToArray();
+            RhinoApp.WriteLine(takes.Length == 0 ? "No object in the document is of a kind this selection takes." :
+                "Objects it takes: " + string.Join(", ", takes.Take(20).Select(o => $"{o.Id} ({o.ObjectType})")) +
+                (takes.Length > 20 ? $", and {takes.Length - 20} more" : "") + (SubObjectSelect ? "; name a part as id:Kind:index." : "."));
             for (;;)
             {
                 var answer = RhinoApp.Ask(Prompt);

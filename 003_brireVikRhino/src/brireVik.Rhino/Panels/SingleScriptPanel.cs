@@ -109,7 +109,8 @@ public sealed class SingleScriptPanel : Panel, IPanel
             ports = (session.Selected?.Ports ?? []).Select(p =>
             {
                 string? family = p.IsOutput ? host.OutputFamily(p.Name) : null;
-                var style = host.ResolvedStyle(p.Name, family, !p.IsOutput);
+                // An input's preview is styled by its declared family, as RebuildPreview draws it.
+                var style = host.ResolvedStyle(p.Name, p.IsOutput ? family : GeometryVocabulary.FamilyOf(PortTypeName.Element(p.TypeName)), !p.IsOutput);
                 var range = host.NumericRanges.GetValueOrDefault(p.Name);
                 return new
                 {
@@ -157,7 +158,7 @@ public sealed class SingleScriptPanel : Panel, IPanel
     {
         null or string or bool or int or double => value,
         System.Drawing.Color color => ColorText.Format(color),
-        System.Collections.IEnumerable items => items.Cast<object?>().Take(200).Select(Shown).ToArray(),
+        System.Collections.IEnumerable items and not global::Rhino.Geometry.Polyline => items.Cast<object?>().Take(200).Select(Shown).ToArray(),
         _ => GeometryVocabulary.Describe(value),
     };
 

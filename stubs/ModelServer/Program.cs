@@ -94,9 +94,12 @@ async Task Anthropic(HttpListenerResponse response, string model, Answer answer,
     if (answer.Tool is null) start["text"] = ""; else start["input"] = new JsonObject();
     await events("content_block_start", new JsonObject { ["index"] = 0, ["content_block"] = start });
     foreach (var piece in Pieces(answer.Text ?? answer.Input!))
+    {
+        if (answer.Slow) await Task.Delay(300);
         await events("content_block_delta", new JsonObject { ["index"] = 0, ["delta"] = answer.Tool is null
             ? new JsonObject { ["type"] = "text_delta", ["text"] = piece }
             : new JsonObject { ["type"] = "input_json_delta", ["partial_json"] = piece } });
+    }
     await events("content_block_stop", new JsonObject { ["index"] = 0 });
     await events("message_delta", new JsonObject { ["delta"] = new JsonObject { ["stop_reason"] = stop, ["stop_sequence"] = null },
         ["usage"] = new JsonObject { ["output_tokens"] = outputTokens } });

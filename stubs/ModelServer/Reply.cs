@@ -1,6 +1,7 @@
 // Stand-in for the language model behind the agent programs: what it answers, worked out from the
 // request alone. It echoes the last user message, writes a file through the file-writing tool the
 // request itself declares when asked "write <file>: <content>", and names a conversation when asked for a title.
+// A message with the word "slowly" is answered slowly, so a turn lasts long enough to be steered or cancelled.
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
@@ -10,11 +11,13 @@ namespace ModelServer;
 sealed record Ask(string Text, bool AfterTool, bool TitleWanted, string Context, IReadOnlyList<Tool> Tools);
 sealed record Tool(string Name, JsonElement Schema, bool Freeform);
 // Text, or one call of a tool: JSON arguments, or the raw input of a freeform tool.
-sealed record Answer(string? Text, string? Tool = null, string? Input = null, bool Freeform = false);
+sealed record Answer(string? Text, string? Tool = null, string? Input = null, bool Freeform = false, bool Slow = false);
 
 static partial class Reply
 {
-    public static Answer For(Ask ask)
+    public static Answer For(Ask ask) => Answered(ask) with { Slow = Regex.IsMatch(ask.Text, @"\bslowly\b", RegexOptions.IgnoreCase) };
+
+    static Answer Answered(Ask ask)
     {
         // A title is asked for by a system prompt about titles, or by the message itself (brireVik's own title prompt).
         if (ask.TitleWanted || TitleAsked().IsMatch(ask.Text)) return new(Title(ask.Text));

@@ -463,8 +463,8 @@ public sealed class Pi : IAgentHarness, IDisposable
     private void Emit(AgentEvent e)
     {
         // Remember what was shown last, so the next block of the same kind
-        // starts on a new paragraph.
-        if (e is TextDelta or ReasoningDelta or ToolCall)
+        // starts on a new paragraph; a user message starts the next answer afresh.
+        if (e is TextDelta or ReasoningDelta or ToolCall or UserMessage)
             last = e is TextDelta ? "text" : e is ReasoningDelta ? "reasoning" : null;
         Event?.Invoke(e);
     }

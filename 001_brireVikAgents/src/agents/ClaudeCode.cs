@@ -498,7 +498,8 @@ public sealed class ClaudeCode: IAgentHarness, IDisposable
             switch (Json.Str(block, "type"))
             {
                 case "text":
-                    if (streamed || parent is not null) break;
+                    // A local command's output (model "<synthetic>") comes whole, with no stream before it.
+                    if (streamed && Json.Str(Json.Obj(line, "message"), "model") != "<synthetic>" || parent is not null) break;
                     if (conversations.TryGetValue(sid, out var c) && c.Last == "text")
                         Emit(new TextDelta(sid, "\n\n"));
                     Emit(new TextDelta(sid, Json.Str(block, "text") ?? ""));
@@ -652,8 +653,9 @@ public sealed class ClaudeCode: IAgentHarness, IDisposable
     {
         if (before is null && after is null) return null;
         var result = new StringBuilder();
-        foreach (var line in (before ?? "").Split('\n').Where(_ => before is {Length: > 0})) result.Append('-').Append(line).Append('\n');
-        foreach (var line in (after  ?? "").Split('\n').Where(_ => after  is {Length: > 0})) result.Append('+').Append(line).Append('\n');
+        // A final line break ends the last line; it adds no empty line.
+        foreach (var line in (before ?? "").TrimEnd('\n').Split('\n').Where(_ => before is {Length: > 0})) result.Append('-').Append(line).Append('\n');
+        foreach (var line in (after  ?? "").TrimEnd('\n').Split('\n').Where(_ => after  is {Length: > 0})) result.Append('+').Append(line).Append('\n');
         return result.ToString().TrimEnd('\n');
     }
 

@@ -17,6 +17,7 @@ public sealed class AcpAgent(string name, string executable, IReadOnlyList<strin
     private readonly ConcurrentDictionary<string, (string Kind, string? Id)[]> options = new();
     private readonly SemaphoreSlim starting = new(1, 1);
     private JsonLines? lines;
+    private System.Diagnostics.Process? process;
     private JsonRpc? rpc;
     private AgentInfo? info;
     private string? repository;
@@ -47,7 +48,7 @@ public sealed class AcpAgent(string name, string executable, IReadOnlyList<strin
             {
                 if (lines == started) Event?.Invoke(new Exited($"{name} stopped."));
             };
-            (lines, rpc, this.repository, spare) = (started, connection, repository, null);
+            (lines, rpc, this.repository, spare, this.process) = (started, connection, repository, null, process);
             tools.Clear();
             var result = await connection.Request("initialize", new JsonObject
             {
@@ -78,7 +79,7 @@ public sealed class AcpAgent(string name, string executable, IReadOnlyList<strin
         return [.. Json.Arr(result, "sessions").Select(s =>
             new ConversationInfo(
                 Json.Str(s, "sessionId") ?? "",
-                Json.Str(s, "title"),
+                AgentPrompt.Title(Json.Str(s, "title")), // an agent may title a session with the prompt as sent
                 DateTimeOffset.TryParse(Json.Str(s, "updatedAt"), out var at) ? at : null))];
     }
 
@@ -241,6 +242,8 @@ public sealed class AcpAgent(string name, string executable, IReadOnlyList<strin
         lines?.Dispose();
         lines = null;
         rpc = null;
+        // An ACP agent keeps running when its input ends (its sessions outlive the client), so it is ended here.
+        if (process is not null) AgentProcess.Kill(process);
     }
 
     private JsonRpc Rpc => rpc ?? throw new InvalidOperationException($"{name} is not running.");
@@ -393,10 +396,11 @@ public sealed class AcpAgent(string name, string executable, IReadOnlyList<strin
         {
             if (Json.Str(block, "type") == "diff")
             {
-                // A block with no old text adds the file, so it gets no removed lines.
-                foreach (var line in (Json.Str(block, "oldText") ?? "").Split('\n').Where(_ =>
+                // A block with no old text adds the file, so it gets no removed lines. A final line break ends the
+                // last line; it adds no empty line.
+                foreach (var line in (Json.Str(block, "oldText") ?? "").TrimEnd('\n').Split('\n').Where(_ =>
                     Json.Str(block, "oldText")?.Length > 0)) text.Append('-').Append(line).Append('\n');
-                foreach (var line in (Json.Str(block, "newText") ?? "").Split('\n'))
+                foreach (var line in (Json.Str(block, "newText") ?? "").TrimEnd('\n').Split('\n'))
                     text.Append('+').Append(line).Append('\n');
             }
             else if (Json.Str(Json.Obj(block, "content"), "text") is { } output) text.Append(output).Append('\n');

@@ -22,8 +22,9 @@ public sealed partial record AgentPrompt(
         ? ""
         : "\n\nAttached files:\n" + string.Join("\n", Files.Select(f => "- " + f)));
 
-    // Context blocks are written as [brirevik://<tag>] ... [/brirevik]; the tag names the block.
-    [System.Text.RegularExpressions.GeneratedRegex("""\[brirevik://(?<name>[a-z-]+)\]\n[\s\S]*?\n\[/brirevik\]\n?""")]
+    // Context blocks are written as [brirevik://<tag>] ... [/brirevik]; the tag names the block. Any whitespace
+    // may stand for their line breaks: an agent's title made from the prompt has them flattened to spaces.
+    [System.Text.RegularExpressions.GeneratedRegex("""\[brirevik://(?<name>[a-z-]+)\]\s[\s\S]*?\s\[/brirevik\]\s?""")]
     private static partial System.Text.RegularExpressions.Regex ContextBlock();
     [System.Text.RegularExpressions.GeneratedRegex("^brireVik active Script: [\\s\\S]*?\\nLast result: [^\\n]*\\n(?:Error: [^\\n]*\\n)?")]
     private static partial System.Text.RegularExpressions.Regex LegacyContext();

@@ -1,0 +1,88 @@
+using System.Text.Json;
+
+/// <summary>Job 19: the agent chat through the panel's actions, with the agent programs from package.json and the stand-in model.</summary>
+[Collection("agents")]
+public class AgentTests : PluginTest
+{
+    const string Hello = """
+        public class Hello
+        {
+            public const string Name = "Hello", Category = "Test", Description = "Says hello.";
+            public void Run(out string Text) { Text = "hello"; }
+        }
+        """;
+
+    // The fixture puts the stand-in model and the programs' settings into this process's environment.
+    public AgentTests(AgentEnvironment env) { }
+
+    static JsonElement Agent() => Snapshot().GetProperty("agent");
+    static string? Status() => Agent().GetProperty("status").GetString();
+    static string[] Texts(string kind) => [.. Agent().GetProperty("items").EnumerateArray()
+        .Where(i => i.GetProperty("kind").GetString() == kind).Select(i => i.GetProperty("text").GetString()!)];
+    static string[] Changed() => [.. Agent().GetProperty("changes").EnumerateArray().Select(c => c.GetProperty("path").GetString()!)];
+
+    /// <summary>The write prompt's permission card, answered with the page's first decision (Allow once).</summary>
+    static void WriteAndAllow(string file, string content)
+    {
+        Act(new { action = "agentPrompt", text = $"write {file}: {content}" });
+        Until(() => Agent().GetProperty("permission").ValueKind == JsonValueKind.Object, 90);
+        var permission = Agent().GetProperty("permission");
+        Assert.Equal("Edit", permission.GetProperty("kind").GetString());
+        Assert.Equal(file, permission.GetProperty("title").GetString());
+        Act(new { action = "agentAnswer", choice = permission.GetProperty("decisions")[0].GetProperty("decision").GetString() });
+        Until(() => Status() == "ready" && Changed().Contains(file), 90);
+    }
+
+    [Fact] // job 19
+    public void ThePanelPromptsClaudeCodeAnswersItsPermissionAndKeepsOrRevertsTheChange()
+    {
+        var repo = Repo(("Components/Hello.cs", Hello));
+        Act(new { action = "open", path = repo });
+        Act(new { action = "select", entry = "Components/Hello.cs" });
+        Act(new { action = "agentSelect", id = "claude" });
+        Act(new { action = "agentPath", path = AgentEnvironment.Program("claude") });
+        Assert.Equal(AgentEnvironment.Program("claude"), Agent().GetProperty("path").GetString());
+        Act(new { action = "agentConnect" });
+        Until(() => Status() == "ready", 60);
+        Assert.StartsWith("Claude Code 2.", Agent().GetProperty("agent").GetString());
+
+        // The prompt goes with the selected Script as its context block; the page shows the typed text.
+        Act(new { action = "agentPrompt", text = "hello there", context = new[] { "active-script" } });
+        Until(() => Status() == "ready" && Texts("assistant").Length == 1, 90);
+        Assert.Equal(["hello there"], Texts("user"));
+        Assert.StartsWith("You said: [brirevik://active-script]\nScript: Hello", Texts("assistant")[0]);
+        Assert.EndsWith("hello there", Texts("assistant")[0]);
+
+        WriteAndAllow("notes.txt", "hello");
+        Assert.Equal("hello\n", File.ReadAllText(Path.Combine(repo, "notes.txt")));
+        var change = Agent().GetProperty("changes")[0];
+        Assert.Equal(("added", "+hello\n"), (change.GetProperty("status").GetString(), change.GetProperty("diff").GetString()));
+        Act(new { action = "agentRevert", path = "notes.txt" });
+        Until(() => Changed().Length == 0);
+        Assert.False(File.Exists(Path.Combine(repo, "notes.txt")));
+
+        WriteAndAllow("kept.txt", "kept");
+        Act(new { action = "agentKeep" });
+        Until(() => Changed().Length == 0);
+        Assert.Equal("kept\n", File.ReadAllText(Path.Combine(repo, "kept.txt")));
+        Assert.Equal(["hello there", "write notes.txt: hello", "write kept.txt: kept"], Texts("user"));
+    }
+
+    [Fact]
+    public void AnAgentNotFoundShowsItsInstallHintUntilItsPathIsSet()
+    {
+        Assert.Contains("Open a Working Repo", Act(new { action = "agentConnect" }).GetProperty("error").GetString());
+
+        Act(new { action = "open", path = Repo(("Components/Hello.cs", Hello)) });
+        Act(new { action = "agentSelect", id = "cursor" });
+        Until(() => Status() == "missing");
+        Assert.Contains("cursor.com/install", Agent().GetProperty("error").GetString());
+
+        // The Cursor agent's program path setting: the ACP program from package.json.
+        Act(new { action = "agentPath", path = AgentEnvironment.Program("claude-code-acp") });
+        Act(new { action = "agentConnect" });
+        Until(() => Status() == "ready", 60);
+        Assert.Equal("Cursor", Agent().GetProperty("agentName").GetString());
+        Assert.True(Agent().GetProperty("harnesses").EnumerateArray().Single(h => h.GetProperty("id").GetString() == "cursor").GetProperty("installed").GetBoolean());
+    }
+}

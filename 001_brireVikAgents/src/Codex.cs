@@ -65,6 +65,7 @@ public sealed class Codex : IAgentHarness, IDisposable
             };
             lines = process;
             rpc = client;
+            foreach (var known in threads.Values) known.Open = false; // a new app-server has none of them
 
             await client.Request("initialize", new JsonObject
             {
@@ -112,6 +113,7 @@ public sealed class Codex : IAgentHarness, IDisposable
         var id = Json.Str(Json.Obj(result, "thread"), "id");
         threads[id] = new Conversation
         {
+            Open = true,
             Choice = choice with
             {
                 Model = choice.Model ?? Json.Str(result, "model"),
@@ -124,20 +126,7 @@ public sealed class Codex : IAgentHarness, IDisposable
     public async Task LoadAsync(string repository, string sessionId)
     {
         var thread = threads.GetOrAdd(sessionId, _ => new Conversation());
-        var response = await Rpc.Request("thread/resume", new JsonObject
-        {
-            ["threadId"] = sessionId,
-            ["excludeTurns"] = true,
-            ["approvalsReviewer"] = "user"
-        });
-        lock (gate)
-        {
-            // An adopted thread has no local brireVik choice; its overrides are
-            // the settings the server reports for it.
-            if (thread.Choice.Model is null)
-                thread.Choice = new Choice(Json.Str(response, "model"),
-                    Json.Str(response, "reasoningEffort"));
-        }
+        await Resume(sessionId, thread);
 
         string? cursor = null;
         var turns = new List<JsonElement>();
@@ -158,12 +147,34 @@ public sealed class Codex : IAgentHarness, IDisposable
         Replay(sessionId, thread, turns);
     }
 
+    private async Task Resume(string sessionId, Conversation thread)
+    {
+        var response = await Rpc.Request("thread/resume", new JsonObject
+        {
+            ["threadId"] = sessionId,
+            ["excludeTurns"] = true,
+            ["approvalsReviewer"] = "user"
+        });
+        lock (gate)
+        {
+            thread.Open = true;
+            // An adopted thread has no local brireVik choice; its overrides are
+            // the settings the server reports for it.
+            if (thread.Choice.Model is null)
+                thread.Choice = new Choice(Json.Str(response, "model"),
+                    Json.Str(response, "reasoningEffort"));
+        }
+    }
+
     public async Task<TurnResult> PromptAsync(string repository, string sessionId, AgentPrompt prompt)
     {
         var thread = threads.GetOrAdd(sessionId, _ => new Conversation());
         var done = new TaskCompletionSource<TurnResult>(TaskCreationOptions.RunContinuationsAsynchronously);
         thread.Done = done;
         thread.AtStart = thread.Total;
+        // The app-server takes turns only on a thread it started or resumed, and
+        // collaborationMode needs the model that resuming reports.
+        if (!thread.Open) await Resume(sessionId, thread);
         if (thread.RevertTurn is { } target)
         {
             // Apply the staged rewind before the next turn starts.
@@ -359,6 +370,15 @@ public sealed class Codex : IAgentHarness, IDisposable
         {
             choice = sessionId is not null && threads.TryGetValue(sessionId, out var thread)
                 ? thread.Choice : next;
+        }
+        if (choice.Model is null)
+        {
+            // Without a choice a new thread gets the model of the user's config.toml, not the catalog default.
+            var config = Json.Obj(await Rpc.Request("config/read", new JsonObject
+            {
+                ["cwd"] = AgentProcess.RealPath(repository)
+            }), "config");
+            choice = new Choice(Json.Str(config, "model"), choice.Effort ?? Json.Str(config, "model_reasoning_effort"));
         }
         var model = models.FirstOrDefault(m => m.Id == choice.Model)
             ?? models.FirstOrDefault(m => m.Default) ?? models.FirstOrDefault();
@@ -579,6 +599,9 @@ public sealed class Codex : IAgentHarness, IDisposable
                 ?? "The turn failed."),
             _ => new TurnResult("end_turn")
         };
+        // Codex does not complete the tool calls an interrupted turn leaves open.
+        foreach (var open in thread.Running.ToArray())
+            Emit(thread, new ToolCall(tid, open, null, null, "Failed"));
         if (children.TryGetValue(tid, out var link))
             Emit(threads.GetOrAdd(link.Parent, _ => new Conversation()),
                 new ToolCall(link.Parent, link.Id, null, "Think",
@@ -727,7 +750,8 @@ public sealed class Codex : IAgentHarness, IDisposable
                 SubscribeChild(spawnedId);
                 break;
             case "contextCompaction":
-                if (done && !live) Emit(thread, new Notice(tid, "Compacted the conversation."));
+                // Codex reports a live compaction with this item alone (thread/compacted is deprecated).
+                if (done) Emit(thread, new Notice(tid, "Compacted the conversation."));
                 break;
         }
     }
@@ -775,7 +799,10 @@ public sealed class Codex : IAgentHarness, IDisposable
             }
             return;
         }
-        if (e is TextDelta or ReasoningDelta or ToolCall)
+        if (e is ToolCall { Status: "InProgress" } started) thread.Running.Add(started.CallId);
+        else if (e is ToolCall ended) thread.Running.Remove(ended.CallId);
+        // A user message starts a new block: no separator before the answer.
+        if (e is TextDelta or ReasoningDelta or ToolCall or UserMessage or PromptAccepted)
             thread.Last = e switch { TextDelta => "text", ReasoningDelta => "reasoning", _ => null };
         Event?.Invoke(e);
     }
@@ -848,12 +875,14 @@ public sealed class Codex : IAgentHarness, IDisposable
     private sealed class Conversation
     {
         public Choice Choice = new(null, null);
+        public bool Open; // started or resumed by the running app-server
         public string? Turn;
         public string? RevertTurn; // staged rewind, applied with the next prompt
         public string? RevertMessage;
         public readonly Dictionary<string, string> TurnOf = new();
         public readonly Dictionary<string, JsonElement> Items = new();
         public string? Last;
+        public readonly HashSet<string> Running = new(); // tool calls started and not ended
         public TokenUsage Total = new(0, 0, 0, 0, 0);
         public TokenUsage AtStart = new(0, 0, 0, 0, 0);
         public TaskCompletionSource<TurnResult>? Done;

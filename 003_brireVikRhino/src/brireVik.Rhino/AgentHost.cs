@@ -421,8 +421,8 @@ internal sealed class AgentHost
     private void Send(Queued prompt)
     {
         // Echo locally at once: the confirmation over ACP comes back behind whatever the agent is
-        // still finishing.
-        var item = new Item { Id = NextId(), Kind = "user", Text = Trim(prompt.Text, MaxText), Chips = prompt.Chips, Images = prompt.Images };
+        // still finishing. A compaction is no message of the conversation: no agent id confirms it.
+        var item = new Item { Id = NextId(), Kind = prompt.Prompt.Compact ? "notice" : "user", Text = Trim(prompt.Text, MaxText), Chips = prompt.Chips, Images = prompt.Images };
         Add(item);
         status = "working";
         error = null;

@@ -24,7 +24,8 @@ base_url = "$url/v1"
 wire_api = "responses"
 EOF
 
-# OpenCode: its bundled anthropic provider with the stand-in's address and one model; no other provider.
+# OpenCode: its bundled anthropic provider with the stand-in's address and one model; no other provider
+# (its version 2 runtime ignores enabled_providers, and a policy keeps its free "opencode" provider off).
 mkdir -p "$home/.config/opencode"
 cat > "$home/.config/opencode/opencode.json" <<EOF
 {
@@ -34,6 +35,7 @@ cat > "$home/.config/opencode/opencode.json" <<EOF
   "enabled_providers": ["anthropic"],
   "autoupdate": false,
   "share": "disabled",
+  "experimental": { "policies": [{ "action": "provider.use", "resource": "opencode", "effect": "deny" }] },
   "provider": {
     "anthropic": {
       "options": { "baseURL": "$url/v1", "apiKey": "stand-in" },

@@ -36,7 +36,7 @@ public sealed class OpenCode : IAgentHarness, IDisposable
     // Per-call tool state as the JSON events produce it.
     private sealed class Tool { public JsonElement? Input; public string Name = ""; }
     private const int MaxReplayMessages = 1000;
-    private sealed class Live { public string? Agent, Last; public ModelRef? Model; public double? Cost; public TokenUsage Turn = new(0, 0, 0, 0, 0); }
+    private sealed class Live { public string? Agent, Last, Before; public ModelRef? Model; public double? Cost; public TokenUsage Turn = new(0, 0, 0, 0, 0); }
     private sealed record Model(string Id, string Provider, string Name, double Context,
         bool Images, string[] Variants);
     private sealed record ModelRef(string Id, string Provider, string? Variant);
@@ -68,6 +68,10 @@ public sealed class OpenCode : IAgentHarness, IDisposable
         string password = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
         var environment = new Dictionary<string, string>(this.environment ?? new Dictionary<string, string>())
         { ["OPENCODE_SERVER_PASSWORD"] = password };
+        // OpenCode 1.18 runs sessions on its version 2 runtime, which reads settings only from config
+        // files: the config content goes over a copy of the user's global config in a folder of its own.
+        if (environment.TryGetValue("OPENCODE_CONFIG_CONTENT", out string? content))
+            environment["OPENCODE_CONFIG_DIR"] = ConfigFolder(content);
         var listening = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         var started = AgentProcess.Launch(exe, ["serve", "--hostname", "127.0.0.1",
             "--port", FreePort().ToString()], repository, path, log, environment);
@@ -97,24 +101,26 @@ public sealed class OpenCode : IAgentHarness, IDisposable
         http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",
             Convert.ToBase64String(Encoding.UTF8.GetBytes("opencode:" + password)));
         string? version = null;
-        using (var probe = await http.GetAsync("api/info"))
+        // OpenCode 1.18 serves its version 2 API under api/ next to the version 1 API, which names the version.
+        using (var probe = await http.GetAsync("api/health"))
         {
             if (probe.Content.Headers.ContentType?.MediaType == "application/json")
-            using (var body = JsonDocument.Parse(await probe.Content.ReadAsStringAsync()))
+            using (var body = JsonDocument.Parse(await http.GetStringAsync("global/health")))
                 version = Json.Str(body.RootElement, "version");
         }
-        if (version is null || !version.StartsWith("2.", StringComparison.Ordinal))
-        { Stop(); throw new InvalidOperationException($"brireVik needs OpenCode 2. The OpenCode at {exe} does not offer the version 2 server; update it and try again."); }
+        if (version is null)
+        { Stop(); throw new InvalidOperationException($"brireVik needs OpenCode 1.18 or later. The OpenCode at {exe} does not offer the version 2 server; update it and try again."); }
         await Listen(repository);
         return info = new AgentInfo("OpenCode", version, exe);
     }
 
     public async Task<IReadOnlyList<ConversationInfo>> ListAsync(string repository) =>
         Items(await Call(HttpMethod.Get, "api/session?limit=50&order=desc&parentID=null" +
-            "&directory=" + Uri.EscapeDataString(Real(repository)) + "&" + Location(repository))).Select(s =>
+            "&directory=" + Uri.EscapeDataString(Real(repository)) + "&" + Location(repository))).Where(s => Json.Str(s, "parentID") is null).Select(s =>
         {
             string id = Json.Str(s, "id")!;
-            string? name = Json.Str(s, "title");
+            // OpenCode 1.18 never renames a session from its placeholder "New session - <time>".
+            string? name = Json.Str(s, "title") is { } title && !title.StartsWith("New session - ", StringComparison.Ordinal) ? title : null;
             DateTimeOffset? date = s.TryGetProperty("time", out var time) && Json.Num(time, "updated") is { } updated
                 ? DateTimeOffset.FromUnixTimeMilliseconds((long)updated) : null;
             return new ConversationInfo(id, name, date, null);
@@ -148,23 +154,28 @@ public sealed class OpenCode : IAgentHarness, IDisposable
         string? boundary = session.TryGetProperty("revert", out var revert) && revert.ValueKind == JsonValueKind.Object
             ? Json.Str(revert, "messageID") : null;
 
-        string? cursor = null;
+        string? cursor = null, previous = null;
+        state.Before = null;
         int read = 0;
         TokenUsage? last = null;
         do
         {
-            var page = await Call(HttpMethod.Get, $"api/session/{sessionId}/message?order=asc&limit=200" +
-                (cursor is null ? "" : "&cursor=" + Uri.EscapeDataString(cursor)) + "&" + Location(repository));
+            var page = await Call(HttpMethod.Get, $"api/session/{sessionId}/message?limit=200" +
+                (cursor is null ? "&order=asc" : "&cursor=" + Uri.EscapeDataString(cursor)) + "&" + Location(repository));
             var list = Items(page).ToArray();
             bool cut = false;
             foreach (var message in list)
             {
                 if (boundary is not null && Json.Str(message, "id") == boundary)
                 {
+                    // OpenCode 1.18 keeps the message a rewind is committed at, so the next prompt
+                    // moves the rewind back to the message before it.
+                    state.Before = previous;
                     Emit(new Rewound(sessionId, boundary, Json.Str(message, "text") ?? ""));
                     cut = true;
                     break;
                 }
+                previous = Json.Str(message, "id");
                 last = Replay(sessionId, message) ?? last;
             }
             read += list.Length;
@@ -185,6 +196,10 @@ public sealed class OpenCode : IAgentHarness, IDisposable
         {
             string? id = await Send(repository, sessionId, prompt, null);
             if (id is not null) Emit(new PromptAccepted(sessionId, id));
+            // OpenCode 1.18 sends no event when a run ends: a session no longer running ends the turn.
+            while (await Task.WhenAny(done.Task, Task.Delay(1000)) != done.Task)
+                if (!(await Call(HttpMethod.Get, "api/session/active")).GetProperty("data").TryGetProperty(sessionId, out _))
+                    End(sessionId, live[sessionId], "end_turn", null);
             return await done.Task;
         }
         finally { turns.TryRemove(new KeyValuePair<string, TaskCompletionSource<TurnResult>>(sessionId, done)); }
@@ -206,7 +221,7 @@ public sealed class OpenCode : IAgentHarness, IDisposable
     }
 
     public Task UndoRewindAsync(string repository, string sessionId) =>
-        Call(HttpMethod.Delete, $"api/session/{sessionId}/revert?{Location(repository)}");
+        Call(HttpMethod.Post, $"api/session/{sessionId}/revert/clear?{Location(repository)}");
 
     /// <summary>Sends a prompt, command or compaction; names the message it sent.</summary>
     private async Task<string?> Send(string repository, string sessionId, AgentPrompt prompt, string? delivery)
@@ -219,30 +234,43 @@ public sealed class OpenCode : IAgentHarness, IDisposable
 
         string text = prompt.Tagged();
         JsonElement reply;
+        // OpenCode 1.18 keeps a staged rewind through later prompts; a new prompt drops the rewound messages.
+        if (delivery is null && live.TryGetValue(sessionId, out var rewound) && rewound.Before is { } before)
+        {
+            await Call(HttpMethod.Post, $"api/session/{sessionId}/revert/stage?{Location(repository)}",
+                new JsonObject { ["messageID"] = before, ["files"] = true });
+            rewound.Before = null;
+        }
+        if (delivery is null) await Call(HttpMethod.Post, $"api/session/{sessionId}/revert/commit?{Location(repository)}");
         if (prompt.Compact)
-            reply = await Call(HttpMethod.Post, $"api/session/{sessionId}/compact?{Location(repository)}",
-                new JsonObject { ["delivery"] = delivery });
-        else if (prompt.Command is { } command)
-            reply = await Call(HttpMethod.Post, $"api/session/{sessionId}/command?{Location(repository)}",
-                new JsonObject { ["name"] = command, ["text"] = text, ["files"] = files, ["delivery"] = delivery });
+            reply = await Call(HttpMethod.Post, $"api/session/{sessionId}/compact?{Location(repository)}");
         else
         {
-            var body = new JsonObject { ["text"] = text, ["files"] = files, ["delivery"] = delivery };
+            // OpenCode 1.18 takes no command or skill with a prompt: a command sends its template with
+            // the arguments in place, a skill is named first as in OpenCode's own prompt box.
+            if (prompt.Command is { } command)
+                text = Json.Str(Items(await Call(HttpMethod.Get, "api/command?" + Location(repository)))
+                    .FirstOrDefault(c => Json.Str(c, "name") == command), "template")?.Replace("$ARGUMENTS", text) ?? $"/{command} {text}";
+            var body = new JsonObject { ["prompt"] = new JsonObject { ["text"] = text, ["files"] = files } };
+            if (delivery is not null) body["delivery"] = delivery;
             if (prompt.Skill is { } skill)
-                body["skills"] = new JsonArray(new JsonObject { ["id"] = skill });
+                body["prompt"]!["text"] = $"/{skill} {text}";
             reply = await Call(HttpMethod.Post, $"api/session/{sessionId}/prompt?{Location(repository)}", body);
         }
         return !prompt.Compact && reply.ValueKind == JsonValueKind.Object &&
             reply.TryGetProperty("data", out var sent) ? Json.Str(sent, "id") : null;
     }
 
-    public Task CancelAsync(string sessionId) =>
-        Call(HttpMethod.Post, "api/session/" + sessionId + "/interrupt");
+    public async Task CancelAsync(string sessionId)
+    {
+        await Call(HttpMethod.Post, "api/session/" + sessionId + "/interrupt");
+        End(sessionId, live.GetOrAdd(sessionId, _ => new()), "cancelled", null);
+    }
 
     public Task ReplyPermissionAsync(string sessionId, string requestId, string decision) =>
         Call(HttpMethod.Post, $"api/session/{Owner(sessionId, requestId)}/permission/{requestId}/reply", new JsonObject
         {
-            ["decision"] = decision switch { "AllowOnce" => "once", "AllowAlways" => "always", _ => "reject" }
+            ["reply"] = decision switch { "AllowOnce" => "once", "AllowAlways" => "always", _ => "reject" }
         });
 
     // Decline (null) cancels the request instead of answering it.
@@ -250,11 +278,13 @@ public sealed class OpenCode : IAgentHarness, IDisposable
     {
         sessionId = Owner(sessionId, requestId);
         if (answer is null)
-            return Call(HttpMethod.Delete, "api/session/" + sessionId + "/form/" + requestId);
-        var body = new JsonObject();
-        foreach (var (key, value) in answer) body[key] = value?.DeepClone();
-        return Call(HttpMethod.Post, $"api/session/{sessionId}/form/{requestId}/reply",
-            new JsonObject { ["answer"] = body });
+            return Call(HttpMethod.Post, $"api/session/{sessionId}/question/{requestId}/reject");
+        // Answers go in the order of the questions, each as the labels chosen.
+        var body = new JsonArray();
+        foreach (var (key, value) in answer.OrderBy(a => int.TryParse(a.Key, out int index) ? index : 0))
+            body.Add(value is JsonArray many ? new JsonArray([.. many.Select(v => JsonValue.Create(v?.ToString()))]) : new JsonArray(JsonValue.Create(value?.ToString())));
+        return Call(HttpMethod.Post, $"api/session/{sessionId}/question/{requestId}/reply",
+            new JsonObject { ["answers"] = body });
     }
 
     public async Task<AgentCatalog> CatalogAsync(string repository, string? sessionId)
@@ -262,8 +292,8 @@ public sealed class OpenCode : IAgentHarness, IDisposable
         string location = Location(repository);
         // Independent lookups run together; they share this server, not state.
         var modelTask = Call(HttpMethod.Get, "api/model?" + location);
-        var defaultTask = Call(HttpMethod.Get, "api/model/default?" + location);
-        var configTask = Call(HttpMethod.Get, "api/config?" + location);
+        // OpenCode 1.18 names the default model only in its version 1 config.
+        var configTask = Call(HttpMethod.Get, "config?directory=" + Uri.EscapeDataString(Real(repository)));
         var agentsTask = Call(HttpMethod.Get, "api/agent?" + location);
         var commandsTask = Call(HttpMethod.Get, "api/command?" + location);
         var skillsTask = Call(HttpMethod.Get, "api/skill?" + location);
@@ -275,11 +305,10 @@ public sealed class OpenCode : IAgentHarness, IDisposable
                 m.TryGetProperty("capabilities", out var caps) && caps.TryGetProperty("input", out var input) && input.EnumerateArray().Any(i => i.GetString() == "image"),
                 m.TryGetProperty("variants", out var variants) ? [.. variants.EnumerateArray().Select(v => Json.Str(v, "id")!)] : Array.Empty<string>()))
             .ToArray();
-        var fallback = await defaultTask;
-        var standard = fallback.TryGetProperty("data", out var data) && data.ValueKind == JsonValueKind.Object ? ModelOf(data) : null;
+        string? fallback = Json.Str(await configTask, "model");
+        var standard = fallback?.IndexOf('/') is int at and > 0 ? new ModelRef(fallback[(at + 1)..], fallback[..at], null) : null;
         // Without a configured model, the most recent available one stands as the default.
-        bool configured = (await configTask).ValueKind == JsonValueKind.Array
-            && (await configTask).EnumerateArray().Any(c => c.TryGetProperty("info", out var cfg) && Json.Str(cfg, "model") is not null);
+        bool configured = standard is not null;
         var recent = Recent();
         if (!configured && recent.FirstOrDefault(r => all.Any(m => m.Id == r.Id && m.Provider == r.Provider)) is { } first)
             standard = first;
@@ -312,11 +341,11 @@ public sealed class OpenCode : IAgentHarness, IDisposable
                 [new OptionChoice("default", "Default", null, false), ..model.Variants.Select(OptionChoice.Effort)]));
         // Primary agents that are not hidden become modes.
         var agents = Items(await agentsTask).Where(a => Json.Str(a, "mode") is "primary" or "all"
-            && (!a.TryGetProperty("hidden", out var hidden) || hidden.ValueKind != JsonValueKind.True)).Select(a => new OptionChoice(Json.Str(a, "id")!, Json.Str(a, "name"), null, false)).ToArray();
+            && (!a.TryGetProperty("hidden", out var hidden) || hidden.ValueKind != JsonValueKind.True)).Select(a => new OptionChoice(Json.Str(a, "id")!, Json.Str(a, "name") ?? Json.Str(a, "id"), null, false)).ToArray();
         if (agents.Length > 1) options.Add(new("mode", "Mode", "mode", agent ?? agents[0].Value, agents));
 
         var commands = Items(await commandsTask).Select(c => new CommandInfo(Json.Str(c, "name"), Json.Str(c, "description")));
-        var skills = Items(await skillsTask).Select(s => new SkillInfo(Json.Str(s, "id")!, Json.Str(s, "name") ?? Json.Str(s, "id"), Json.Str(s, "description")));
+        var skills = Items(await skillsTask).Select(s => new SkillInfo((Json.Str(s, "id") ?? Json.Str(s, "name"))!, Json.Str(s, "name") ?? Json.Str(s, "id"), Json.Str(s, "description")));
         return new AgentCatalog(options, commands.ToArray(), skills.ToArray(), model?.Images ?? true, true, true);
     }
 
@@ -480,6 +509,33 @@ public sealed class OpenCode : IAgentHarness, IDisposable
         catch (Exception fault) when (fault is IOException or JsonException or UnauthorizedAccessException) { return []; }
     }
 
+    // The user's global config (OpenCode reads opencode.json, then opencode.jsonc) with the content
+    // merged over it, in a folder named after the result so that different contents never share one.
+    private static string ConfigFolder(string content)
+    {
+        string global = Environment.GetEnvironmentVariable("OPENCODE_CONFIG_DIR") is { Length: > 0 } set ? set
+            : Path.Combine(Environment.GetEnvironmentVariable("XDG_CONFIG_HOME") is { Length: > 0 } xdg ? xdg
+                : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".config"), "opencode");
+        var merged = new JsonObject();
+        var options = new JsonDocumentOptions { CommentHandling = JsonCommentHandling.Skip, AllowTrailingCommas = true };
+        foreach (string file in new[] { "opencode.json", "opencode.jsonc" }.Select(f => Path.Combine(global, f)).Where(File.Exists))
+            try { if (JsonNode.Parse(File.ReadAllText(file), null, options) is JsonObject layer) Merge(merged, layer); }
+            catch (JsonException) { } // OpenCode passes over a config it cannot read, too
+        Merge(merged, JsonNode.Parse(content)!.AsObject());
+        string json = merged.ToJsonString();
+        string folder = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+            "brireVik", "opencode-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(json)))[..16])).FullName;
+        File.WriteAllText(Path.Combine(folder, "opencode.json"), json);
+        return folder;
+
+        static void Merge(JsonObject into, JsonObject from)
+        {
+            foreach (var (key, value) in from)
+                if (into[key] is JsonObject inner && value is JsonObject more) Merge(inner, more);
+                else into[key] = value?.DeepClone();
+        }
+    }
+
     private static string Location(string repository) => "location%5Bdirectory%5D=" + Uri.EscapeDataString(Real(repository));
 
     private static string Real(string path) => AgentProcess.RealPath(path);
@@ -517,10 +573,11 @@ public sealed class OpenCode : IAgentHarness, IDisposable
 
     private void Handle(JsonElement e)
     {
-        string type = Json.Str(e, "type")!;
+        // OpenCode 1.18 names its version 2 events session.next.*, permission.v2.* and question.v2.*.
+        string type = Json.Str(e, "type")!.Replace(".next.", ".").Replace(".v2.", ".");
         // Catalog changes concern every session.
         if (type is "model.updated" or "agent.updated" or "command.updated"
-            or "skill.updated" or "provider.updated")
+            or "skill.updated" or "provider.updated" or "catalog.updated")
         { Event?.Invoke(new CatalogChanged()); return; }
         if (!e.TryGetProperty("data", out var data) || data.ValueKind != JsonValueKind.Object) return;
         // Form events carry their session inside the form.
@@ -530,7 +587,7 @@ public sealed class OpenCode : IAgentHarness, IDisposable
         // A task tool's progress names the child session it runs, which ties
         // that child to the tool call.
         if (type == "session.tool.progress" && Json.Str(Json.Obj(data, "metadata"), "sessionID") is { } nested
-            && nested != sid) children[nested] = (sid, Json.Str(data, "id")!);
+            && nested != sid) children[nested] = (sid, Json.Str(data, "callID")!);
         if (children.TryGetValue(sid, out var link)) { Child(sid, link, type, data); return; }
         Live? state = live.GetOrAdd(sid, _ => new());
         switch (type)
@@ -542,6 +599,7 @@ public sealed class OpenCode : IAgentHarness, IDisposable
             case "session.tool.success": case "session.tool.input.started":
             case "session.tool.called": case "session.tool.failed": Emit(ToolUpdate(sid, type, data)); break;
             case "session.step.ended":
+                state.Cost = (state.Cost ?? 0) + (Json.Num(data, "cost") ?? 0);
                 if (!data.TryGetProperty("tokens", out var tokens)) break;
                 TokenUsage step = Tokens(tokens); state.Turn = state.Turn.Add(step);
                 Emit(new ContextUsage(sid, step.Total, ContextSize(state.Model), state.Cost)); break;
@@ -550,7 +608,7 @@ public sealed class OpenCode : IAgentHarness, IDisposable
                 if (!data.TryGetProperty("model", out var selected) || selected.ValueKind != JsonValueKind.Object) break;
                 state.Model = ModelOf(selected) with { Variant = state.Model?.Variant }; state.Agent = Json.Str(data, "agent") ?? state.Agent; break;
             case "session.renamed": if (Json.Str(data, "title") is not { } renamed) break; Emit(new Renamed(sid, renamed)); break;
-            case "session.retry.scheduled":
+            case "session.retried":
                 string? reason = data.TryGetProperty("error", out var error) ? Json.Str(error, "message") : null;
                 Emit(new Notice(sid, $"Retrying after a provider error{(reason is null ? "" : ": " + reason)} (attempt {Json.Num(data, "attempt")})."));
                 break;
@@ -560,12 +618,10 @@ public sealed class OpenCode : IAgentHarness, IDisposable
                 Emit(new Notice(sid, "Compaction failed" + (Json.Str(Json.Obj(data, "error"), "message") is { } why ? ": " + why : ".")));
                 break;
             case "permission.replied" or "permission.rejected" or "permission.asked"
-                or "form.created" or "form.replied" or "form.cancelled":
+                or "question.asked" or "question.replied" or "question.rejected":
                 Request(sid, sid, type, data);
                 break;
-            case "session.execution.succeeded": End(sid, state, "end_turn", null); break;
-            case "session.execution.interrupted": End(sid, state, "cancelled", null); break;
-            case "session.execution.failed": End(sid, state, "error", data.TryGetProperty("error", out var err) ? (Json.Str(err, "message") ?? err.ToString()) : "The turn failed."); break;
+            case "session.step.failed": End(sid, state, "error", data.TryGetProperty("error", out var err) ? (Json.Str(err, "message") ?? err.ToString()) : "The turn failed."); break;
         }
     }
 
@@ -580,8 +636,8 @@ public sealed class OpenCode : IAgentHarness, IDisposable
             Event?.Invoke(call with { SessionId = link.Parent, Parent = link.Call });
             return;
         }
-        if (type is "permission.asked" or "form.created"
-            or "permission.replied" or "permission.rejected" or "form.replied" or "form.cancelled")
+        if (type is "permission.asked" or "question.asked"
+            or "permission.replied" or "permission.rejected" or "question.replied" or "question.rejected")
             Request(link.Parent, sid, type, data);
     }
 
@@ -595,16 +651,13 @@ public sealed class OpenCode : IAgentHarness, IDisposable
                 requestSessions[asked.RequestId] = owner;
                 Emit(asked);
                 break;
-            case "form.created" when data.TryGetProperty("form", out var form):
-                var question = Question(shown, form);
+            case "question.asked":
+                var question = Question(shown, data);
                 requestSessions[question.RequestId] = owner;
                 Emit(question);
                 break;
-            case "permission.replied" or "permission.rejected":
+            case "permission.replied" or "permission.rejected" or "question.replied" or "question.rejected":
                 Emit(new RequestClosed(shown, Json.Str(data, "requestID") ?? Json.Str(data, "id") ?? ""));
-                break;
-            case "form.replied" or "form.cancelled":
-                Emit(new RequestClosed(shown, Json.Str(data, "id") ?? ""));
                 break;
         }
     }
@@ -616,7 +669,7 @@ public sealed class OpenCode : IAgentHarness, IDisposable
     // called with its input, then success or failure.
     private ToolCall ToolUpdate(string sid, string type, JsonElement data)
     {
-        string id = Json.Str(data, "id")!;
+        string id = Json.Str(data, "callID")!;
         switch (type)
         {
             case "session.tool.input.started":
@@ -636,8 +689,7 @@ public sealed class OpenCode : IAgentHarness, IDisposable
                 return ToolEvent(sid, id, "Completed", content, data.TryGetProperty("metadata", out var met) ? met : null);
             }
         }
-        if (!data.TryGetProperty("content", out var failure)) return ToolEvent(sid, id, "Failed", null, null);
-        var call = ToolEvent(sid, id, "Failed", failure, null);
+        var call = ToolEvent(sid, id, "Failed", data.TryGetProperty("content", out var failure) ? failure : null, null);
         return call with { Detail = call.Detail ?? Json.Str(Json.Obj(data, "error"), "message") };
     }
 
@@ -777,20 +829,18 @@ public sealed class OpenCode : IAgentHarness, IDisposable
                 ? "$ " + string.Join("\n$ ", resources) : null);
     }
 
+    // OpenCode 1.18 asks questions in order, each answered by the labels of its options
+    // or, unless it says otherwise, by the user's own words.
     private static QuestionAsked Question(string sid, JsonElement form)
     {
-        var fields = Json.Arr(form, "fields").Where(f => !Json.Bool(f, "hidden")).Select(f =>
+        var fields = Json.Arr(form, "questions").Select((f, index) =>
         {
-            var options = Json.Arr(f, "options").Select(o => new QuestionOption(Json.Str(o, "value") ?? "",
-                Json.Str(o, "label") ?? Json.Str(o, "value") ?? "", Json.Str(o, "description"))).ToArray();
-            string kind = Json.Str(f, "type") switch
-            {
-                "multiselect" => "multi", "boolean" => "boolean", "number" or "integer" => "number",
-                _ => options.Length > 0 ? "choice" : "text",
-            };
-            return new QuestionField(Json.Str(f, "key"), Json.Str(f, "title"), Json.Str(f, "description"),
-                kind, options, Json.Bool(f, "custom"), Json.Bool(f, "required"));
+            var options = Json.Arr(f, "options").Select(o => new QuestionOption(Json.Str(o, "label") ?? "",
+                Json.Str(o, "label") ?? "", Json.Str(o, "description"))).ToArray();
+            string kind = Json.Bool(f, "multiple") ? "multi" : options.Length > 0 ? "choice" : "text";
+            return new QuestionField(index.ToString(), Json.Str(f, "header"), Json.Str(f, "question"),
+                kind, options, !f.TryGetProperty("custom", out var custom) || custom.ValueKind != JsonValueKind.False, true);
         }).ToArray();
-        return new QuestionAsked(sid, Json.Str(form, "id"), Json.Str(form, "title"), fields);
+        return new QuestionAsked(sid, Json.Str(form, "id"), null, fields);
     }
 }

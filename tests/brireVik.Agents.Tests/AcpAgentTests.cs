@@ -6,28 +6,23 @@ using brireVik.Agents;
 public class AcpAgentTests(AgentEnvironment env) : IDisposable
 {
     // The Cursor entry of Harnesses, with the program path the panel's path setting gives it.
-    readonly IAgentHarness agent = Harnesses.Get("cursor").Create(
-        Harnesses.Find(Harnesses.Get("cursor"), AgentEnvironment.Program("claude-code-acp"), "")!, _ => { });
-    readonly ConcurrentQueue<AgentEvent> events = new();
+    readonly AgentRun run = new(Harnesses.Get("cursor").Create(
+        Harnesses.Find(Harnesses.Get("cursor"), AgentEnvironment.Program("claude-code-acp"), "")!, _ => { }));
+    IAgentHarness agent => run.Agent;
+    ConcurrentQueue<AgentEvent> events => run.Events;
 
-    public void Dispose() => agent.Dispose();
+    public void Dispose() => run.Dispose();
 
     static AgentPrompt Ask(string text) => new(text, [], [], []);
 
     async Task<(string Repository, string Session)> Start()
     {
-        agent.Event += events.Enqueue;
         var repository = env.Repository();
         Assert.Equal("Cursor", (await agent.StartAsync(repository)).Name);
         return (repository, await agent.CreateAsync(repository));
     }
 
-    async Task<PermissionAsked> Asked()
-    {
-        for (var end = DateTime.UtcNow.AddSeconds(90); DateTime.UtcNow < end; await Task.Delay(50))
-            if (events.OfType<PermissionAsked>().FirstOrDefault() is { } found) return found;
-        throw new TimeoutException("No permission was asked.");
-    }
+    Task<PermissionAsked> Asked() => run.Next<PermissionAsked>();
 
     [Fact]
     public async Task APromptGetsTextBackAndItsSessionIsListedByTheTypedText()
@@ -37,7 +32,7 @@ public class AcpAgentTests(AgentEnvironment env) : IDisposable
         var result = await agent.PromptAsync(repository, session, prompt).WaitAsync(TimeSpan.FromSeconds(90));
 
         Assert.Equal(new TurnResult("end_turn"), result);
-        Assert.Equal("You said: " + prompt.Tagged(), string.Concat(events.OfType<TextDelta>().Where(e => e.SessionId == session).Select(e => e.Text)));
+        Assert.Equal("You said: " + prompt.Tagged(), run.Text(session));
         // The agent titles the session with the prompt as sent, its context block flattened onto one line; it
         // lists the session once its transcript is written, which may be just after the turn.
         ConversationInfo? listed = null;

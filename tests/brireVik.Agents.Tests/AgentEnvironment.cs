@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -53,6 +54,27 @@ public sealed class AgentEnvironment : IDisposable
         while (!File.Exists(Path.Combine(dir.FullName, "brireVik.sln"))) dir = dir.Parent!;
         return dir.FullName;
     }
+}
+
+/// <summary>A harness and the events it raised, for a test to wait on.</summary>
+public sealed class AgentRun : IDisposable
+{
+    public static readonly TimeSpan Turn = TimeSpan.FromSeconds(90);
+    public readonly brireVik.Agents.IAgentHarness Agent;
+    public readonly ConcurrentQueue<brireVik.Agents.AgentEvent> Events = new();
+
+    public AgentRun(brireVik.Agents.IAgentHarness agent) => (Agent = agent).Event += Events.Enqueue;
+
+    public string Text(string id) => string.Concat(Events.OfType<brireVik.Agents.TextDelta>().Where(e => e.SessionId == id).Select(e => e.Text));
+
+    public async Task<T> Next<T>(Func<T, bool>? match = null) where T : brireVik.Agents.AgentEvent
+    {
+        for (var waited = TimeSpan.Zero; waited < Turn; waited += TimeSpan.FromMilliseconds(100), await Task.Delay(100))
+            if (Events.OfType<T>().FirstOrDefault(e => match?.Invoke(e) ?? true) is { } found) return found;
+        throw new TimeoutException(typeof(T).Name + " never came.");
+    }
+
+    public void Dispose() => Agent.Dispose();
 }
 
 [CollectionDefinition("agents")]

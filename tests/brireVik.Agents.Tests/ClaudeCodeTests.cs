@@ -5,29 +5,24 @@ using brireVik.Agents;
 [Collection("agents")]
 public class ClaudeCodeTests(AgentEnvironment env) : IDisposable
 {
-    readonly ClaudeCode claude = new(AgentEnvironment.Program("claude"), _ => { });
-    readonly ConcurrentQueue<AgentEvent> events = new();
+    readonly AgentRun run = new(new ClaudeCode(AgentEnvironment.Program("claude"), _ => { }));
+    IAgentHarness claude => run.Agent;
+    ConcurrentQueue<AgentEvent> events => run.Events;
 
-    public void Dispose() => claude.Dispose();
+    public void Dispose() => run.Dispose();
 
     static AgentPrompt Ask(string text) => new(text, [], [], []);
 
     async Task<(string Repository, string Session)> Start()
     {
-        claude.Event += events.Enqueue;
         var repository = env.Repository();
         await claude.StartAsync(repository);
         return (repository, await claude.CreateAsync(repository));
     }
 
-    string Text(string session) => string.Concat(events.OfType<TextDelta>().Where(e => e.SessionId == session).Select(e => e.Text));
+    string Text(string session) => run.Text(session);
 
-    async Task<T> Next<T>() where T : AgentEvent
-    {
-        for (var end = DateTime.UtcNow.AddSeconds(90); DateTime.UtcNow < end; await Task.Delay(50))
-            if (events.OfType<T>().FirstOrDefault() is { } found) return found;
-        throw new TimeoutException("No " + typeof(T).Name + " came.");
-    }
+    Task<T> Next<T>() where T : AgentEvent => run.Next<T>();
 
     [Fact]
     public async Task APromptStreamsTextBackAndEndsTheTurn()

@@ -1,26 +1,12 @@
-using System.Collections.Concurrent;
 using brireVik.Agents;
 
 // Codex (`codex app-server` from npm) against the stand-in model, in the temporary home agent-env.sh writes.
 [Collection("agents")]
 public sealed class CodexTests(AgentEnvironment env)
 {
-    static readonly TimeSpan Turn = TimeSpan.FromSeconds(90);
+    static readonly TimeSpan Turn = AgentRun.Turn;
 
-    sealed class Run : IDisposable
-    {
-        public readonly Codex Agent = new(AgentEnvironment.Program("codex"), _ => { });
-        public readonly ConcurrentQueue<AgentEvent> Events = new();
-        public Run() => Agent.Event += Events.Enqueue;
-        public string Text(string id) => string.Concat(Events.OfType<TextDelta>().Where(e => e.SessionId == id).Select(e => e.Text));
-        public async Task<T> Next<T>(Func<T, bool>? match = null) where T : AgentEvent
-        {
-            for (var waited = TimeSpan.Zero; waited < Turn; waited += TimeSpan.FromMilliseconds(100), await Task.Delay(100))
-                if (Events.OfType<T>().FirstOrDefault(e => match?.Invoke(e) ?? true) is { } found) return found;
-            throw new TimeoutException(typeof(T).Name + " never came.");
-        }
-        public void Dispose() => Agent.Dispose();
-    }
+    static AgentRun Run() => new(new Codex(AgentEnvironment.Program("codex"), _ => { }));
 
     static AgentPrompt Say(string text, string mode = "ask") => new(text, [], [], [], Mode: mode);
 
@@ -29,7 +15,7 @@ public sealed class CodexTests(AgentEnvironment env)
     {
         var repo = env.Repository();
         string id;
-        using (var run = new Run())
+        using (var run = Run())
         {
             Assert.Equal("Codex", (await run.Agent.StartAsync(repo)).Name);
             id = await run.Agent.CreateAsync(repo);
@@ -53,7 +39,7 @@ public sealed class CodexTests(AgentEnvironment env)
         }
 
         // A later app-server lists the conversation by its title, goes on with it and replays it.
-        using var again = new Run();
+        using var again = Run();
         await again.Agent.StartAsync(repo);
         Assert.Contains(await again.Agent.ListAsync(repo), c => c.Id == id && c.Title == "Hello there");
         Assert.Equal("end_turn", (await again.Agent.PromptAsync(repo, id, Say("and more")).WaitAsync(Turn)).Stop);
@@ -70,7 +56,7 @@ public sealed class CodexTests(AgentEnvironment env)
     public async Task RejectCancelSteerEditsModeAndCompact()
     {
         var repo = env.Repository();
-        using var run = new Run();
+        using var run = Run();
         await run.Agent.StartAsync(repo);
         var id = await run.Agent.CreateAsync(repo);
 
@@ -112,7 +98,7 @@ public sealed class CodexTests(AgentEnvironment env)
     public async Task RewindCatalogAndOptions()
     {
         var repo = env.Repository();
-        using var run = new Run();
+        using var run = Run();
         await run.Agent.StartAsync(repo);
 
         var catalog = await run.Agent.CatalogAsync(repo, null!);

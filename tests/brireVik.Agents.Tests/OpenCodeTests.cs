@@ -1,32 +1,19 @@
-using System.Collections.Concurrent;
 using brireVik.Agents;
 
 // OpenCode (`opencode serve` from npm, its version 2 API) against the stand-in model, in the temporary home agent-env.sh writes.
 [Collection("agents")]
 public sealed class OpenCodeTests(AgentEnvironment env)
 {
-    static readonly TimeSpan Turn = TimeSpan.FromSeconds(90);
+    static readonly TimeSpan Turn = AgentRun.Turn;
 
-    sealed class Run : IDisposable
+    static AgentRun Run() => new(Harnesses.Get("opencode").Create(AgentEnvironment.Program("opencode"), _ => { }));
+
+    // Asks for a file, lets the write through its permission card and waits for the turn.
+    static async Task Write(AgentRun run, string repo, string id, string file, string text)
     {
-        public readonly IAgentHarness Agent = Harnesses.Get("opencode").Create(AgentEnvironment.Program("opencode"), _ => { });
-        public readonly ConcurrentQueue<AgentEvent> Events = new();
-        public Run() => Agent.Event += Events.Enqueue;
-        public string Text(string id) => string.Concat(Events.OfType<TextDelta>().Where(e => e.SessionId == id).Select(e => e.Text));
-        public async Task<T> Next<T>(Func<T, bool>? match = null) where T : AgentEvent
-        {
-            for (var waited = TimeSpan.Zero; waited < Turn; waited += TimeSpan.FromMilliseconds(100), await Task.Delay(100))
-                if (Events.OfType<T>().FirstOrDefault(e => match?.Invoke(e) ?? true) is { } found) return found;
-            throw new TimeoutException(typeof(T).Name + " never came.");
-        }
-        // Asks for a file, lets the write through its permission card and waits for the turn.
-        public async Task Write(string repo, string id, string file, string text)
-        {
-            var writing = Agent.PromptAsync(repo, id, Say($"write {file}: {text}"));
-            await Agent.ReplyPermissionAsync(id, (await Next<PermissionAsked>(p => p.Title == file)).RequestId, "AllowOnce");
-            Assert.Equal("end_turn", (await writing.WaitAsync(Turn)).Stop);
-        }
-        public void Dispose() => Agent.Dispose();
+        var writing = run.Agent.PromptAsync(repo, id, Say($"write {file}: {text}"));
+        await run.Agent.ReplyPermissionAsync(id, (await run.Next<PermissionAsked>(p => p.Title == file)).RequestId, "AllowOnce");
+        Assert.Equal("end_turn", (await writing.WaitAsync(Turn)).Stop);
     }
 
     static AgentPrompt Say(string text) => new(text, [], [], []);
@@ -36,7 +23,7 @@ public sealed class OpenCodeTests(AgentEnvironment env)
     {
         var repo = env.Repository();
         string id;
-        using (var run = new Run())
+        using (var run = Run())
         {
             Assert.Equal(new AgentInfo("OpenCode", "1.18.18", AgentEnvironment.Program("opencode")), await run.Agent.StartAsync(repo));
             id = await run.Agent.CreateAsync(repo);
@@ -61,7 +48,7 @@ public sealed class OpenCodeTests(AgentEnvironment env)
         }
 
         // A later server lists the conversation and replays it.
-        using var again = new Run();
+        using var again = Run();
         await again.Agent.StartAsync(repo);
         Assert.Contains(await again.Agent.ListAsync(repo), c => c.Id == id);
         await again.Agent.LoadAsync(repo, id);
@@ -74,7 +61,7 @@ public sealed class OpenCodeTests(AgentEnvironment env)
     public async Task RejectCancelAndSteer()
     {
         var repo = env.Repository();
-        using var run = new Run();
+        using var run = Run();
         await run.Agent.StartAsync(repo);
         var id = await run.Agent.CreateAsync(repo);
 
@@ -106,7 +93,7 @@ public sealed class OpenCodeTests(AgentEnvironment env)
     public async Task RewindCatalogAndOptions()
     {
         var repo = env.Repository();
-        using var run = new Run();
+        using var run = Run();
         await run.Agent.StartAsync(repo);
 
         // The model is the one opencode.json (agent-env.sh) names; no model of another provider is offered.
@@ -127,7 +114,7 @@ public sealed class OpenCodeTests(AgentEnvironment env)
         Assert.Equal(other, (await run.Agent.CatalogAsync(repo, id)).Options.Single(o => o.Id == "model").Current);
 
         await run.Agent.PromptAsync(repo, id, Say("first")).WaitAsync(Turn);
-        await run.Write(repo, id, "second.txt", "2");
+        await Write(run, repo, id, "second.txt", "2");
         var second = run.Events.OfType<PromptAccepted>().Last().MessageId;
 
         // Rewinding to the second prompt drops it and its file; undo brings both back.

@@ -523,7 +523,7 @@ public sealed class OpenCode : IAgentHarness, IDisposable
             catch (JsonException) { } // OpenCode passes over a config it cannot read, too
         Merge(merged, JsonNode.Parse(content)!.AsObject());
         string json = merged.ToJsonString();
-        string folder = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        string folder = Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
             "brireVik", "opencode-" + Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(json)))[..16])).FullName;
         File.WriteAllText(Path.Combine(folder, "opencode.json"), json);
         return folder;

@@ -65,9 +65,10 @@ Ask FromAnthropic(JsonElement body)
     var users = messages.Where(m => Str(m, "role") == "user").Select(m => Texts(Content(m)).ToArray()).ToArray();
     var tools = Arr(body, "tools").Where(t => t.TryGetProperty("input_schema", out _))
                                   .Select(t => new Tool(Str(t, "name")!, t.GetProperty("input_schema"), false)).ToArray();
-    var afterTool = messages.Length > 0 && Arr(messages[^1], "content").Any(b => Str(b, "type") == "tool_result");
-    return new Ask(UserText(users), afterTool, tools.Length == 0 && system.Contains("title", StringComparison.OrdinalIgnoreCase),
-                   system + "\n" + string.Join("\n", messages.SelectMany(m => Texts(Content(m)))), tools);
+    var results = messages.Length > 0 ? Arr(messages[^1], "content").Where(b => Str(b, "type") == "tool_result").ToArray() : [];
+    return new Ask(UserText(users), results.Length > 0, tools.Length == 0 && system.Contains("title", StringComparison.OrdinalIgnoreCase),
+                   system + "\n" + string.Join("\n", messages.SelectMany(m => Texts(Content(m)))), tools,
+                   string.Join("\n", results.SelectMany(r => Texts(Content(r)))));
 }
 
 async Task Anthropic(HttpListenerResponse response, string model, Answer answer, bool stream, int tokens)
@@ -79,28 +80,38 @@ async Task Anthropic(HttpListenerResponse response, string model, Answer answer,
     JsonObject block = answer.Tool is null
         ? new() { ["type"] = "text", ["text"] = answer.Text }
         : new() { ["type"] = "tool_use", ["id"] = Id("toolu_"), ["name"] = answer.Tool, ["input"] = JsonNode.Parse(answer.Input!) };
+    JsonObject? thinking = answer.Thought is null ? null : new() { ["type"] = "thinking", ["thinking"] = answer.Thought, ["signature"] = "stand-in" };
     if (!stream)
     {
         await Json(response, new JsonObject { ["id"] = id, ["type"] = "message", ["role"] = "assistant", ["model"] = model,
-            ["content"] = new JsonArray(block), ["stop_reason"] = stop, ["stop_sequence"] = null, ["usage"] = usage });
+            ["content"] = thinking is null ? new JsonArray(block) : new JsonArray(thinking, block), ["stop_reason"] = stop, ["stop_sequence"] = null, ["usage"] = usage });
         return;
     }
     var events = Events(response);
     await events("message_start", new JsonObject { ["message"] = new JsonObject { ["id"] = id, ["type"] = "message", ["role"] = "assistant",
         ["model"] = model, ["content"] = new JsonArray(), ["stop_reason"] = null, ["stop_sequence"] = null,
         ["usage"] = new JsonObject { ["input_tokens"] = tokens, ["output_tokens"] = 1, ["cache_creation_input_tokens"] = 0, ["cache_read_input_tokens"] = 0 } } });
-    // The block starts empty and its text or input arrives in deltas, as the real API streams it.
+    // Each block starts empty and its thinking, text or input arrives in deltas, as the real API streams it.
+    var index = 0;
+    if (thinking is not null)
+    {
+        await events("content_block_start", new JsonObject { ["index"] = index, ["content_block"] = new JsonObject { ["type"] = "thinking", ["thinking"] = "", ["signature"] = "" } });
+        foreach (var piece in Pieces(answer.Thought!))
+            await events("content_block_delta", new JsonObject { ["index"] = index, ["delta"] = new JsonObject { ["type"] = "thinking_delta", ["thinking"] = piece } });
+        await events("content_block_delta", new JsonObject { ["index"] = index, ["delta"] = new JsonObject { ["type"] = "signature_delta", ["signature"] = "stand-in" } });
+        await events("content_block_stop", new JsonObject { ["index"] = index++ });
+    }
     var start = block.DeepClone().AsObject();
     if (answer.Tool is null) start["text"] = ""; else start["input"] = new JsonObject();
-    await events("content_block_start", new JsonObject { ["index"] = 0, ["content_block"] = start });
+    await events("content_block_start", new JsonObject { ["index"] = index, ["content_block"] = start });
     foreach (var piece in Pieces(answer.Text ?? answer.Input!))
     {
         if (answer.Slow) await Task.Delay(300);
-        await events("content_block_delta", new JsonObject { ["index"] = 0, ["delta"] = answer.Tool is null
+        await events("content_block_delta", new JsonObject { ["index"] = index, ["delta"] = answer.Tool is null
             ? new JsonObject { ["type"] = "text_delta", ["text"] = piece }
             : new JsonObject { ["type"] = "input_json_delta", ["partial_json"] = piece } });
     }
-    await events("content_block_stop", new JsonObject { ["index"] = 0 });
+    await events("content_block_stop", new JsonObject { ["index"] = index });
     await events("message_delta", new JsonObject { ["delta"] = new JsonObject { ["stop_reason"] = stop, ["stop_sequence"] = null },
         ["usage"] = new JsonObject { ["output_tokens"] = outputTokens } });
     await events("message_stop", new JsonObject());
@@ -119,7 +130,8 @@ Ask FromResponses(JsonElement body)
     var afterTool = items.Length > 0 && (Str(items[^1], "type") ?? "").EndsWith("_output");
     var instructions = Str(body, "instructions") ?? "";
     return new Ask(UserText(users), afterTool, tools.Length == 0 && instructions.Contains("title", StringComparison.OrdinalIgnoreCase),
-                   instructions + "\n" + string.Join("\n", items.Length > 0 ? items.SelectMany(m => Texts(Content(m))) : users.SelectMany(u => u)), tools);
+                   instructions + "\n" + string.Join("\n", items.Length > 0 ? items.SelectMany(m => Texts(Content(m))) : users.SelectMany(u => u)), tools,
+                   afterTool && items[^1].TryGetProperty("output", out var output) ? string.Join("\n", Texts(output)) : null);
 }
 
 async Task Responses(HttpListenerResponse response, string model, Answer answer, bool stream, int tokens)
@@ -128,6 +140,10 @@ async Task Responses(HttpListenerResponse response, string model, Answer answer,
     var itemId = Id(answer.Tool is null ? "msg_" : "fc_");
     var outputTokens = (answer.Text ?? answer.Input ?? "").Length / 4 + 1;
     var created = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+    // A thought goes first, as a reasoning item with a summary; the answer's item follows it.
+    var (reasoningId, at) = (Id("rs_"), answer.Thought is null ? 0 : 1);
+    JsonObject Summary(string text) => new() { ["type"] = "summary_text", ["text"] = text };
+    JsonObject Reasoning(bool done) => new() { ["type"] = "reasoning", ["id"] = reasoningId, ["summary"] = done ? new JsonArray(Summary(answer.Thought!)) : new JsonArray() };
     JsonObject Item(string status) => answer.Tool is null
         ? new() { ["type"] = "message", ["id"] = itemId, ["role"] = "assistant", ["status"] = status,
                   ["content"] = status == "completed" ? new JsonArray(new JsonObject { ["type"] = "output_text", ["text"] = answer.Text, ["annotations"] = new JsonArray() }) : new JsonArray() }
@@ -139,7 +155,7 @@ async Task Responses(HttpListenerResponse response, string model, Answer answer,
     JsonObject Response(string status) => new()
     {
         ["id"] = id, ["object"] = "response", ["created_at"] = created, ["model"] = model, ["status"] = status,
-        ["output"] = status == "completed" ? new JsonArray(Item("completed")) : new JsonArray(),
+        ["output"] = status != "completed" ? new JsonArray() : at == 0 ? new JsonArray(Item("completed")) : new JsonArray(Reasoning(true), Item("completed")),
         ["usage"] = status == "completed" ? new JsonObject { ["input_tokens"] = tokens, ["input_tokens_details"] = new JsonObject { ["cached_tokens"] = 0 },
             ["output_tokens"] = outputTokens, ["output_tokens_details"] = new JsonObject { ["reasoning_tokens"] = 0 }, ["total_tokens"] = tokens + outputTokens } : null
     };
@@ -149,25 +165,36 @@ async Task Responses(HttpListenerResponse response, string model, Answer answer,
     var sequence = 0;
     Task Send(string type, JsonObject data) { data["sequence_number"] = sequence++; return events(type, data); }
     await Send("response.created", new JsonObject { ["response"] = Response("in_progress") });
-    await Send("response.output_item.added", new JsonObject { ["output_index"] = 0, ["item"] = Item("in_progress") });
+    if (answer.Thought is not null)
+    {
+        JsonObject Part(JsonObject data) { data["item_id"] = reasoningId; data["output_index"] = 0; data["summary_index"] = 0; return data; }
+        await Send("response.output_item.added", new JsonObject { ["output_index"] = 0, ["item"] = Reasoning(false) });
+        await Send("response.reasoning_summary_part.added", Part(new JsonObject { ["part"] = Summary("") }));
+        foreach (var piece in Pieces(answer.Thought))
+            await Send("response.reasoning_summary_text.delta", Part(new JsonObject { ["delta"] = piece }));
+        await Send("response.reasoning_summary_text.done", Part(new JsonObject { ["text"] = answer.Thought }));
+        await Send("response.reasoning_summary_part.done", Part(new JsonObject { ["part"] = Summary(answer.Thought) }));
+        await Send("response.output_item.done", new JsonObject { ["output_index"] = 0, ["item"] = Reasoning(true) });
+    }
+    await Send("response.output_item.added", new JsonObject { ["output_index"] = at, ["item"] = Item("in_progress") });
     if (answer.Tool is null)
     {
         var part = new JsonObject { ["type"] = "output_text", ["text"] = "", ["annotations"] = new JsonArray() };
-        await Send("response.content_part.added", new JsonObject { ["item_id"] = itemId, ["output_index"] = 0, ["content_index"] = 0, ["part"] = part.DeepClone() });
+        await Send("response.content_part.added", new JsonObject { ["item_id"] = itemId, ["output_index"] = at, ["content_index"] = 0, ["part"] = part.DeepClone() });
         foreach (var piece in Pieces(answer.Text!))
-            await Send("response.output_text.delta", new JsonObject { ["item_id"] = itemId, ["output_index"] = 0, ["content_index"] = 0, ["delta"] = piece });
-        await Send("response.output_text.done", new JsonObject { ["item_id"] = itemId, ["output_index"] = 0, ["content_index"] = 0, ["text"] = answer.Text });
+            await Send("response.output_text.delta", new JsonObject { ["item_id"] = itemId, ["output_index"] = at, ["content_index"] = 0, ["delta"] = piece });
+        await Send("response.output_text.done", new JsonObject { ["item_id"] = itemId, ["output_index"] = at, ["content_index"] = 0, ["text"] = answer.Text });
         part["text"] = answer.Text;
-        await Send("response.content_part.done", new JsonObject { ["item_id"] = itemId, ["output_index"] = 0, ["content_index"] = 0, ["part"] = part.DeepClone() });
+        await Send("response.content_part.done", new JsonObject { ["item_id"] = itemId, ["output_index"] = at, ["content_index"] = 0, ["part"] = part.DeepClone() });
     }
     else
     {
         var kind = answer.Freeform ? "custom_tool_call_input" : "function_call_arguments";
         foreach (var piece in Pieces(answer.Input!))
-            await Send($"response.{kind}.delta", new JsonObject { ["item_id"] = itemId, ["output_index"] = 0, ["delta"] = piece });
-        await Send($"response.{kind}.done", new JsonObject { ["item_id"] = itemId, ["output_index"] = 0, [answer.Freeform ? "input" : "arguments"] = answer.Input });
+            await Send($"response.{kind}.delta", new JsonObject { ["item_id"] = itemId, ["output_index"] = at, ["delta"] = piece });
+        await Send($"response.{kind}.done", new JsonObject { ["item_id"] = itemId, ["output_index"] = at, [answer.Freeform ? "input" : "arguments"] = answer.Input });
     }
-    await Send("response.output_item.done", new JsonObject { ["output_index"] = 0, ["item"] = Item("completed") });
+    await Send("response.output_item.done", new JsonObject { ["output_index"] = at, ["item"] = Item("completed") });
     await Send("response.completed", new JsonObject { ["response"] = Response("completed") });
 }
 

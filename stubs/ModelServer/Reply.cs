@@ -1,26 +1,40 @@
 // Stand-in for the language model behind the agent programs: what it answers, worked out from the
 // request alone. It echoes the last user message, writes a file through the file-writing tool the
-// request itself declares when asked "write <file>: <content>", and names a conversation when asked for a title.
-// A message with the word "slowly" is answered slowly, so a turn lasts long enough to be steered or cancelled.
+// request itself declares when asked "write <file>: <content>", calls a declared tool when asked
+// "call <tool> <JSON arguments>" and then answers with that tool's result, and names a conversation when asked for a title.
+// A message with the word "slowly" is answered slowly, so a turn lasts long enough to be steered or cancelled;
+// one with the word "think" gets a short reasoning part before its answer.
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
 namespace ModelServer;
 
-// What one request says, whichever API carried it. Context is all its text, searched for the working directory.
-sealed record Ask(string Text, bool AfterTool, bool TitleWanted, string Context, IReadOnlyList<Tool> Tools);
+// What one request says, whichever API carried it. Context is all its text, searched for the working directory;
+// ToolResult is the text of the tool result that the request ends with.
+sealed record Ask(string Text, bool AfterTool, bool TitleWanted, string Context, IReadOnlyList<Tool> Tools, string? ToolResult = null);
 sealed record Tool(string Name, JsonElement Schema, bool Freeform);
-// Text, or one call of a tool: JSON arguments, or the raw input of a freeform tool.
-sealed record Answer(string? Text, string? Tool = null, string? Input = null, bool Freeform = false, bool Slow = false);
+// Text, or one call of a tool: JSON arguments, or the raw input of a freeform tool; Thought is reasoning before it.
+sealed record Answer(string? Text, string? Tool = null, string? Input = null, bool Freeform = false, bool Slow = false, string? Thought = null);
 
 static partial class Reply
 {
-    public static Answer For(Ask ask) => Answered(ask) with { Slow = Regex.IsMatch(ask.Text, @"\bslowly\b", RegexOptions.IgnoreCase) };
+    public static Answer For(Ask ask) => Answered(ask) with
+    {
+        Slow = Regex.IsMatch(ask.Text, @"\bslowly\b", RegexOptions.IgnoreCase),
+        Thought = Regex.IsMatch(ask.Text, @"\bthink\b", RegexOptions.IgnoreCase) ? $"The user wrote \"{ask.Text}\". I will answer that." : null,
+    };
 
     static Answer Answered(Ask ask)
     {
         // A title is asked for by a system prompt about titles, or by the message itself (brireVik's own title prompt).
         if (ask.TitleWanted || TitleAsked().IsMatch(ask.Text)) return new(Title(ask.Text));
+        var call = CallPhrase().Match(ask.Text);
+        if (call.Success)
+        {
+            if (ask.AfterTool) return new(ask.ToolResult ?? "Done.");
+            var tool = ask.Tools.FirstOrDefault(t => t.Name == call.Groups[1].Value);
+            return tool is null ? new($"There is no tool named {call.Groups[1].Value}.") : new(null, tool.Name, call.Groups[2].Value, tool.Freeform);
+        }
         var write = WritePhrase().Match(ask.Text);
         if (!write.Success) return new(ask.AfterTool ? "Done." : "You said: " + ask.Text);
         var (file, content) = (write.Groups[1].Value, write.Groups[2].Value.Trim());
@@ -66,6 +80,9 @@ static partial class Reply
 
     [GeneratedRegex(@"^(generate|write|make|create) a (short )?title\b", RegexOptions.IgnoreCase)]
     private static partial Regex TitleAsked();
+
+    [GeneratedRegex(@"\bcall ([\w.-]+) (\{.*\})", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
+    private static partial Regex CallPhrase();
 
     [GeneratedRegex(@"\bwrite ([^\s:]+): ([^\n]*)", RegexOptions.IgnoreCase)]
     private static partial Regex WritePhrase();

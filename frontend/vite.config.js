@@ -6,6 +6,10 @@ import { defineConfig } from 'vite';
 function mirror() {
   let snapshot = null;
   let actions = [];
+  // When Rhino last posted or polled: it polls every 200 ms and re-sends its snapshot every second,
+  // so a longer silence means its dev mirror has stopped or Rhino has gone.
+  let seen = 0;
+  const connected = () => snapshot !== null && Date.now() - seen < 2000;
   const read = (req) => new Promise((resolve, reject) => {
     let body = '';
     req.setEncoding('utf8');
@@ -29,16 +33,19 @@ function mirror() {
             const body = await read(req);
             JSON.parse(body);
             snapshot = body;
+            seen = Date.now();
             send(res, 200, '{"ok":true}');
           } else if (path === '/__brirevik/mirror/actions' && req.method === 'GET') {
             send(res, 200, JSON.stringify(actions));
             actions = [];
+            seen = Date.now();
           } else if (path === '/__brirevik/mirror/state' && req.method === 'GET') {
-            send(res, 200, snapshot === null ? '{"connected":false}' : `{"connected":true,"snapshot":${snapshot}}`);
+            send(res, 200, connected() ? `{"connected":true,"snapshot":${snapshot}}` : '{"connected":false}');
           } else if (path === '/__brirevik/mirror/action' && req.method === 'POST') {
             const action = JSON.parse(await read(req));
             // As MirrorServer: only an object naming an action; "ready" is the native page's alone.
             if (!action || typeof action.action !== 'string' || action.action === 'ready') return send(res, 400, '{"error":"Invalid action"}');
+            if (!connected()) return send(res, 503, '{"error":"Rhino is not connected"}');
             actions.push(action);
             send(res, 200, '{"ok":true}');
           } else next();

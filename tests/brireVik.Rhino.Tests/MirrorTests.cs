@@ -75,6 +75,9 @@ public class MirrorTests : PluginTest
 
             HostLoop.RunCommand("RhinoDockMirror");
             Assert.False(SingleScriptHost.Current.MirrorActive);
+            // Once Rhino stops polling, the page sees it gone and its actions are refused.
+            Until(() => !State(root).GetProperty("connected").GetBoolean());
+            Assert.Equal(HttpStatusCode.ServiceUnavailable, Send(HttpMethod.Post, root + "__brirevik/mirror/action", """{"action":"run"}""").StatusCode);
         }
         finally { vite.Kill(true); }
     }

@@ -10,8 +10,8 @@ public class PluginTests : PluginTest
         public class Kinds
         {
             public const string Name = "Kinds", Category = "Test", Description = "One input of each kind.";
-            public void Run(double Size, int Count, string Label, bool Flip, System.Drawing.Color Tint, double[] Weights,
-                out string Text, out double Total)
+            public void Run(double Size, int Count, string Label, bool Flip, System.Drawing.Color Tint,
+                System.Collections.Generic.List<double> Weights, out string Text, out double Total, int Extra = 3)
             {
                 Text = $"{Label} {Count} {Flip} {Tint.R}";
                 Total = Size * Count + System.Linq.Enumerable.Sum(Weights);
@@ -68,7 +68,10 @@ public class PluginTests : PluginTest
         snapshot = Act(new { action = "run" });
 
         var ports = snapshot.GetProperty("ports").EnumerateArray().ToDictionary(p => p.GetProperty("name").GetString()!);
-        Assert.Equal(["number", "int", "text", "boolean", "color", "list", "output", "output"], ports.Values.Select(p => p.GetProperty("kind").GetString()));
+        Assert.Equal(["number", "int", "text", "boolean", "color", "list", "output", "output", "int"], ports.Values.Select(p => p.GetProperty("kind").GetString()));
+        // A list port is named by its element type; an unset optional input shows the default it runs with.
+        Assert.Equal(("System.Double", "List"), (ports["Weights"].GetProperty("type").GetString(), ports["Weights"].GetProperty("access").GetString()));
+        Assert.Equal("3", ports["Extra"].GetProperty("defaultValue").GetString());
         Assert.Equal("#FF8000", ports["Tint"].GetProperty("value").GetString());
         Assert.Equal("ok", snapshot.GetProperty("result").GetProperty("status").GetString());
         Assert.Equal("hex 4 True 255", ports["Text"].GetProperty("value").GetString());
@@ -81,6 +84,7 @@ public class PluginTests : PluginTest
         Assert.Contains("fly", Act(new { action = "fly" }).GetProperty("error").GetString());
         Panel!.Handle("{not json");
         Assert.StartsWith("Panel action failed", Snapshot().GetProperty("error").GetString());
+        Assert.Equal(JsonValueKind.Null, Act(new { action = "setInput", name = "Count", value = 4 }).GetProperty("error").ValueKind);
         Assert.Equal(4, Snapshot().GetProperty("ports")[1].GetProperty("value").GetInt32());
     }
 }

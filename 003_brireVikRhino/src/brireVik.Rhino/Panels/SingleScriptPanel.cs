@@ -115,10 +115,11 @@ public sealed class SingleScriptPanel : Panel, IPanel
                 return new
                 {
                     name = p.Name,
-                    type = p.TypeName,
+                    type = PortTypeName.Element(p.TypeName),
                     access = p.Access.ToString(),
                     output = p.IsOutput,
                     optional = p.IsOptional,
+                    defaultValue = p.DefaultValue,
                     tooltip = p.Tooltip,
                     enumValues = p.EnumValues,
                     kind = p.IsOutput ? "output" : SingleScriptHost.PortKind(p),
@@ -175,6 +176,8 @@ public sealed class SingleScriptPanel : Panel, IPanel
             string Text(string name) => a.GetProperty(name).GetString() ?? throw new ArgumentException(name + " is missing.");
             bool Flag(string name) => a.GetProperty(name).GetBoolean();
             int? Number(string name) => a.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetInt32() : null;
+            // An action clears the last one's error; one that fails shows its own.
+            if (Text("action") != "ready") error = null;
             switch (Text("action"))
             {
                 case "ready": break;
@@ -220,7 +223,7 @@ public sealed class SingleScriptPanel : Panel, IPanel
             }
         }
         catch (Exception e) when (e is JsonException or KeyNotFoundException or InvalidOperationException or FormatException
-                                      or ArgumentException or OverflowException or InvalidDataException)
+                                      or ArgumentException or OverflowException or InvalidDataException or IOException)
         {
             ShowError("Panel action failed: " + e.Message);
             return;
@@ -249,7 +252,8 @@ public sealed class SingleScriptPanel : Panel, IPanel
                     "selection" => Selection(),
                     _ => throw new ArgumentException("Unknown context: " + tag),
                 })).ToArray();
-                agent.Prompt(repository, Text("text"), context, Strings("files"), Strings("chips"),
+                // The page lists repo files by their repo-relative path; the harnesses take absolute paths.
+                agent.Prompt(repository, Text("text"), context, Strings("files").Select(f => Path.GetFullPath(f, repository)).ToArray(), Strings("chips"),
                     a.TryGetProperty("steer", out var steer) && steer.GetBoolean());
                 break;
             case "agentSteer": agent.SteerQueued(Id()); break;

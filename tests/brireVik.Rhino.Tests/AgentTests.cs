@@ -73,7 +73,9 @@ public class AgentTests : PluginTest
     {
         Assert.Contains("Open a Working Repo", Act(new { action = "agentConnect" }).GetProperty("error").GetString());
 
-        Act(new { action = "open", path = Repo(("Components/Hello.cs", Hello)) });
+        var repo = Repo(("Components/Hello.cs", Hello));
+        Act(new { action = "open", path = repo });
+        Assert.Contains("Could not find file", Act(new { action = "agentAttachFile", path = Path.Combine(repo, "missing.png") }).GetProperty("error").GetString());
         Act(new { action = "agentSelect", id = "cursor" });
         Until(() => Status() == "missing");
         Assert.Contains("cursor.com/install", Agent().GetProperty("error").GetString());
@@ -84,5 +86,10 @@ public class AgentTests : PluginTest
         Until(() => Status() == "ready", 60);
         Assert.Equal("Cursor", Agent().GetProperty("agentName").GetString());
         Assert.True(Agent().GetProperty("harnesses").EnumerateArray().Single(h => h.GetProperty("id").GetString() == "cursor").GetProperty("installed").GetBoolean());
+
+        // A repo file added to the prompt by its repo-relative path reaches the agent as a file of the repo.
+        Act(new { action = "agentPrompt", text = "read this", files = new[] { "Components/Hello.cs" } });
+        Until(() => Status() == "ready" && Texts("assistant").Length == 1, 90);
+        Assert.Contains(new Uri(Path.Combine(repo, "Components/Hello.cs")).AbsoluteUri, Texts("assistant")[0]);
     }
 }

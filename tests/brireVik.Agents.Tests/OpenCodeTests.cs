@@ -55,6 +55,11 @@ public sealed class OpenCodeTests(AgentEnvironment env)
         Assert.Equal(["hello there", "write notes.txt: from opencode"], again.Events.OfType<UserMessage>().Select(u => u.Text));
         Assert.Contains(again.Events, e => e is ToolCall { Kind: "Edit", Status: "Completed" });
         Assert.Equal("You said: hello thereWrote notes.txt.", again.Text(id));
+
+        // A text file attached is answered, and so is the next prompt.
+        Assert.Equal("end_turn", (await again.Agent.PromptAsync(repo, id, new AgentPrompt("with a file", [], [Path.Combine(repo, "notes.txt")], [])).WaitAsync(Turn)).Stop);
+        Assert.Equal("end_turn", (await again.Agent.PromptAsync(repo, id, Say("after the file")).WaitAsync(Turn)).Stop);
+        Assert.EndsWith("You said: after the file", again.Text(id));
     }
 
     [Fact]

@@ -227,12 +227,12 @@ public sealed class OpenCode : IAgentHarness, IDisposable
     private async Task<string?> Send(string repository, string sessionId, AgentPrompt prompt, string? delivery)
     {
         var files = new JsonArray();
-        foreach (string path in prompt.Files)
-            files.Add(new JsonObject { ["uri"] = new Uri(path).AbsoluteUri, ["name"] = Relative(repository, path) });
         foreach (AgentImage image in prompt.Images)
             files.Add(new JsonObject { ["uri"] = "data:" + image.MimeType + ";base64," + image.Data, ["name"] = image.Name });
 
-        string text = prompt.Tagged();
+        // OpenCode 1.18 hands every attachment to the model as media, which it sends only for images:
+        // other files go by path in the text, for its read tool to read them as text.
+        string text = prompt.WithFiles();
         JsonElement reply;
         // OpenCode 1.18 keeps a staged rewind through later prompts; a new prompt drops the rewound messages.
         if (delivery is null && live.TryGetValue(sessionId, out var rewound) && rewound.Before is { } before)
@@ -556,9 +556,6 @@ public sealed class OpenCode : IAgentHarness, IDisposable
     private static TokenUsage Tokens(JsonElement t) => new(Json.Num(t, "input") ?? 0, Json.Num(t, "output") ?? 0,
         Json.Num(t, "reasoning") ?? 0, t.TryGetProperty("cache", out var c) ? Json.Num(c, "read") ?? 0 : 0,
         t.TryGetProperty("cache", out var c2) ? Json.Num(c2, "write") ?? 0 : 0);
-
-    private static string Relative(string repository, string path) =>
-        Path.GetRelativePath(repository, path).Replace('\\', '/');
 
     private static int FreePort()
     {

@@ -65,7 +65,7 @@ Ask FromAnthropic(JsonElement body)
     var users = messages.Where(m => Str(m, "role") == "user").Select(m => Texts(Content(m)).ToArray()).ToArray();
     var tools = Arr(body, "tools").Where(t => t.TryGetProperty("input_schema", out _))
                                   .Select(t => new Tool(Str(t, "name")!, t.GetProperty("input_schema"), false)).ToArray();
-    var results = messages.Length > 0 ? Arr(messages[^1], "content").Where(b => Str(b, "type") == "tool_result").ToArray() : [];
+    var results = Arr(messages.LastOrDefault(m => Str(m, "role") != "system"), "content").Where(b => Str(b, "type") == "tool_result").ToArray();
     return new Ask(UserText(users), results.Length > 0, tools.Length == 0 && system.Contains("title", StringComparison.OrdinalIgnoreCase),
                    system + "\n" + string.Join("\n", messages.SelectMany(m => Texts(Content(m)))), tools,
                    string.Join("\n", results.SelectMany(r => Texts(Content(r)))));

@@ -69,6 +69,28 @@ public class AgentTests : PluginTest
     }
 
     [Fact]
+    public void ClaudeCodesQuestionCardShowsItsOptionsAndItsAnswerReachesTheAgent()
+    {
+        Act(new { action = "open", path = Repo(("Components/Hello.cs", Hello)) });
+        Act(new { action = "agentSelect", id = "claude" });
+        Act(new { action = "agentPath", path = AgentEnvironment.Program("claude") });
+        Act(new { action = "agentConnect" });
+        Until(() => Status() == "ready", 60);
+
+        Act(new { action = "agentPrompt", text = """call AskUserQuestion {"questions":[{"question":"Which color?","header":"Color","multiSelect":false,"options":[{"label":"Red","description":"Warm"},{"label":"Blue","description":"Cool"}]}]}""" });
+        Until(() => Agent().GetProperty("question").ValueKind == JsonValueKind.Object, 90);
+        var field = Agent().GetProperty("question").GetProperty("fields").EnumerateArray().Single();
+        Assert.Equal(("Which color?", "Color", "choice"), (field.GetProperty("key").GetString(), field.GetProperty("title").GetString(), field.GetProperty("type").GetString()));
+        Assert.Equal(["Red", "Blue"], field.GetProperty("options").EnumerateArray().Select(o => o.GetProperty("value").GetString()!).ToArray());
+
+        // The stand-in model answers with the tool result's text, which carries the chosen option.
+        Act(new { action = "agentQuestion", answers = new Dictionary<string, string> { ["Which color?"] = "Blue" } });
+        Until(() => Status() == "ready" && Texts("assistant").Length == 1, 90);
+        Assert.Contains("\"Which color?\"=\"Blue\"", Texts("assistant")[0]);
+        Assert.Equal(JsonValueKind.Null, Agent().GetProperty("question").ValueKind);
+    }
+
+    [Fact]
     public void AnAgentNotFoundShowsItsInstallHintUntilItsPathIsSet()
     {
         Assert.Contains("Open a Working Repo", Act(new { action = "agentConnect" }).GetProperty("error").GetString());

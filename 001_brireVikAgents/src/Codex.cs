@@ -48,8 +48,9 @@ public sealed class Codex : IAgentHarness, IDisposable
             if (lines is { Running: true } && rpc is not null && info is not null)
                 return info;
 
+            // Codex declares its update_plan tool (the plan) only when it is enabled.
             var process = new JsonLines(AgentProcess.Launch(
-                ke, ["app-server"], AgentProcess.RealPath(repository),
+                ke, ["app-server", "-c", "tools.update_plan.enabled=true"], AgentProcess.RealPath(repository),
                 AgentProcess.ExtendedPath(), kf), kf);
             var client = new JsonRpc(process, false)
             {

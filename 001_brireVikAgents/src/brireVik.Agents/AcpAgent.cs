@@ -323,6 +323,10 @@ public sealed class AcpAgent(string name, string executable, IReadOnlyList<strin
                 Emit(session, new ReasoningDelta(sid, thought));
                 break;
             case "tool_call" or "tool_call_update":
+                // Leaving plan mode is a mode switch whose input is the plan it proposes.
+                if (kind == "tool_call" && Json.Str(update, "kind") == "switch_mode" &&
+                    Json.Str(Json.Obj(update, "rawInput"), "plan") is { Length: > 0 } plan)
+                    Emit(session, new PlanProposed(sid, plan));
                 Emit(session, Tool(sid, update));
                 break;
             case "plan":

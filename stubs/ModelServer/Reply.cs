@@ -3,7 +3,7 @@
 // request itself declares when asked "write <file>: <content>", calls a declared tool when asked
 // "call <tool> <JSON arguments>" and then answers with that tool's result, and names a conversation when asked for a title.
 // A message with the word "slowly" is answered slowly, so a turn lasts long enough to be steered or cancelled;
-// one with the word "think" gets a short reasoning part before its answer.
+// one with the word "think" gets a short reasoning part before its first answer.
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
@@ -21,7 +21,7 @@ static partial class Reply
     public static Answer For(Ask ask) => Answered(ask) with
     {
         Slow = Regex.IsMatch(ask.Text, @"\bslowly\b", RegexOptions.IgnoreCase),
-        Thought = Regex.IsMatch(ask.Text, @"\bthink\b", RegexOptions.IgnoreCase) ? $"The user wrote \"{ask.Text}\". I will answer that." : null,
+        Thought = !ask.AfterTool && Regex.IsMatch(ask.Text, @"\bthink\b", RegexOptions.IgnoreCase) ? $"The user wrote \"{ask.Text}\". I will answer that." : null,
     };
 
     static Answer Answered(Ask ask)

@@ -177,8 +177,9 @@ public sealed class SingleScriptPanel : Panel, IPanel
             bool Flag(string name) => a.GetProperty(name).GetBoolean();
             int? Number(string name) => a.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.Number ? v.GetInt32() : null;
             // An action clears the last one's error; one that fails shows its own.
-            if (Text("action") != "ready") error = null;
-            switch (Text("action"))
+            string action = Text("action");
+            if (action != "ready") error = null;
+            switch (action)
             {
                 case "ready": break;
                 case "open": host.Open(Text("path")); break;
@@ -219,7 +220,7 @@ public sealed class SingleScriptPanel : Panel, IPanel
                 case "extReload": extensions.Reload(Text("name")); break;
                 case "extReveal": extensions.Reveal(a.TryGetProperty("name", out var n) ? n.GetString() : null); break;
                 case "extEdit": extensions.Edit(Text("input")); break;
-                default: ShowError("Unknown panel action: " + Text("action")); return;
+                default: ShowError("Unknown panel action: " + action); return;
             }
         }
         catch (Exception e) when (e is JsonException or KeyNotFoundException or InvalidOperationException or FormatException

@@ -101,8 +101,13 @@ public sealed class OpenCodeTests(AgentEnvironment env)
         using var run = Run();
         await run.Agent.StartAsync(repo);
 
-        // The model is the one opencode.json (agent-env.sh) names; no model of another provider is offered.
+        // The model is the one opencode.json (agent-env.sh) names; no model of another provider is offered. OpenCode
+        // fills its catalog as its provider plugins load, every provider at first, and says catalog.updated (the panel
+        // reads it again then): it is read until the configured model is there, for as long as a turn.
         var catalog = await run.Agent.CatalogAsync(repo, null!);
+        for (var waited = TimeSpan.Zero; waited < Turn && !catalog.Options.Single(o => o.Id == "model").Choices.Any(c => c.Value == "anthropic/stand-in");
+             waited += TimeSpan.FromMilliseconds(200), await Task.Delay(200))
+            catalog = await run.Agent.CatalogAsync(repo, null!);
         var model = Assert.Single(catalog.Options, o => o.Id == "model");
         Assert.Equal("anthropic/stand-in", model.Current);
         Assert.All(model.Choices, c => Assert.StartsWith("anthropic/", c.Value));

@@ -19,6 +19,7 @@ public class AgentTests : PluginTest
     static string? Status() => Agent().GetProperty("status").GetString();
     static string[] Texts(string kind) => [.. Agent().GetProperty("items").EnumerateArray()
         .Where(i => i.GetProperty("kind").GetString() == kind).Select(i => i.GetProperty("text").GetString()!)];
+    static string[] Plan() => [.. Agent().GetProperty("plan").EnumerateArray().Select(p => p.GetProperty("status").GetString() + ": " + p.GetProperty("content").GetString())];
     static string[] Changed() => [.. Agent().GetProperty("changes").EnumerateArray().Select(c => c.GetProperty("path").GetString()!)];
 
     /// <summary>The write prompt's permission card, answered with the page's first decision (Allow once).</summary>
@@ -88,6 +89,14 @@ public class AgentTests : PluginTest
         Until(() => Status() == "ready" && Texts("assistant").Length == 1, 90);
         Assert.Contains("\"Which color?\"=\"Blue\"", Texts("assistant")[0]);
         Assert.Equal(JsonValueKind.Null, Agent().GetProperty("question").ValueKind);
+
+        // The plan pane follows Claude Code's task tools, which it declares only when the panel launches it with them enabled.
+        Act(new { action = "agentPrompt", text = """call ToolSearch {"query":"select:TaskCreate,TaskUpdate"}""" });
+        Until(() => Status() == "ready" && Texts("assistant").Length == 2, 90);
+        Act(new { action = "agentPrompt", text = """call TaskCreate {"subject":"Read the repo","description":"Read every file","activeForm":"Reading the repo"}""" });
+        Until(() => Status() == "ready" && Plan().SequenceEqual(["Pending: Read the repo"]), 90);
+        Act(new { action = "agentPrompt", text = """call TaskUpdate {"taskId":"1","status":"in_progress"}""" });
+        Until(() => Status() == "ready" && Plan().SequenceEqual(["InProgress: Read the repo"]), 90);
     }
 
     [Fact]

@@ -327,8 +327,10 @@ public sealed class ClaudeCode: IAgentHarness, IDisposable
             }
             else launch.AddRange(["--session-id", sessionId]);
 
+            // Claude Code declares its TaskCreate/TaskUpdate tools (the plan, see TrackTask) only when they are enabled.
             var process = AgentProcess.Launch(executable, launch, AgentProcess.RealPath(repository),
-                                              AgentProcess.ExtendedPath(), log);
+                                              AgentProcess.ExtendedPath(), log,
+                                              new Dictionary<string, string> { ["CLAUDE_CODE_ENABLE_TODO_TOOLS"] = "1" });
             var lines = new JsonLines(process, log);
             var started = new Live { Lines = lines, Repository = repository, SessionId = sessionId, Key = resume,
                                      Prompted = stored, Models = previous?.Models ?? [] };

@@ -123,10 +123,13 @@ Ask FromResponses(JsonElement body)
 {
     var input = body.TryGetProperty("input", out var i) ? i : default;
     var items = input.ValueKind == JsonValueKind.Array ? input.EnumerateArray().ToArray() : [];
+    // A sub-agent's task, and its answer to the agent that started it, come as Codex's agent_message items.
     var users = input.ValueKind == JsonValueKind.String ? [[input.GetString()!]]
-              : items.Where(m => Str(m, "role") == "user").Select(m => Texts(Content(m)).ToArray()).ToArray();
-    var tools = Arr(body, "tools").Where(t => Str(t, "type") is "function" or "custom" && Str(t, "name") is not null)
-                                  .Select(t => new Tool(Str(t, "name")!, t.TryGetProperty("parameters", out var schema) ? schema : default, Str(t, "type") == "custom")).ToArray();
+              : items.Where(m => Str(m, "role") == "user" || Str(m, "type") == "agent_message").Select(m => Texts(Content(m)).ToArray()).ToArray();
+    // A namespace's tools (Codex's collaboration tools) are called by their own names, with the namespace's.
+    var tools = Arr(body, "tools").SelectMany(t => Str(t, "type") == "namespace" ? Arr(t, "tools").Select(f => (f, Str(t, "name"))) : [(t, (string?)null)])
+                                  .Where(t => Str(t.Item1, "type") is "function" or "custom" && Str(t.Item1, "name") is not null)
+                                  .Select(t => new Tool(Str(t.Item1, "name")!, t.Item1.TryGetProperty("parameters", out var schema) ? schema : default, Str(t.Item1, "type") == "custom", t.Item2)).ToArray();
     var afterTool = items.Length > 0 && (Str(items[^1], "type") ?? "").EndsWith("_output");
     var instructions = Str(body, "instructions") ?? "";
     return new Ask(UserText(users), afterTool, tools.Length == 0 && instructions.Contains("title", StringComparison.OrdinalIgnoreCase),
@@ -151,7 +154,7 @@ async Task Responses(HttpListenerResponse response, string model, Answer answer,
         ? new() { ["type"] = "custom_tool_call", ["id"] = itemId, ["call_id"] = "call_" + itemId, ["name"] = answer.Tool, ["status"] = status,
                   ["input"] = status == "completed" ? answer.Input : "" }
         : new() { ["type"] = "function_call", ["id"] = itemId, ["call_id"] = "call_" + itemId, ["name"] = answer.Tool, ["status"] = status,
-                  ["arguments"] = status == "completed" ? answer.Input : "" };
+                  ["arguments"] = status == "completed" ? answer.Input : "", ["namespace"] = answer.Namespace };
     JsonObject Response(string status) => new()
     {
         ["id"] = id, ["object"] = "response", ["created_at"] = created, ["model"] = model, ["status"] = status,
@@ -209,11 +212,12 @@ static string UserText(string[][] users)
     return users.LastOrDefault(u => u.Length > 0)?.Last().Trim() ?? "";
 }
 
+// Codex sends the tool arguments its schemas mark "encrypted" (a sub-agent's task) as encrypted_content, in plain text here.
 static IEnumerable<string> Texts(JsonElement content) => content.ValueKind switch
 {
     JsonValueKind.String => [content.GetString()!],
-    JsonValueKind.Array => content.EnumerateArray().Where(b => Str(b, "type") is null or "text" or "input_text" or "output_text")
-                                  .Select(b => b.ValueKind == JsonValueKind.String ? b.GetString() : Str(b, "text")).OfType<string>(),
+    JsonValueKind.Array => content.EnumerateArray().Where(b => Str(b, "type") is null or "text" or "input_text" or "output_text" or "encrypted_content")
+                                  .Select(b => b.ValueKind == JsonValueKind.String ? b.GetString() : Str(b, "text") ?? Str(b, "encrypted_content")).OfType<string>(),
     _ => []
 };
 

@@ -12,9 +12,9 @@ namespace ModelServer;
 // What one request says, whichever API carried it. Context is all its text, searched for the working directory;
 // ToolResult is the text of the tool result that the request ends with.
 sealed record Ask(string Text, bool AfterTool, bool TitleWanted, string Context, IReadOnlyList<Tool> Tools, string? ToolResult = null);
-sealed record Tool(string Name, JsonElement Schema, bool Freeform);
+sealed record Tool(string Name, JsonElement Schema, bool Freeform, string? Namespace = null);
 // Text, or one call of a tool: JSON arguments, or the raw input of a freeform tool; Thought is reasoning before it.
-sealed record Answer(string? Text, string? Tool = null, string? Input = null, bool Freeform = false, bool Slow = false, string? Thought = null);
+sealed record Answer(string? Text, string? Tool = null, string? Input = null, bool Freeform = false, bool Slow = false, string? Thought = null, string? Namespace = null);
 
 static partial class Reply
 {
@@ -33,7 +33,7 @@ static partial class Reply
         {
             if (ask.AfterTool) return new(ask.ToolResult ?? "Done.");
             var tool = ask.Tools.FirstOrDefault(t => t.Name == call.Groups[1].Value);
-            return tool is null ? new($"There is no tool named {call.Groups[1].Value}.") : new(null, tool.Name, call.Groups[2].Value, tool.Freeform);
+            return tool is null ? new($"There is no tool named {call.Groups[1].Value}.") : new(null, tool.Name, call.Groups[2].Value, tool.Freeform, Namespace: tool.Namespace);
         }
         var write = WritePhrase().Match(ask.Text);
         if (!write.Success) return new(ask.AfterTool ? "Done." : "You said: " + ask.Text);

@@ -22,6 +22,10 @@ model_provider = "stand-in"
 name = "Stand-in model"
 base_url = "$url/v1"
 wire_api = "responses"
+
+# Codex declares its sub-agent tools (spawn_agent, wait_agent, ...) only with this feature on.
+[features]
+multi_agent_v2 = true
 EOF
 
 # OpenCode: its bundled anthropic provider with the stand-in's address and one model; no other provider

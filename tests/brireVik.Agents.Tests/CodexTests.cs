@@ -89,6 +89,13 @@ public sealed class CodexTests(AgentEnvironment env)
         Assert.True(File.Exists(Path.Combine(repo, "free.txt")));
         Assert.Equal(asked, run.Events.OfType<PermissionAsked>().Count());
 
+        // A sub-agent (Codex's collaboration tools, which agent-env.sh turns on) works under its spawn's Think row.
+        await run.Agent.PromptAsync(repo, id, Say("""call spawn_agent {"task_name":"helper","message":"write sub.txt: helped","fork_turns":"none"}""", "edits")).WaitAsync(Turn);
+        var spawn = await run.Next<ToolCall>(c => c is { Kind: "Think", Title: "Subagent /root/helper" });
+        Assert.Equal(id, (await run.Next<ToolCall>(c => c is { Kind: "Edit", Status: "Completed" } && c.Parent == spawn.CallId)).SessionId);
+        await run.Next<ToolCall>(c => c.CallId == spawn.CallId && c.Status == "Completed");
+        Assert.Equal("helped", File.ReadAllText(Path.Combine(repo, "sub.txt")).Trim());
+
         // /compact is a turn of its own that says it compacted.
         Assert.Equal("end_turn", (await run.Agent.PromptAsync(repo, id, Say("") with { Compact = true }).WaitAsync(Turn)).Stop);
         Assert.Contains(run.Events, e => e is Notice { Text: "Compacted the conversation." });

@@ -127,9 +127,9 @@ Ask FromResponses(JsonElement body)
     var users = input.ValueKind == JsonValueKind.String ? [[input.GetString()!]]
               : items.Where(m => Str(m, "role") == "user" || Str(m, "type") == "agent_message").Select(m => Texts(Content(m)).ToArray()).ToArray();
     // A namespace's tools (Codex's collaboration tools) are called by their own names, with the namespace's.
-    var tools = Arr(body, "tools").SelectMany(t => Str(t, "type") == "namespace" ? Arr(t, "tools").Select(f => (f, Str(t, "name"))) : [(t, (string?)null)])
-                                  .Where(t => Str(t.Item1, "type") is "function" or "custom" && Str(t.Item1, "name") is not null)
-                                  .Select(t => new Tool(Str(t.Item1, "name")!, t.Item1.TryGetProperty("parameters", out var schema) ? schema : default, Str(t.Item1, "type") == "custom", t.Item2)).ToArray();
+    var tools = Arr(body, "tools").SelectMany(t => Str(t, "type") == "namespace" ? Arr(t, "tools").Select(f => (Tool: f, Namespace: Str(t, "name"))) : [(t, null)])
+                                  .Where(t => Str(t.Tool, "type") is "function" or "custom" && Str(t.Tool, "name") is not null)
+                                  .Select(t => new Tool(Str(t.Tool, "name")!, t.Tool.TryGetProperty("parameters", out var schema) ? schema : default, Str(t.Tool, "type") == "custom", t.Namespace)).ToArray();
     var afterTool = items.Length > 0 && (Str(items[^1], "type") ?? "").EndsWith("_output");
     var instructions = Str(body, "instructions") ?? "";
     return new Ask(UserText(users), afterTool, tools.Length == 0 && instructions.Contains("title", StringComparison.OrdinalIgnoreCase),

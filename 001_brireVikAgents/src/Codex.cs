@@ -21,7 +21,7 @@ public sealed class Codex : IAgentHarness, IDisposable
     private Action<string> kf;
     private readonly object gate = new();
     private readonly ConcurrentDictionary<string, Conversation> threads = new();
-    private readonly ConcurrentDictionary<string, TaskCompletionSource<JsonNode>> waiting = new();
+    private readonly ConcurrentDictionary<string, (string Thread, TaskCompletionSource<JsonNode> Done)> waiting = new();
     private readonly SemaphoreSlim starting = new(1, 1);
     private JsonLines? lines;
     private JsonRpc? rpc;
@@ -241,10 +241,15 @@ public sealed class Codex : IAgentHarness, IDisposable
     {
         if (!threads.TryGetValue(sessionId, out var thread) || thread.Turn is not { } turn) return;
 
-        // Answer pending approval/question requests with a cancel decision
-        // before interrupting.
-        foreach (var (requestId, done) in waiting)
-            done.TrySetResult(new JsonObject { ["decision"] = "cancel" });
+        // Answer this conversation's pending approval/question requests, its
+        // subagents' among them, with a cancel decision before interrupting.
+        foreach (var (requestId, (owner, done)) in waiting)
+        {
+            var root = owner;
+            for (var hop = 0; hop < 10 && root != sessionId && childRoots.TryGetValue(root, out var parent); hop++)
+                root = parent;
+            if (root == sessionId) done.TrySetResult(new JsonObject { ["decision"] = "cancel" });
+        }
         await Rpc.Request("turn/interrupt", new JsonObject { ["threadId"] = sessionId, ["turnId"] = turn });
     }
 
@@ -281,7 +286,7 @@ public sealed class Codex : IAgentHarness, IDisposable
     {
         onceOnly.TryRemove(requestId, out var exactOnly);
         if (!waiting.TryRemove(requestId, out var done)) return Task.CompletedTask;
-        done.TrySetResult(new JsonObject
+        done.Done.TrySetResult(new JsonObject
         {
             ["decision"] = decision switch
             {
@@ -305,7 +310,7 @@ public sealed class Codex : IAgentHarness, IDisposable
                     ? new JsonArray(array.Select(v => JsonValue.Create(v?.ToString())).ToArray())
                     : new JsonArray { JsonValue.Create(value?.ToString()) }
             };
-        done.TrySetResult(new JsonObject { ["answers"] = answers });
+        done.Done.TrySetResult(new JsonObject { ["answers"] = answers });
         return Task.CompletedTask;
     }
 
@@ -535,7 +540,7 @@ public sealed class Codex : IAgentHarness, IDisposable
         var thread = threads.GetOrAdd(tid, _ => new Conversation());
         var id = Json.Str(p, "approvalId") ?? Json.Str(p, "itemId") ?? Guid.NewGuid().ToString();
         var tcs = new TaskCompletionSource<JsonNode>(TaskCreationOptions.RunContinuationsAsynchronously);
-        waiting[id] = tcs;
+        waiting[id] = (tid, tcs);
         switch (method)
         {
             case "item/commandExecution/requestApproval":

@@ -66,13 +66,19 @@ public sealed class CodexTests(AgentEnvironment env)
         Assert.Equal("end_turn", (await rejected.WaitAsync(Turn)).Stop);
         Assert.False(File.Exists(Path.Combine(repo, "no.txt")));
 
-        // Cancel while the permission card is open: the change it asked for ends failed.
+        // Cancel while the permission card is open: the change it asked for ends failed. Another conversation's card stays open.
+        var other = await run.Agent.CreateAsync(repo);
+        var otherTurn = run.Agent.PromptAsync(repo, other, Say("write other.txt: still asked"));
+        var otherAsk = await run.Next<PermissionAsked>(p => p.Title.EndsWith("other.txt"));
         var cancelled = run.Agent.PromptAsync(repo, id, Say("write gone.txt: never"));
         await run.Next<PermissionAsked>(p => p.Title.EndsWith("gone.txt"));
         await run.Agent.CancelAsync(id);
         Assert.Equal("cancelled", (await cancelled.WaitAsync(Turn)).Stop);
         Assert.False(File.Exists(Path.Combine(repo, "gone.txt")));
         Assert.Equal("Failed", run.Events.OfType<ToolCall>().Last().Status);
+        await run.Agent.ReplyPermissionAsync(other, otherAsk.RequestId, "AllowOnce");
+        Assert.Equal("end_turn", (await otherTurn.WaitAsync(Turn)).Stop);
+        Assert.True(File.Exists(Path.Combine(repo, "other.txt")));
 
         // Steering joins the running turn: the model's next request carries it.
         var steered = run.Agent.PromptAsync(repo, id, Say("write kept.txt: yes"));

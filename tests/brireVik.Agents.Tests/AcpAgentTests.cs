@@ -60,11 +60,18 @@ public class AcpAgentTests(AgentEnvironment env) : IDisposable
     public async Task CancelEndsTheTurnWhileItWaitsForPermission()
     {
         var (repository, session) = await Start();
+        // Another session's permission request is left open by the cancel.
+        var other = await agent.CreateAsync(repository);
+        var otherTurn = agent.PromptAsync(repository, other, Ask("write other.txt: still asked"));
+        var otherAsk = await run.Next<PermissionAsked>(p => p.SessionId == other);
         var turn = agent.PromptAsync(repository, session, Ask("write notes.txt: hello"));
-        await Asked();
+        await run.Next<PermissionAsked>(p => p.SessionId == session);
         await agent.CancelAsync(session);
 
         Assert.Equal("cancelled", (await turn.WaitAsync(TimeSpan.FromSeconds(90))).Stop);
         Assert.False(File.Exists(Path.Combine(repository, "notes.txt")));
+        await agent.ReplyPermissionAsync(other, otherAsk.RequestId, "AllowOnce");
+        Assert.Equal("end_turn", (await otherTurn.WaitAsync(TimeSpan.FromSeconds(90))).Stop);
+        Assert.True(File.Exists(Path.Combine(repository, "other.txt")));
     }
 }

@@ -13,7 +13,7 @@ public sealed class AcpAgent(string name, string executable, IReadOnlyList<strin
 {
     private readonly object gate = new();
     private readonly ConcurrentDictionary<string, Session> sessions = new();
-    private readonly ConcurrentDictionary<string, TaskCompletionSource<JsonNode?>> waiting = new();
+    private readonly ConcurrentDictionary<string, (string Session, TaskCompletionSource<JsonNode?> Reply)> waiting = new();
     private readonly ConcurrentDictionary<string, (string Kind, string? Id)[]> options = new();
     private readonly SemaphoreSlim starting = new(1, 1);
     private JsonLines? lines;
@@ -143,7 +143,8 @@ public sealed class AcpAgent(string name, string executable, IReadOnlyList<strin
     public async Task CancelAsync(string sessionId)
     {
         foreach (var (_, pending) in waiting)
-            pending.TrySetResult(new JsonObject { ["outcome"] = new JsonObject { ["outcome"] = "cancelled" } });
+            if (pending.Session == sessionId)
+                pending.Reply.TrySetResult(new JsonObject { ["outcome"] = new JsonObject { ["outcome"] = "cancelled" } });
         await Rpc.Notify("session/cancel", new JsonObject { ["sessionId"] = sessionId });
     }
 
@@ -164,7 +165,7 @@ public sealed class AcpAgent(string name, string executable, IReadOnlyList<strin
         };
         string? Pick(string[] kinds) =>
             kinds.Select(k => offered?.FirstOrDefault(o => o.Kind == k).Id).FirstOrDefault(i => i is not null);
-        if (waiting.TryRemove(requestId, out var pending)) pending.TrySetResult(new JsonObject
+        if (waiting.TryRemove(requestId, out var pending)) pending.Reply.TrySetResult(new JsonObject
         {
             ["outcome"] = choice is null
                 ? new JsonObject { ["outcome"] = "cancelled" }
@@ -372,7 +373,7 @@ public sealed class AcpAgent(string name, string executable, IReadOnlyList<strin
         var card = Json.Obj(p, "toolCall");
         var id = Json.Str(card, "toolCallId") ?? Guid.NewGuid().ToString("N");
         var waiter = new TaskCompletionSource<JsonNode?>(TaskCreationOptions.RunContinuationsAsynchronously);
-        waiting[id] = waiter;
+        waiting[id] = (sid, waiter);
         var tool = Tool(sid, card);
         Event?.Invoke(tool);
         options[id] = [.. Json.Arr(p, "options").Select(o => (Json.Str(o, "kind") ?? "", Json.Str(o, "optionId")))];

@@ -35,4 +35,21 @@ public class RepositoryCheckpointTests
         Assert.False(File.Exists(Path.Combine(root, "new.txt")));
         Assert.Equal("bye\n", File.ReadAllText(Path.Combine(root, "gone.txt")));
     }
+
+    [Fact]
+    public void AFileOverTheSizeCapIsNotTakenForANewOneAndOneThatOutgrowsItIsRestored()
+    {
+        var root = Directory.CreateTempSubdirectory().FullName;
+        File.WriteAllText(Path.Combine(root, "large.txt"), new string('x', 600_000));
+        File.WriteAllText(Path.Combine(root, "grows.txt"), "small\n");
+        var checkpoint = RepositoryCheckpoint.Capture(root);
+
+        File.WriteAllText(Path.Combine(root, "large.txt"), "now small\n");
+        File.WriteAllText(Path.Combine(root, "grows.txt"), new string('y', 600_000));
+        Assert.Equal([("grows.txt", "modified")], checkpoint.Compare().Select(c => (c.Path, c.Status)));
+
+        checkpoint.Restore(null);
+        Assert.Equal("now small\n", File.ReadAllText(Path.Combine(root, "large.txt")));
+        Assert.Equal("small\n", File.ReadAllText(Path.Combine(root, "grows.txt")));
+    }
 }

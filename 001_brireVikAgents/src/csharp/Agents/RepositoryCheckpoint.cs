@@ -19,11 +19,14 @@ public sealed class RepositoryCheckpoint
     };
 
     private readonly Dictionary<string, string> files;
+    // Files that were there but too large or binary to keep: never reported as added.
+    private readonly HashSet<string> unread;
 
-    private RepositoryCheckpoint(string root, Dictionary<string, string> files, bool complete)
+    private RepositoryCheckpoint(string root, Dictionary<string, string> files, HashSet<string> unread, bool complete)
     {
         Root = root;
         this.files = files;
+        this.unread = unread;
         Complete = complete;
     }
 
@@ -33,6 +36,7 @@ public sealed class RepositoryCheckpoint
     public static RepositoryCheckpoint Capture(string root)
     {
         var files = new Dictionary<string, string>(StringComparer.Ordinal);
+        var unread = new HashSet<string>(StringComparer.Ordinal);
         long total = 0;
         bool complete = true;
         foreach (var path in Enumerate(root))
@@ -45,12 +49,13 @@ public sealed class RepositoryCheckpoint
             string? text = Read(path);
             if (text is null)
             {
+                unread.Add(Relative(root, path));
                 continue;
             }
             files[Relative(root, path)] = text;
             total += text.Length;
         }
-        return new RepositoryCheckpoint(root, files, complete);
+        return new RepositoryCheckpoint(root, files, unread, complete);
     }
 
     public static IEnumerable<string> List(string root) => Enumerate(root).Select(path => Relative(root, path));
@@ -64,14 +69,15 @@ public sealed class RepositoryCheckpoint
             string relative = Relative(Root, path);
             current.Add(relative);
             bool existed = files.TryGetValue(relative, out string? before);
-            if (!existed && !Complete)
+            if (!existed && (!Complete || unread.Contains(relative)))
             {
                 continue;
             }
             string? after = Read(path);
-            if (after is not null && after != before)
+            // A kept file that grew too large or turned binary is modified: Restore brings its content back.
+            if (after != before && (after is not null || existed))
             {
-                changes.Add(Change(relative, existed ? "modified" : "added", before ?? "", after));
+                changes.Add(Change(relative, existed ? "modified" : "added", before ?? "", after ?? ""));
             }
         }
         foreach (var (path, content) in files)
@@ -101,7 +107,11 @@ public sealed class RepositoryCheckpoint
 
     private static FileChange Change(string relative, string status, string before, string after)
     {
-        static string Body(string text) => text.EndsWith("\r\n", StringComparison.Ordinal) ? text[..^2] : text.EndsWith('\n') ? text[..^1] : text;
+        static string Body(string text)
+        {
+            text = text.TrimStart('\uFEFF'); // a byte-order mark is kept for Restore, not shown in the diff
+            return text.EndsWith("\r\n", StringComparison.Ordinal) ? text[..^2] : text.EndsWith('\n') ? text[..^1] : text;
+        }
         static IEnumerable<DiffPlex.DiffBuilder.Model.DiffPiece> All(string text, DiffPlex.DiffBuilder.Model.ChangeType type) =>
             Body(text).Split('\n').Select(l => new DiffPlex.DiffBuilder.Model.DiffPiece(l.TrimEnd('\r'), type));
 
@@ -183,7 +193,7 @@ public sealed class RepositoryCheckpoint
             {
                 return null;
             }
-            return new UTF8Encoding(false).GetString(bytes).TrimStart('\uFEFF');
+            return new UTF8Encoding(false).GetString(bytes);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

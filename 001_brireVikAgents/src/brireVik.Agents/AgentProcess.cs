@@ -54,7 +54,8 @@ public static class AgentProcess
                 "/usr/local/bin"), ref dirs);
             var versions = Path.Combine(home, ".nvm", "versions", "node");
             if (Directory.Exists(versions))
-                Splice(Join(Directory.GetDirectories(versions).OrderByDescending(d => d, StringComparer.Ordinal)
+                Splice(Join(Directory.GetDirectories(versions)
+                    .OrderByDescending(d => Version.TryParse(Path.GetFileName(d).TrimStart('v'), out var v) ? v : new Version())
                     .Select(d => Path.Combine(d, "bin")).ToArray()), ref dirs);
         }
 

@@ -96,7 +96,7 @@ internal sealed class JsonRpc
 		}
 		catch (Exception e)
 		{
-			response = new JsonObject { ["id"] = id, ["error"] = new JsonObject { ["code"] = -32601, ["message"] = e.Message } };
+			response = new JsonObject { ["id"] = id, ["error"] = new JsonObject { ["code"] = e is NotSupportedException ? -32601 : -32603, ["message"] = e.Message } };
 		}
 		try
 		{

@@ -180,7 +180,8 @@ public sealed class Pi : IAgentHarness, IDisposable
         // Answer outstanding questions first, so no dialog is left waiting
         // when the turn aborts.
         foreach (var request in dialogs.Keys)
-            await Reply(request, new JsonObject { ["cancelled"] = true });
+            if (dialogs.TryRemove(request, out _))
+                await Reply(request, new JsonObject { ["cancelled"] = true });
         await Call(new JsonObject { ["type"] = "abort" });
     }
 

@@ -48,6 +48,7 @@ public sealed class Codex : IAgentHarness, IDisposable
             if (lines is { Running: true } && rpc is not null && info is not null)
                 return info;
 
+            lines?.Dispose(); // an app-server that stopped or never finished starting
             // Codex declares its update_plan tool (the plan) only when it is enabled.
             var process = new JsonLines(AgentProcess.Launch(
                 ke, ["app-server", "-c", "tools.update_plan.enabled=true"], AgentProcess.RealPath(repository),
@@ -59,6 +60,7 @@ public sealed class Codex : IAgentHarness, IDisposable
             };
             process.Exited += () =>
             {
+                if (lines is { } current && current != process) return; // replaced by a newer app-server
                 foreach (var thread in threads.Values)
                     thread.Done?.TrySetResult(new TurnResult("error",
                         "Codex stopped. Details are in the agent log."));

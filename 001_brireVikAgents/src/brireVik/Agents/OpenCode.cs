@@ -95,22 +95,27 @@ public sealed class OpenCode : IAgentHarness, IDisposable
         started.BeginOutputReadLine();
         process = started;
 
-        string address = (await listening.Task.WaitAsync(TimeSpan.FromSeconds(60)))
-            .TrimEnd('/') + "/";
-        http = new HttpClient { BaseAddress = new Uri(address), Timeout = Timeout.InfiniteTimeSpan };
-        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",
-            Convert.ToBase64String(Encoding.UTF8.GetBytes("opencode:" + password)));
         string? version = null;
-        // OpenCode 1.18 serves its version 2 API under api/ next to the version 1 API, which names the version.
-        using (var probe = await http.GetAsync("api/health"))
+        // A server that never listens or whose events never connect is stopped, not left running.
+        try
         {
-            if (probe.Content.Headers.ContentType?.MediaType == "application/json")
-            using (var body = JsonDocument.Parse(await http.GetStringAsync("global/health")))
-                version = Json.Str(body.RootElement, "version");
+            string address = (await listening.Task.WaitAsync(TimeSpan.FromSeconds(60)))
+                .TrimEnd('/') + "/";
+            http = new HttpClient { BaseAddress = new Uri(address), Timeout = Timeout.InfiniteTimeSpan };
+            http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic",
+                Convert.ToBase64String(Encoding.UTF8.GetBytes("opencode:" + password)));
+            // OpenCode 1.18 serves its version 2 API under api/ next to the version 1 API, which names the version.
+            using (var probe = await http.GetAsync("api/health"))
+            {
+                if (probe.Content.Headers.ContentType?.MediaType == "application/json")
+                using (var body = JsonDocument.Parse(await http.GetStringAsync("global/health")))
+                    version = Json.Str(body.RootElement, "version");
+            }
+            if (version is null)
+            { Stop(); throw new InvalidOperationException($"brireVik needs OpenCode 1.18 or later. The OpenCode at {exe} does not offer the version 2 server; update it and try again."); }
+            await Listen(repository);
         }
-        if (version is null)
-        { Stop(); throw new InvalidOperationException($"brireVik needs OpenCode 1.18 or later. The OpenCode at {exe} does not offer the version 2 server; update it and try again."); }
-        await Listen(repository);
+        catch { Stop(); throw; }
         return info = new AgentInfo("OpenCode", version, exe);
     }
 

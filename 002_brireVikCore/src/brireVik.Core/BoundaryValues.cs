@@ -1,11 +1,12 @@
 using System.Collections;
+using System.Reflection;
 using System.Runtime.Loader;
 
 namespace brireVik.Core;
 
 // Copies values that cross the script boundary into forms that hold no type from a collectible load context, so a build that is
-// unloaded is not kept alive by what it handed out. Strings and value types pass as they are, other objects go through the supplied
-// duplicator, and other collections become arrays of their copied elements.
+// unloaded is not kept alive by what it handed out. Strings and value types that hold no object pass as they are, other objects go
+// through the supplied duplicator, and other collections become arrays of their copied elements.
 public static class BoundaryValues
 {
     public static bool TryCopy(object? value, Func<object, object?> duplicate, out object? copy)
@@ -16,8 +17,8 @@ public static class BoundaryValues
         var type = value.GetType();
         if (IsCollectible(type))
             return false;
-        // Strings are immutable and value types are copied by value, so both pass through unchanged.
-        if (value is string || type.IsValueType)
+        // Strings are immutable and value types holding no object are copied by value, so both pass through unchanged.
+        if (value is string || type.IsValueType && HoldsNoObject(value))
         {
             copy = value;
             return true;
@@ -54,6 +55,10 @@ public static class BoundaryValues
     }
     // True when a declared type holds no type from a collectible load context, neither itself, its generic arguments nor its element type.
     public static bool CanCross(Type type) => !IsCollectible(type);
+    // True when a value's fields, and theirs, hold only strings and value types from no collectible load context.
+    private static bool HoldsNoObject(object value) => value.GetType().IsPrimitive || value.GetType()
+        .GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic).Select(field => field.GetValue(value))
+        .All(item => item is null or string || item.GetType().IsValueType && !IsCollectible(item.GetType()) && HoldsNoObject(item));
     private static bool IsCollectible(Type type) =>
         AssemblyLoadContext.GetLoadContext(type.Assembly) is { IsCollectible: true }
         || type.IsGenericType && type.GetGenericArguments().Any(IsCollectible)

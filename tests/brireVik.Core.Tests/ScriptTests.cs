@@ -60,6 +60,21 @@ public class ScriptTests
         Assert.Equal(PortAccess.List, add.Ports[3].Access);
         Assert.True(scripts[2].IsSolver);
         Assert.Equal(["Limit", "Count"], scripts[2].Ports.Select(p => p.Name)); // Done is the solver flag, not a port
+
+        // A deleted file leaves the list, though no file became newer.
+        File.Delete(Path.Combine(repo.Path, "Components/Press.cs"));
+        Assert.Equal(["Components/Add.cs", "Components/Counter.cs"], new ScriptRunner(compiler).ListOperations(repo.Path).Select(s => s.EntryFile));
+    }
+
+    [Fact] // the Extensions' Scripts API (job 20) hands out values through BoundaryValues
+    public void AScriptObjectHeldInAStructDoesNotCrossTheBoundary()
+    {
+        using var repo = new Repo(("Components/Add.cs", Repo.Add));
+        using var compiler = new ScriptCompilerService();
+        var script = Activator.CreateInstance(compiler.CompileProject(repo.Path).Assembly.GetType("Add")!)!;
+        Assert.False(BoundaryValues.TryCopy(new Dictionary<string, object> { ["add"] = script }, _ => null, out _));
+        Assert.True(BoundaryValues.TryCopy(new Dictionary<string, double> { ["x"] = 1 }, _ => null, out var copy));
+        Assert.Equal([new KeyValuePair<string, double>("x", 1)], (KeyValuePair<string, double>[])copy!);
     }
 
     [Fact] // job 9

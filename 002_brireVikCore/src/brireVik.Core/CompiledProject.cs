@@ -17,6 +17,8 @@ public sealed class CompiledProject : IDisposable
     public Assembly Assembly { get; }
     public DateTime LastWriteUtc { get; }
     public IReadOnlyDictionary<string, IReadOnlyList<string>> EntryCandidates { get; }
+    // The source files compiled, in the order they were found.
+    internal string[] Sources { get; init; } = [];
     internal CompiledProject(string projectFolder, Assembly assembly, ScriptAssemblyLoadContext loadContext, DateTime lastWriteUtc, IReadOnlyDictionary<string, IReadOnlyList<string>> entryCandidates)
     {
         ProjectFolder = projectFolder;

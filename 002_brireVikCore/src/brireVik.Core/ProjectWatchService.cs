@@ -81,9 +81,9 @@ public sealed class ProjectWatchService : IDisposable
             }
         }
 
-        private static bool Relevant(string path)
+        private bool Relevant(string path)
         {
-            return !ScriptCompilerService.IsBuildOutput(path) && Path.GetExtension(path).ToLowerInvariant() is ".cs" or ".csproj" or ".dll";
+            return !ScriptCompilerService.IsBuildOutput(folder, path) && Path.GetExtension(path).ToLowerInvariant() is ".cs" or ".csproj" or ".dll";
         }
 
         private void Changed(object sender, FileSystemEventArgs e) { if (Relevant(e.FullPath)) Schedule(); }

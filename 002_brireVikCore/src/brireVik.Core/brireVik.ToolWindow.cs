@@ -20,7 +20,9 @@ public sealed class ScriptCompilerService : IDisposable
             projectFolder = Path.GetFullPath(projectFolder);
             var projectFile = FindProjectFile(projectFolder);
             var stamp = GetProjectStamp(projectFolder, projectFile);
-            if (cache.TryGetValue(projectFolder, out var compiled) && compiled.LastWriteUtc == stamp) return compiled;
+            // A deleted file, or an added one older than the rest, leaves the stamp as it was: the file list tells.
+            if (cache.TryGetValue(projectFolder, out var compiled) && compiled.LastWriteUtc == stamp &&
+                compiled.Sources.SequenceEqual(Sources(projectFolder))) return compiled;
             if (cache.Remove(projectFolder, out var stale)) stale.Dispose();
             var fresh = Compile(projectFolder, projectFile, stamp);
             cache[projectFolder] = fresh;
@@ -40,7 +42,7 @@ public sealed class ScriptCompilerService : IDisposable
     private static string FindProjectFile(string projectFolder) => Directory.GetFiles(projectFolder, "*.csproj").FirstOrDefault() ?? throw new FileNotFoundException("No .csproj found in project folder.", projectFolder);
     private CompiledProject Compile(string projectFolder, string projectFile, DateTime stamp)
     {
-        var files = Directory.GetFiles(projectFolder, "*.cs", SearchOption.AllDirectories).Where(p => !IsBuildOutput(p)).ToArray();
+        var files = Sources(projectFolder);
         if (files.Length == 0) throw new InvalidOperationException("Project contains no .cs files.");
         var options = Microsoft.CodeAnalysis.CSharp.CSharpParseOptions.Default.WithLanguageVersion(Microsoft.CodeAnalysis.CSharp.LanguageVersion.Latest);
         var trees = files.Select(p =>
@@ -81,7 +83,7 @@ public sealed class ScriptCompilerService : IDisposable
                 components[Path.GetRelativePath(projectFolder, tree.FilePath).Replace('\\', '/')] = types;
                 components[Path.GetFileName(tree.FilePath)] = types;
             }
-            return new(projectFolder, assembly, context, stamp, components);
+            return new(projectFolder, assembly, context, stamp, components) { Sources = files };
         }
         catch { context.Unload(); throw; }
     }
@@ -92,11 +94,13 @@ public sealed class ScriptCompilerService : IDisposable
     private static DateTime GetProjectStamp(string folder, string projectFile)
     {
         var stamp = File.GetLastWriteTimeUtc(projectFile);
-        foreach (var file in Directory.GetFiles(folder, "*.cs", SearchOption.AllDirectories))
-            if (!IsBuildOutput(file) && File.GetLastWriteTimeUtc(file) > stamp) stamp = File.GetLastWriteTimeUtc(file);
+        foreach (var file in Sources(folder))
+            if (File.GetLastWriteTimeUtc(file) > stamp) stamp = File.GetLastWriteTimeUtc(file);
         return stamp;
     }
-    internal static bool IsBuildOutput(string path) => path.Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Any(p => p.Equals("bin", StringComparison.OrdinalIgnoreCase) || p.Equals("obj", StringComparison.OrdinalIgnoreCase));
+    private static string[] Sources(string folder) => Directory.GetFiles(folder, "*.cs", SearchOption.AllDirectories).Where(p => !IsBuildOutput(folder, p)).ToArray();
+    // Only the part of the path inside the project counts: the project itself may lie under a folder named bin or obj.
+    internal static bool IsBuildOutput(string folder, string path) => Path.GetRelativePath(folder, path).Split(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar).Any(p => p.Equals("bin", StringComparison.OrdinalIgnoreCase) || p.Equals("obj", StringComparison.OrdinalIgnoreCase));
     private HashSet<string> BuildBaseReferences()
     {
         var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);

@@ -100,6 +100,29 @@ public class AgentTests : PluginTest
     }
 
     [Fact]
+    public void RewindingTheNewestOfManyCodexPromptsRestoresTheFilesFromItsCheckpoint()
+    {
+        var repo = Repo(("Components/Hello.cs", Hello));
+        Act(new { action = "open", path = repo });
+        Act(new { action = "agentSelect", id = "codex" });
+        Act(new { action = "agentPath", path = AgentEnvironment.Program("codex") });
+        Act(new { action = "agentConnect" });
+        Until(() => Status() == "ready", 60);
+        // The panel keeps the last ten prompts' checkpoints; Codex keeps no file snapshot of its own.
+        for (var i = 1; i <= 11; i++)
+        {
+            Act(new { action = "agentPrompt", text = $"prompt {i}" });
+            Until(() => Status() == "ready" && Texts("assistant").Length == i, 90);
+        }
+        WriteAndAllow("newest.txt", "twelfth");
+        var newest = Agent().GetProperty("items").EnumerateArray().Last(i => i.GetProperty("kind").GetString() == "user").GetProperty("id").GetInt32();
+        Act(new { action = "agentRestore", id = newest });
+        Until(() => Status() == "ready", 90);
+        Assert.False(File.Exists(Path.Combine(repo, "newest.txt")));
+        Assert.Empty(Texts("notice"));
+    }
+
+    [Fact]
     public void AnAgentNotFoundShowsItsInstallHintUntilItsPathIsSet()
     {
         Assert.Contains("Open a Working Repo", Act(new { action = "agentConnect" }).GetProperty("error").GetString());

@@ -62,7 +62,7 @@ internal sealed class AgentHost
     private readonly Dictionary<int, string> pictures = [];
     private readonly List<Attachment> attachments = [];
     private readonly List<Queued> queue = [];
-    private readonly Dictionary<string, RepositoryCheckpoint> checkpoints = [];
+    private readonly OrderedDictionary<string, RepositoryCheckpoint> checkpoints = []; // oldest first: pruning keeps the newest
     private AgentCatalog catalog = new([], [], [], true, true, true);
     private string? repositoryKey;
     private ValueTuple<string, string>[] initialOptions = [];

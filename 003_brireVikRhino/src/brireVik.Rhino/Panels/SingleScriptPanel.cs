@@ -39,7 +39,8 @@ public sealed class SingleScriptPanel : Panel, IPanel
 
     public void PanelShown(uint documentSerialNumber, ShowPanelReason reason)
     {
-        if (!SingleScriptHost.Current.IsAttached(this)) SingleScriptHost.Current.Attach(this);
+        // Shown again after closing: the host and the browser mirror both take this panel back.
+        if (!SingleScriptHost.Current.IsAttached(this)) { SingleScriptHost.Current.Attach(this); MirrorServer.AttachPanel(Handle); }
     }
 
     public void PanelHidden(uint documentSerialNumber, ShowPanelReason reason) { }

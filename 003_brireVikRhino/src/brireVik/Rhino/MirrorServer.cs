@@ -382,7 +382,8 @@ internal static class MirrorServer
 
     static async Task<string> ReadBody(HttpListenerRequest request)
     {
-        if (request.ContentLength64 > 12_000_000) throw new IOException("Message too large");
+        // Not an IOException, which is taken for a closed connection: the page gets an error response.
+        if (request.ContentLength64 > 12_000_000) throw new InvalidDataException("Message too large");
         using var reader = new StreamReader(request.InputStream, Encoding.UTF8);
         return await reader.ReadToEndAsync();
     }

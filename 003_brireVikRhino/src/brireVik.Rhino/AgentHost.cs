@@ -940,7 +940,12 @@ internal sealed class AgentHost
                     Changed();
                 }
             }
-            finally { Interlocked.Exchange(ref changesRunning, 0); }
+            finally
+            {
+                Interlocked.Exchange(ref changesRunning, 0);
+                // A request that came as this worker was ending found it still running.
+                if (changesDirty) RefreshChanges();
+            }
         });
     }
 

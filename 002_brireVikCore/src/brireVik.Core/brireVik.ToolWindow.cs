@@ -19,10 +19,11 @@ public sealed class ScriptCompilerService : IDisposable
             ObjectDisposedException.ThrowIf(disposed, this);
             projectFolder = Path.GetFullPath(projectFolder);
             var projectFile = FindProjectFile(projectFolder);
-            var stamp = GetProjectStamp(projectFolder, projectFile);
+            var sources = Sources(projectFolder);
+            var stamp = GetProjectStamp(projectFile, sources);
             // A deleted file, or an added one older than the rest, leaves the stamp as it was: the file list tells.
             if (cache.TryGetValue(projectFolder, out var compiled) && compiled.LastWriteUtc == stamp &&
-                compiled.Sources.SequenceEqual(Sources(projectFolder))) return compiled;
+                compiled.Sources.SequenceEqual(sources)) return compiled;
             if (cache.Remove(projectFolder, out var stale)) stale.Dispose();
             var fresh = Compile(projectFolder, projectFile, stamp);
             cache[projectFolder] = fresh;
@@ -36,7 +37,7 @@ public sealed class ScriptCompilerService : IDisposable
             ObjectDisposedException.ThrowIf(disposed, this);
             projectFolder = Path.GetFullPath(projectFolder);
             var projectFile = FindProjectFile(projectFolder);
-            return Compile(projectFolder, projectFile, GetProjectStamp(projectFolder, projectFile));
+            return Compile(projectFolder, projectFile, GetProjectStamp(projectFile, Sources(projectFolder)));
         }
     }
     private static string FindProjectFile(string projectFolder) => Directory.GetFiles(projectFolder, "*.csproj").FirstOrDefault() ?? throw new FileNotFoundException("No .csproj found in project folder.", projectFolder);
@@ -91,10 +92,10 @@ public sealed class ScriptCompilerService : IDisposable
     {
         lock (Gate) if (cache.Remove(Path.GetFullPath(projectFolder), out var p)) p.Dispose();
     }
-    private static DateTime GetProjectStamp(string folder, string projectFile)
+    private static DateTime GetProjectStamp(string projectFile, string[] sources)
     {
         var stamp = File.GetLastWriteTimeUtc(projectFile);
-        foreach (var file in Sources(folder))
+        foreach (var file in sources)
             if (File.GetLastWriteTimeUtc(file) > stamp) stamp = File.GetLastWriteTimeUtc(file);
         return stamp;
     }

@@ -86,5 +86,11 @@ public class PluginTests : PluginTest
         Assert.StartsWith("Panel action failed", Snapshot().GetProperty("error").GetString());
         Assert.Equal(JsonValueKind.Null, Act(new { action = "setInput", name = "Count", value = 4 }).GetProperty("error").ValueKind);
         Assert.Equal(4, Snapshot().GetProperty("ports")[1].GetProperty("value").GetInt32());
+
+        // An output that is no finite number is shown by its name, and the panel goes on.
+        Act(new { action = "setInput", name = "Size", value = 1e308 });
+        Assert.Equal("Infinity", Act(new { action = "run" }).GetProperty("ports")[7].GetProperty("value").GetString());
+        Act(new { action = "setInput", name = "Size", value = 1.5 });
+        Assert.Equal(7.0, Act(new { action = "run" }).GetProperty("ports")[7].GetProperty("value").GetDouble());
     }
 }

@@ -1,5 +1,6 @@
 using System.Runtime.InteropServices;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 using Eto.Forms;
 using Rhino;
 using Rhino.UI;
@@ -15,6 +16,9 @@ namespace brireVik.Rhino;
 [Guid("3B0C5D52-6C1F-4E4B-9A59-2E8D7F7C1A10")]
 public sealed class SingleScriptPanel : Panel, IPanel
 {
+    // Named literals let an output that is no finite number (1 / 0) be shown instead of failing every snapshot.
+    static readonly JsonSerializerOptions SnapshotJson = new(JsonSerializerOptions.Web)
+    { NumberHandling = JsonNumberHandling.AllowReadingFromString | JsonNumberHandling.AllowNamedFloatingPointLiterals };
     readonly WebView web = new();
     readonly SnapshotSender sender;
     DevMirrorClient? devMirror;
@@ -91,7 +95,7 @@ public sealed class SingleScriptPanel : Panel, IPanel
 
     void Publish()
     {
-        string json = JsonSerializer.Serialize(Snapshot(), JsonSerializerOptions.Web);
+        string json = JsonSerializer.Serialize(Snapshot(), SnapshotJson);
         MirrorServer.PublishPanel(json);
         devMirror?.Publish(json);
         sender.Send($"window.brirevikSnapshot && window.brirevikSnapshot({json});");

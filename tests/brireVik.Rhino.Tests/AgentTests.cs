@@ -109,10 +109,12 @@ public class AgentTests : PluginTest
         Act(new { action = "agentConnect" });
         Until(() => Status() == "ready", 60);
         // The panel keeps the last ten prompts' checkpoints; Codex keeps no file snapshot of its own.
-        for (var i = 1; i <= 11; i++)
+        WriteAndAllow("first.txt", "first");
+        for (var i = 2; i <= 11; i++)
         {
+            var answers = Texts("assistant").Length;
             Act(new { action = "agentPrompt", text = $"prompt {i}" });
-            Until(() => Status() == "ready" && Texts("assistant").Length == i, 90);
+            Until(() => Status() == "ready" && Texts("assistant").Length > answers, 90);
         }
         WriteAndAllow("newest.txt", "twelfth");
         var newest = Agent().GetProperty("items").EnumerateArray().Last(i => i.GetProperty("kind").GetString() == "user").GetProperty("id").GetInt32();
@@ -120,6 +122,8 @@ public class AgentTests : PluginTest
         Until(() => Status() == "ready", 90);
         Assert.False(File.Exists(Path.Combine(repo, "newest.txt")));
         Assert.Empty(Texts("notice"));
+        // The first prompt's file is still a change to keep or revert.
+        Until(() => Changed().SequenceEqual(["first.txt"]));
     }
 
     [Fact]

@@ -749,15 +749,16 @@ internal sealed class AgentHost
         });
     }
 
-    // Reloads the transcript while keeping the title, usage and checkpoints.
+    // Reloads the transcript while keeping the title, usage, checkpoints and the baseline the changes are compared to.
     private async Task Reload(string repository, string id)
     {
         lock (gate)
         {
-            var (keptTitle, keptUsage, kept) = (title, usage, checkpoints.ToArray());
+            var (keptTitle, keptUsage, kept, keptBaseline) = (title, usage, checkpoints.ToArray(), baseline);
             ResetConversation();
             title = keptTitle;
             usage = keptUsage;
+            baseline = keptBaseline;
             foreach (var (key, checkpoint) in kept) checkpoints[key] = checkpoint;
         }
         Changed();

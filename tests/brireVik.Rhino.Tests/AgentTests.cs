@@ -22,6 +22,16 @@ public class AgentTests : PluginTest
     static string[] Plan() => [.. Agent().GetProperty("plan").EnumerateArray().Select(p => p.GetProperty("status").GetString() + ": " + p.GetProperty("content").GetString())];
     static string[] Changed() => [.. Agent().GetProperty("changes").EnumerateArray().Select(c => c.GetProperty("path").GetString()!)];
 
+    /// <summary>Selects an agent, which connects it, and once that ends sets its program from package.json and connects again.</summary>
+    static void Connect(string id)
+    {
+        Act(new { action = "agentSelect", id });
+        Until(() => Status() is "ready" or "missing", 60);
+        Act(new { action = "agentPath", path = AgentEnvironment.Program(id) });
+        Act(new { action = "agentConnect" });
+        Until(() => Status() == "ready", 60);
+    }
+
     /// <summary>The write prompt's permission card, answered with the page's first decision (Allow once).</summary>
     static void WriteAndAllow(string file, string content)
     {
@@ -40,11 +50,8 @@ public class AgentTests : PluginTest
         var repo = Repo(("Components/Hello.cs", Hello));
         Act(new { action = "open", path = repo });
         Act(new { action = "select", entry = "Components/Hello.cs" });
-        Act(new { action = "agentSelect", id = "claude" });
-        Act(new { action = "agentPath", path = AgentEnvironment.Program("claude") });
+        Connect("claude");
         Assert.Equal(AgentEnvironment.Program("claude"), Agent().GetProperty("path").GetString());
-        Act(new { action = "agentConnect" });
-        Until(() => Status() == "ready", 60);
         Assert.StartsWith("Claude Code 2.", Agent().GetProperty("agent").GetString());
 
         // The prompt goes with the selected Script as its context block; the page shows the typed text.
@@ -73,10 +80,7 @@ public class AgentTests : PluginTest
     public void ClaudeCodesQuestionCardShowsItsOptionsAndItsAnswerReachesTheAgent()
     {
         Act(new { action = "open", path = Repo(("Components/Hello.cs", Hello)) });
-        Act(new { action = "agentSelect", id = "claude" });
-        Act(new { action = "agentPath", path = AgentEnvironment.Program("claude") });
-        Act(new { action = "agentConnect" });
-        Until(() => Status() == "ready", 60);
+        Connect("claude");
 
         Act(new { action = "agentPrompt", text = """call AskUserQuestion {"questions":[{"question":"Which color?","header":"Color","multiSelect":false,"options":[{"label":"Red","description":"Warm"},{"label":"Blue","description":"Cool"}]}]}""" });
         Until(() => Agent().GetProperty("question").ValueKind == JsonValueKind.Object, 90);
@@ -104,10 +108,7 @@ public class AgentTests : PluginTest
     {
         var repo = Repo(("Components/Hello.cs", Hello));
         Act(new { action = "open", path = repo });
-        Act(new { action = "agentSelect", id = "codex" });
-        Act(new { action = "agentPath", path = AgentEnvironment.Program("codex") });
-        Act(new { action = "agentConnect" });
-        Until(() => Status() == "ready", 60);
+        Connect("codex");
         // The panel keeps the last ten prompts' checkpoints; Codex keeps no file snapshot of its own.
         WriteAndAllow("first.txt", "first");
         for (var i = 2; i <= 11; i++)

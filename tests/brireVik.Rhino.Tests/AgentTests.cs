@@ -22,11 +22,12 @@ public class AgentTests : PluginTest
     static string[] Plan() => [.. Agent().GetProperty("plan").EnumerateArray().Select(p => p.GetProperty("status").GetString() + ": " + p.GetProperty("content").GetString())];
     static string[] Changed() => [.. Agent().GetProperty("changes").EnumerateArray().Select(c => c.GetProperty("path").GetString()!)];
 
-    /// <summary>Selects an agent, which connects it, and once that ends sets its program from package.json and connects again.</summary>
+    /// <summary>Selects an agent, which connects it, sets its program from package.json while that connect may still
+    /// be under way (once the agent has answered), and connects again: the chat ends ready, not at the stopped start's error.</summary>
     static void Connect(string id)
     {
         Act(new { action = "agentSelect", id });
-        Until(() => Status() is "ready" or "missing", 60);
+        Until(() => Agent().GetProperty("agentId").GetString() == id && (Status() != "starting" || Agent().GetProperty("agent").ValueKind == JsonValueKind.String), 60);
         Act(new { action = "agentPath", path = AgentEnvironment.Program(id) });
         Act(new { action = "agentConnect" });
         Until(() => Status() == "ready", 60);

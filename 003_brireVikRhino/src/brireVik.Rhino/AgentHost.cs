@@ -100,6 +100,7 @@ internal sealed class AgentHost
     private bool filesRestored;            // The last rewind reverted files, so files no longer mirror the transcript
     private bool refreshQueued;
     private bool disposed;
+    private int stops;                     // Stop calls so far: an operation stopped under way leaves the status to the next start
 
     internal AgentHost(Func<string, IAgentHarness>? factory = null) => this.factory = factory;
     private readonly Func<string, IAgentHarness>? factory;
@@ -772,6 +773,7 @@ internal sealed class AgentHost
         lock (gate)
         {
             disposed = true;
+            stops++;
             agent = harness;
             harness = null;
             info = null;
@@ -790,20 +792,21 @@ internal sealed class AgentHost
     private void Run(Func<Task> operation) => Task.Run(async () =>
     {
         await work.WaitAsync();
+        var stopped = 0;
         try
         {
-            lock (gate) if (disposed) return;
+            lock (gate) { if (disposed) return; stopped = stops; }
             await operation();
             lock (gate) if (!disposed && status is "starting" or "working") status = "ready";
         }
         catch (FileNotFoundException ex)
         {
-            lock (gate) { status = "missing"; error = ex.Message; queue.Clear(); }
+            lock (gate) if (stops == stopped) { status = "missing"; error = ex.Message; queue.Clear(); }
         }
         catch (Exception ex)
         {
             Log("error " + ex);
-            lock (gate) { status = "error"; error = ex.Message; queue.Clear(); }
+            lock (gate) if (stops == stopped) { status = "error"; error = ex.Message; queue.Clear(); }
         }
         finally
         {

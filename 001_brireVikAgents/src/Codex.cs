@@ -1,5 +1,4 @@
 using System.Collections.Concurrent;
-using System.Diagnostics.CodeAnalysis;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -17,8 +16,8 @@ namespace brireVik.Agents;
 /// </summary>
 public sealed class Codex : IAgentHarness, IDisposable
 {
-    private string ke;
-    private Action<string> kf;
+    private string executable;
+    private Action<string> log;
     private readonly object gate = new();
     private readonly ConcurrentDictionary<string, Conversation> threads = new();
     private readonly ConcurrentDictionary<string, (string Thread, TaskCompletionSource<JsonNode> Done)> waiting = new();
@@ -38,7 +37,7 @@ public sealed class Codex : IAgentHarness, IDisposable
     public event Action<AgentEvent>? Event;
 
     public Codex(string executable, Action<string> log)
-        => (ke, kf) = (executable, log);
+        => (this.executable, this.log) = (executable, log);
 
     public async Task<AgentInfo> StartAsync(string repository)
     {
@@ -50,23 +49,23 @@ public sealed class Codex : IAgentHarness, IDisposable
 
             lines?.Dispose(); // an app-server that stopped or never finished starting
             // Codex declares its update_plan tool (the plan) only when it is enabled.
-            var process = new JsonLines(AgentProcess.Launch(
-                ke, ["app-server", "-c", "tools.update_plan.enabled=true"], AgentProcess.RealPath(repository),
-                AgentProcess.ExtendedPath(), kf), kf);
-            var client = new JsonRpc(process, false)
+            var started = new JsonLines(AgentProcess.Launch(
+                executable, ["app-server", "-c", "tools.update_plan.enabled=true"], AgentProcess.RealPath(repository),
+                AgentProcess.ExtendedPath(), log), log);
+            var client = new JsonRpc(started, false)
             {
                 OnNotification = Handle,
                 OnRequest = Ask
             };
-            process.Exited += () =>
+            started.Exited += () =>
             {
-                if (lines is { } current && current != process) return; // replaced by a newer app-server
+                if (lines is { } current && current != started) return; // replaced by a newer app-server
                 foreach (var thread in threads.Values)
                     thread.Done?.TrySetResult(new TurnResult("error",
                         "Codex stopped. Details are in the agent log."));
                 Event?.Invoke(new Exited("Codex stopped."));
             };
-            lines = process;
+            lines = started;
             rpc = client;
             foreach (var known in threads.Values) known.Open = false; // a new app-server has none of them
 
@@ -76,7 +75,7 @@ public sealed class Codex : IAgentHarness, IDisposable
                 ["capabilities"] = new JsonObject { ["experimentalApi"] = true }
             });
             await client.Notify("initialized");
-            info = new AgentInfo("Codex", Harnesses.Version(ke), ke);
+            info = new AgentInfo("Codex", Harnesses.Version(executable), executable);
             return info;
         }
         finally { starting.Release(); }
@@ -287,8 +286,8 @@ public sealed class Codex : IAgentHarness, IDisposable
     public Task ReplyPermissionAsync(string sessionId, string requestId, string decision)
     {
         onceOnly.TryRemove(requestId, out var exactOnly);
-        if (!waiting.TryRemove(requestId, out var done)) return Task.CompletedTask;
-        done.Done.TrySetResult(new JsonObject
+        if (!waiting.TryRemove(requestId, out var pending)) return Task.CompletedTask;
+        pending.Done.TrySetResult(new JsonObject
         {
             ["decision"] = decision switch
             {
@@ -303,7 +302,7 @@ public sealed class Codex : IAgentHarness, IDisposable
 
     public Task ReplyQuestionAsync(string sessionId, string requestId, IReadOnlyDictionary<string, JsonNode?>? answer)
     {
-        if (!waiting.TryRemove(requestId, out var done)) return Task.CompletedTask;
+        if (!waiting.TryRemove(requestId, out var pending)) return Task.CompletedTask;
         var answers = new JsonObject();
         foreach (var (id, value) in answer ?? new Dictionary<string, JsonNode?>())
             answers[id] = new JsonObject
@@ -312,7 +311,7 @@ public sealed class Codex : IAgentHarness, IDisposable
                     ? new JsonArray(array.Select(v => JsonValue.Create(v?.ToString())).ToArray())
                     : new JsonArray { JsonValue.Create(value?.ToString()) }
             };
-        done.Done.TrySetResult(new JsonObject { ["answers"] = answers });
+        pending.Done.TrySetResult(new JsonObject { ["answers"] = answers });
         return Task.CompletedTask;
     }
 
@@ -328,7 +327,7 @@ public sealed class Codex : IAgentHarness, IDisposable
         try
         {
             // Each value is a separate argv element, quotes and all.
-            await Task.Run(() => AgentProcess.Capture(ke, new[]
+            await Task.Run(() => AgentProcess.Capture(executable, new[]
             {
                 // Ephemeral and read-only, outside a git repository is allowed so
                 // a folder that is not one cannot break naming.
@@ -690,8 +689,8 @@ public sealed class Codex : IAgentHarness, IDisposable
             case "fileChange":
                 // Keep the item so its approval card can name the changed files.
                 lock (gate) thread.Items[id] = item.Clone();
-                var (title2, files, output2) = Change(item);
-                Emit(thread, new ToolCall(tid, id, title2, "Edit", state, output2, files));
+                var (changeTitle, files, changeText) = Change(item);
+                Emit(thread, new ToolCall(tid, id, changeTitle, "Edit", state, changeText, files));
                 break;
             case "mcpToolCall":
                 // The server and tool name are the context; an error message
@@ -821,7 +820,7 @@ public sealed class Codex : IAgentHarness, IDisposable
         _ = Task.Run(async () =>
         {
             try { await LoadAsync("", id); }
-            catch (Exception ex) { kf($"subagent {id}: {ex.Message}"); }
+            catch (Exception ex) { log($"subagent {id}: {ex.Message}"); }
         });
     }
 
@@ -862,24 +861,9 @@ public sealed class Codex : IAgentHarness, IDisposable
         Json.Num(t, "outputTokens").GetValueOrDefault(), Json.Num(t, "reasoningOutputTokens").GetValueOrDefault(),
         Json.Num(t, "cachedInputTokens").GetValueOrDefault(), 0);
 
-    [SuppressMessage("Style", "IDE1006", Justification = "Private positional record members.")]
-    private sealed record Choice(string? Model, string? Effort)
-    {
-        public string? Model { get; init; } = Model;
-        public string? Effort { get; init; } = Effort;
-    }
-    [SuppressMessage("Style", "IDE1006", Justification = "Private positional record members.")]
+    private sealed record Choice(string? Model, string? Effort);
     private sealed record Model(string Id, string Name, string[] Efforts,
-        string? DefaultEffort, bool Default, bool Images)
-    {
-        public string Id { get; init; } = Id;
-        public string Name { get; init; } = Name;
-        public string[] Efforts { get; init; } = Efforts;
-        public string? DefaultEffort { get; init; } = DefaultEffort;
-        public bool Default { get; init; } = Default;
-        public bool Images { get; init; } = Images;
-    }
-    [SuppressMessage("Style", "IDE1006", Justification = "Internal conversation handles.")]
+        string? DefaultEffort, bool Default, bool Images);
     private sealed class Conversation
     {
         public Choice Choice = new(null, null);

@@ -30,7 +30,7 @@ public sealed class Pi : IAgentHarness, IDisposable
     private TaskCompletionSource<TurnResult>? turn;
     private TokenUsage spent = new(0, 0, 0, 0, 0);
     private long nextId;
-    private readonly Dictionary<string, (string Kind, JsonElement Arguments)> tools = new();
+    private readonly Dictionary<string, (string ToolName, JsonElement Arguments)> tools = new();
     private string? last;
 
     // The provider's verdict on the last assistant message, and the error it
@@ -256,9 +256,9 @@ public sealed class Pi : IAgentHarness, IDisposable
             await StartAsync(repository);
         if (current == sessionId)
             return;
-        var pi = new DirectoryInfo(SessionFolder(repository)).GetFiles("*_" + sessionId + ".jsonl").FirstOrDefault()
+        var file = new DirectoryInfo(SessionFolder(repository)).GetFiles("*_" + sessionId + ".jsonl").FirstOrDefault()
             ?? throw new InvalidOperationException(name + " has no stored session " + sessionId + ".");
-        await Call(new JsonObject { ["type"] = "switch_session", ["sessionPath"] = pi.FullName });
+        await Call(new JsonObject { ["type"] = "switch_session", ["sessionPath"] = file.FullName });
         lock (gate)
             current = sessionId;
     }
@@ -266,14 +266,14 @@ public sealed class Pi : IAgentHarness, IDisposable
     /// <summary>Run a command and wait for its answer, matching it by id.</summary>
     private async Task<JsonElement> Call(JsonObject command, TimeSpan? timeout = null)
     {
-        var process = lines ?? throw new InvalidOperationException(name + " is not running.");
+        var connection = lines ?? throw new InvalidOperationException(name + " is not running.");
         var id = "brirevik_" + Interlocked.Increment(ref nextId);
         command["id"] = id;
         var waiting = new TaskCompletionSource<JsonElement>(TaskCreationOptions.RunContinuationsAsynchronously);
         calls[id] = waiting;
         try
         {
-            await process.Send(command);
+            await connection.Send(command);
             return await waiting.Task.WaitAsync(timeout ?? TimeSpan.FromSeconds(60));
         }
         finally
@@ -310,9 +310,9 @@ public sealed class Pi : IAgentHarness, IDisposable
     }
 
     /// <summary>Pi picks the session id and puts it in the file name: {stamp}_{id}.jsonl.</summary>
-    private static string Id(string @file)
+    private static string Id(string file)
     {
-        var name = Path.GetFileNameWithoutExtension(@file);
+        var name = Path.GetFileNameWithoutExtension(file);
         var at = name.IndexOf('_');
         return at < 0 ? name : name[(at + 1)..];
     }
@@ -362,10 +362,9 @@ public sealed class Pi : IAgentHarness, IDisposable
             }
             case "tool_execution_start" when Json.Str(record, "toolCallId") is { } id:
             {
-                var kind = Json.Str(record, "toolName") ?? "tool";
+                var toolName = Json.Str(record, "toolName") ?? "tool";
                 var arguments = Json.Obj(record, "args");
-                var saved = arguments.Clone();
-                tools[id] = (kind, saved);
+                tools[id] = (toolName, arguments.Clone());
                 Emit(Tool(sessionId, id, "InProgress", default));
                 break;
             }
@@ -451,14 +450,13 @@ public sealed class Pi : IAgentHarness, IDisposable
     /// <summary>Build a call with what the arguments say it is doing, for the few tools that show it in the header.</summary>
     private ToolCall Tool(string sid, string id, string status, JsonElement result)
     {
-        var arguments = tools.TryGetValue(id, out var known) ? known : ("tool", default);
-        var (kind, use) = (arguments.Item1, arguments.Item2);
-        var (title, summary, paths) = ToolPreview.Describe(kind, use);
+        var (toolName, arguments) = tools.TryGetValue(id, out var known) ? known : ("tool", default);
+        var (kind, title, path) = ToolPreview.Describe(toolName, arguments);
         var output = string.Join("\n", Json.Arr(result, "content").Select(c => Json.Str(c, "text")).OfType<string>());
         // The agent's patch when it gives one; otherwise the command with its
         // output, the edits rebuilt from the request, or the plain output.
-        var body = Json.Str(Json.Obj(result, "details"), "patch") ?? (title == "Execute" ? "$ " + Json.Str(use, "command") + (output.Length > 0 ? "\n" + output : null) : kind == "edit" ? string.Join("\n", Json.Arr(use, "edits").Select(e => "-" + Json.Str(e, "oldText")?.Replace("\n", "\n-") + "\n+" + Json.Str(e, "newText")?.Replace("\n", "\n+"))) : null) ?? (output.Length > 0 ? output : null);
-        return new ToolCall(sid, id, summary, title, status, body, paths is null ? null : new[] { paths });
+        var body = Json.Str(Json.Obj(result, "details"), "patch") ?? (kind == "Execute" ? "$ " + Json.Str(arguments, "command") + (output.Length > 0 ? "\n" + output : null) : toolName == "edit" ? string.Join("\n", Json.Arr(arguments, "edits").Select(e => "-" + Json.Str(e, "oldText")?.Replace("\n", "\n-") + "\n+" + Json.Str(e, "newText")?.Replace("\n", "\n+"))) : null) ?? (output.Length > 0 ? output : null);
+        return new ToolCall(sid, id, title, kind, status, body, path is null ? null : new[] { path });
     }
 
     private void Emit(AgentEvent e)
@@ -530,12 +528,12 @@ public sealed class Pi : IAgentHarness, IDisposable
         }
     }
 
-    private static (string? Named, string? Prompt) Title(string @file)
+    private static (string? Named, string? Prompt) Title(string file)
     {
         string? prompt = null, named = null;
         try
         {
-            foreach (var line in File.ReadLines(@file))
+            foreach (var line in File.ReadLines(file))
             {
                 using var document = JsonDocument.Parse(line);
                 var record = document.RootElement;

@@ -63,7 +63,6 @@ public sealed class OpenCode : IAgentHarness, IDisposable
         }
         Stop();
         string path = AgentProcess.ExtendedPath();
-        string exe = executable;
         log($"PATH={path}");
         string password = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
         var environment = new Dictionary<string, string>(this.environment ?? new Dictionary<string, string>())
@@ -73,7 +72,7 @@ public sealed class OpenCode : IAgentHarness, IDisposable
         if (environment.TryGetValue("OPENCODE_CONFIG_CONTENT", out string? content))
             environment["OPENCODE_CONFIG_DIR"] = ConfigFolder(content);
         var listening = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
-        var started = AgentProcess.Launch(exe, ["serve", "--hostname", "127.0.0.1",
+        var started = AgentProcess.Launch(executable, ["serve", "--hostname", "127.0.0.1",
             "--port", FreePort().ToString()], repository, path, log, environment);
         started.OutputDataReceived += (_, e) =>
         {
@@ -112,11 +111,11 @@ public sealed class OpenCode : IAgentHarness, IDisposable
                     version = Json.Str(body.RootElement, "version");
             }
             if (version is null)
-            { Stop(); throw new InvalidOperationException($"brireVik needs OpenCode 1.18 or later. The OpenCode at {exe} does not offer the version 2 server; update it and try again."); }
+            { Stop(); throw new InvalidOperationException($"brireVik needs OpenCode 1.18 or later. The OpenCode at {executable} does not offer the version 2 server; update it and try again."); }
             await Listen(repository);
         }
         catch { Stop(); throw; }
-        return info = new AgentInfo("OpenCode", version, exe);
+        return info = new AgentInfo("OpenCode", version, executable);
     }
 
     public async Task<IReadOnlyList<ConversationInfo>> ListAsync(string repository) =>

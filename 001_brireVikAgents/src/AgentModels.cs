@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using brireVik.Agents;
 
 namespace brireVik.Agents;
 

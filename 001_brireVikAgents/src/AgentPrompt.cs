@@ -1,6 +1,7 @@
 namespace brireVik.Agents;
 
 using System.Text.Json;
+using System.Text.RegularExpressions;
 
 /// <summary>A prompt as sent: the typed text, the declared context blocks, the resolved file
 /// references and any images, plus the command, skill, compaction flag and mode.</summary>
@@ -24,12 +25,12 @@ public sealed partial record AgentPrompt(
 
     // Context blocks are written as [brirevik://<tag>] ... [/brirevik]; the tag names the block. Any whitespace
     // may stand for their line breaks: an agent's title made from the prompt has them flattened to spaces.
-    [System.Text.RegularExpressions.GeneratedRegex("""\[brirevik://(?<name>[a-z-]+)\]\s[\s\S]*?\s\[/brirevik\]\s?""")]
-    private static partial System.Text.RegularExpressions.Regex ContextBlock();
-    [System.Text.RegularExpressions.GeneratedRegex("^brireVik active Script: [\\s\\S]*?\\nLast result: [^\\n]*\\n(?:Error: [^\\n]*\\n)?")]
-    private static partial System.Text.RegularExpressions.Regex LegacyContext();
-    [System.Text.RegularExpressions.GeneratedRegex("""\n\nAttached files:\n(?:- (?<path>[^\n]+)\n?)+$""")]
-    private static partial System.Text.RegularExpressions.Regex FileList();
+    [GeneratedRegex("""\[brirevik://(?<name>[a-z-]+)\]\s[\s\S]*?\s\[/brirevik\]\s?""")]
+    private static partial Regex ContextBlock();
+    [GeneratedRegex("^brireVik active Script: [\\s\\S]*?\\nLast result: [^\\n]*\\n(?:Error: [^\\n]*\\n)?")]
+    private static partial Regex LegacyContext();
+    [GeneratedRegex("""\n\nAttached files:\n(?:- (?<path>[^\n]+)\n?)+$""")]
+    private static partial Regex FileList();
 
     /// <summary>Pull a sent message apart into the text the reviewer shows and the tags / files the
     /// chip strip shows instead of raw text. An older build's leading "brireVik active Script"

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 
 namespace brireVik.Agents;
 
@@ -832,8 +833,8 @@ public sealed class Codex : IAgentHarness, IDisposable
         // ThreadItem.command is the wrapped shell command (/bin/zsh -lc …), so unwrap it
         // for display.
         var wrapped = Json.Str(source, "command") ?? "";
-        var match = System.Text.RegularExpressions.Regex.Match(wrapped, @"^\S+ -l?c '(.*)'$",
-            System.Text.RegularExpressions.RegexOptions.Singleline);
+        var match = Regex.Match(wrapped, @"^\S+ -l?c '(.*)'$",
+            RegexOptions.Singleline);
         return match.Success ? match.Groups[1].Value.Replace(@"'\''", "'") : wrapped;
     }
 

@@ -1,6 +1,7 @@
 using System.Text;
 using DiffPlex;
 using DiffPlex.DiffBuilder;
+using DiffPlex.DiffBuilder.Model;
 
 namespace brireVik.Agents;
 
@@ -112,25 +113,25 @@ public sealed class RepositoryCheckpoint
             text = text.TrimStart('\uFEFF'); // a byte-order mark is kept for Restore, not shown in the diff
             return text.EndsWith("\r\n", StringComparison.Ordinal) ? text[..^2] : text.EndsWith('\n') ? text[..^1] : text;
         }
-        static IEnumerable<DiffPlex.DiffBuilder.Model.DiffPiece> All(string text, DiffPlex.DiffBuilder.Model.ChangeType type) =>
-            Body(text).Split('\n').Select(l => new DiffPlex.DiffBuilder.Model.DiffPiece(l.TrimEnd('\r'), type));
+        static IEnumerable<DiffPiece> All(string text, ChangeType type) =>
+            Body(text).Split('\n').Select(l => new DiffPiece(l.TrimEnd('\r'), type));
 
         var lines = before.Length == 0
-            ? All(after, DiffPlex.DiffBuilder.Model.ChangeType.Inserted).ToList()
+            ? All(after, ChangeType.Inserted).ToList()
             : after.Length == 0
-                ? All(before, DiffPlex.DiffBuilder.Model.ChangeType.Deleted).ToList()
+                ? All(before, ChangeType.Deleted).ToList()
                 : InlineDiffBuilder.Diff(Differ.Instance, Body(before), Body(after), false, false, null).Lines;
-        int added = lines.Count(l => l.Type == DiffPlex.DiffBuilder.Model.ChangeType.Inserted);
-        int removed = lines.Count(l => l.Type == DiffPlex.DiffBuilder.Model.ChangeType.Deleted);
+        int added = lines.Count(l => l.Type == ChangeType.Inserted);
+        int removed = lines.Count(l => l.Type == ChangeType.Deleted);
         return new FileChange(relative, status, added, removed, Unified(lines));
     }
 
-    private static string Unified(IReadOnlyList<DiffPlex.DiffBuilder.Model.DiffPiece> lines)
+    private static string Unified(IReadOnlyList<DiffPiece> lines)
     {
         var keep = new bool[lines.Count];
         for (int i = 0; i < lines.Count; i++)
         {
-            if (lines[i].Type != DiffPlex.DiffBuilder.Model.ChangeType.Unchanged)
+            if (lines[i].Type != ChangeType.Unchanged)
             {
                 for (int j = Math.Max(0, i - 3); j <= Math.Min(lines.Count - 1, i + 3); j++) keep[j] = true;
             }
@@ -140,7 +141,7 @@ public sealed class RepositoryCheckpoint
         for (int i = 0; i < lines.Count && shown < MaxDiffLines; i++)
         {
             if (!keep[i]) { if (i > 0 && keep[i - 1]) { output.Append("@@\n"); shown++; } continue; }
-            output.Append(lines[i].Type switch { DiffPlex.DiffBuilder.Model.ChangeType.Deleted => '-', DiffPlex.DiffBuilder.Model.ChangeType.Inserted => '+', _ => ' ' })
+            output.Append(lines[i].Type switch { ChangeType.Deleted => '-', ChangeType.Inserted => '+', _ => ' ' })
                 .Append(lines[i].Text).Append('\n');
             shown++;
         }

@@ -3,8 +3,8 @@ using System.Text.Json.Serialization;
 
 namespace brireVik.Core;
 
-/// <summary>Serialized form of a selection. A list selection has {@code IsList} and
-/// {@code Ids}; {@code Ids}, {@code Components} and {@code Points} are optional and are
+/// <summary>Serialized form of a selection. A list selection has <c>IsList</c> and
+/// <c>Ids</c>; <c>Ids</c>, <c>Components</c> and <c>Points</c> are optional and are
 /// left out of the JSON when null.</summary>
 public sealed record SavedPick(string Kind, string ObjectId, double[] Point, bool IsList)
 {
@@ -22,7 +22,7 @@ public sealed record SavedPick(string Kind, string ObjectId, double[] Point, boo
 public sealed record SavedComponent(string Type, int Index);
 
 /// <summary>Crash-safe JSON file I/O. Every write goes through a sibling nonced temp file
-/// ({@code path}.{32 lowercase hex}.tmp — Guid.NewGuid().ToString("N")), so two writers never
+/// (<c>path</c>.{32 lowercase hex}.tmp — Guid.NewGuid().ToString("N")), so two writers never
 /// share a temp name and a crash leaves only a .tmp behind. Durability rule:
 /// write temp → flush(entireToDisk: true) → FileStream.Dispose (close) → File.Move(overwrite).
 /// Uses: Write; Read.</summary>
@@ -35,8 +35,8 @@ public static class AtomicJson
     /// <summary>Write path atomically: serialize to a nonced sibling temp, make the temp durable,
     /// close it, then File.Move(overwrite). Every call uses its own temp, so concurrent writers
     /// hold disjoint files instead of racing on one, and a reader never sees a truncated file.
-    /// The temporary is removed in a {@code finally} if it still exists (after a successful
-    /// {@code File.Move} it is already gone).</summary>
+    /// The temporary is removed in a <c>finally</c> if it still exists (after a successful
+    /// <c>File.Move</c> it is already gone).</summary>
     public static void Write<T>(string path, T data)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);

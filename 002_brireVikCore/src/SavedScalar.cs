@@ -4,7 +4,7 @@ using System.Text.Json.Serialization;
 
 namespace brireVik.Core;
 
-/// <summary>只保存简单模型可显示的具体数值；不记录插件对象引用。</summary>
+/// <summary>Keeps only plain values the single-Script Workspace can show; no reference to a plug-in object is recorded.</summary>
 public sealed record SavedScalar(string Kind, string? Value)
 {
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
@@ -14,12 +14,12 @@ public sealed record SavedScalar(string Kind, string? Value)
     {
         null => new SavedScalar("null", null),
         string text => new SavedScalar("string", text),
-        bool value_ => new SavedScalar("bool", value_ ? "true" : "false"),
-        int value_ => new SavedScalar("int", value_.ToString(CultureInfo.InvariantCulture)),
-        double value_ when double.IsFinite(value_) => new SavedScalar("double", value_.ToString("R", CultureInfo.InvariantCulture)),
-        Color value_ => new SavedScalar("color", value_.ToArgb().ToString("X8", CultureInfo.InvariantCulture)),
-        DateTime value_ => new SavedScalar("datetime", value_.ToString("O", CultureInfo.InvariantCulture)),
-        Guid value_ => new SavedScalar("guid", value_.ToString()),
+        bool flag => new SavedScalar("bool", flag ? "true" : "false"),
+        int number => new SavedScalar("int", number.ToString(CultureInfo.InvariantCulture)),
+        double number when double.IsFinite(number) => new SavedScalar("double", number.ToString("R", CultureInfo.InvariantCulture)),
+        Color color => new SavedScalar("color", color.ToArgb().ToString("X8", CultureInfo.InvariantCulture)),
+        DateTime time => new SavedScalar("datetime", time.ToString("O", CultureInfo.InvariantCulture)),
+        Guid id => new SavedScalar("guid", id.ToString()),
         IEnumerable<double> items when items.All(double.IsFinite) => new SavedScalar("double[]", null)
         { Items = items.Select(d => d.ToString("R", CultureInfo.InvariantCulture)).ToArray() },
         IEnumerable<int> items => new SavedScalar("int[]", null)
@@ -52,7 +52,7 @@ public sealed record SavedScalar(string Kind, string? Value)
     };
 }
 
-/// <summary>显示为 #RRGGBB 或 #RRGGBBAA；输入同时接受两种格式。</summary>
+/// <summary>Shown as #RRGGBB or #RRGGBBAA; input accepts either form.</summary>
 public static class ColorText
 {
     public static Color? Parse(string text)

@@ -5,7 +5,7 @@ using System.Text.Json;
 
 namespace brireVik.Core;
 
-/// <summary>简单模型的可读历史保持最近 16 个版本。</summary>
+/// <summary>The single-Script Workspace's readable history keeps the latest 16 revisions.</summary>
 public static class SingleScriptWorkspaceStore
 {
     public static string PathFor(string repository)
@@ -40,7 +40,7 @@ public static class SingleScriptWorkspaceStore
         }
         catch (Exception ex) when (ex is InvalidDataException or JsonException)
         {
-            // 旧格式不是本功能的数据；保持原文件不覆盖，下一次保存从空历史开始。
+            // A file in an old format is not this Workspace's data: it is moved aside, not overwritten, and the next save starts from an empty history.
             string marker = DateTime.UtcNow.ToString("yyyyMMddHHmmssfffffff",
                 CultureInfo.InvariantCulture);
             File.Move(path, Path.Combine(Path.GetDirectoryName(path)!,
@@ -101,10 +101,10 @@ public static class SingleScriptWorkspaceStore
     private static string? ScalarText(object value) => value switch
     {
         string text => text,
-        bool value_ => value_ ? "true" : "false",
-        int value_ => value_.ToString(CultureInfo.InvariantCulture),
-        double value_ when double.IsFinite(value_) => value_.ToString("R", CultureInfo.InvariantCulture),
-        float value_ when float.IsFinite(value_) => value_.ToString("R", CultureInfo.InvariantCulture),
+        bool flag => flag ? "true" : "false",
+        int number => number.ToString(CultureInfo.InvariantCulture),
+        double number when double.IsFinite(number) => number.ToString("R", CultureInfo.InvariantCulture),
+        float number when float.IsFinite(number) => number.ToString("R", CultureInfo.InvariantCulture),
         _ => null
     };
 

@@ -4,7 +4,7 @@ using System.Reflection;
 
 namespace brireVik.Core;
 
-/// <summary>创建同时包含业务代码和 Grasshopper 入口的最小仓库。</summary>
+/// <summary>Creates a minimal repository that holds both the domain code and its Grasshopper entry points.</summary>
 public static class WorkingRepositoryTemplate
 {
     static readonly string[] Files =

@@ -1,6 +1,12 @@
+using Microsoft.CodeAnalysis;
+using Microsoft.CodeAnalysis.CSharp;
+using Microsoft.CodeAnalysis.CSharp.Syntax;
+using Microsoft.CodeAnalysis.Emit;
+using Microsoft.CodeAnalysis.Text;
+
 namespace brireVik.Core;
 
-sealed record ProjectReference(string Path, Microsoft.CodeAnalysis.MetadataReference Reference);
+sealed record ProjectReference(string Path, MetadataReference Reference);
 public sealed class ScriptCompilerService : IDisposable
 {
     private readonly string[] extraReferences;
@@ -45,11 +51,11 @@ public sealed class ScriptCompilerService : IDisposable
     {
         var files = Sources(projectFolder);
         if (files.Length == 0) throw new InvalidOperationException("Project contains no .cs files.");
-        var options = Microsoft.CodeAnalysis.CSharp.CSharpParseOptions.Default.WithLanguageVersion(Microsoft.CodeAnalysis.CSharp.LanguageVersion.Latest);
+        var options = CSharpParseOptions.Default.WithLanguageVersion(LanguageVersion.Latest);
         var trees = files.Select(p =>
         {
             using var stream = File.OpenRead(p);
-            return Microsoft.CodeAnalysis.CSharp.CSharpSyntaxTree.ParseText(Microsoft.CodeAnalysis.Text.SourceText.From(stream, checksumAlgorithm: Microsoft.CodeAnalysis.Text.SourceHashAlgorithm.Sha1, canBeEmbedded: debug), options, p);
+            return CSharpSyntaxTree.ParseText(SourceText.From(stream, checksumAlgorithm: SourceHashAlgorithm.Sha1, canBeEmbedded: debug), options, p);
         }).ToArray();
         var messages = new List<string>();
         var assemblies = BuildBaseReferences();
@@ -58,18 +64,18 @@ public sealed class ScriptCompilerService : IDisposable
         if (!assemblies.Any(p => Path.GetFileName(p).Equals("Grasshopper.dll", StringComparison.OrdinalIgnoreCase)))
             messages.Add("Grasshopper.dll not found in host/install references; GH-dependent scripts may not compile.");
         Messages = messages.ToArray();
-        var compilation = Microsoft.CodeAnalysis.CSharp.CSharpCompilation.Create(
+        var compilation = CSharpCompilation.Create(
             $"brireVik.Script.{Guid.NewGuid():N}", trees,
-            assemblies.Select(p => Microsoft.CodeAnalysis.MetadataReference.CreateFromFile(p)),
-            new Microsoft.CodeAnalysis.CSharp.CSharpCompilationOptions(
-                Microsoft.CodeAnalysis.OutputKind.DynamicallyLinkedLibrary,
-                optimizationLevel: debug ? Microsoft.CodeAnalysis.OptimizationLevel.Debug : Microsoft.CodeAnalysis.OptimizationLevel.Release));
+            assemblies.Select(p => MetadataReference.CreateFromFile(p)),
+            new CSharpCompilationOptions(
+                OutputKind.DynamicallyLinkedLibrary,
+                optimizationLevel: debug ? OptimizationLevel.Debug : OptimizationLevel.Release));
         using var output = new MemoryStream();
         var result = debug
-            ? compilation.Emit(output, options: new Microsoft.CodeAnalysis.Emit.EmitOptions(debugInformationFormat: Microsoft.CodeAnalysis.Emit.DebugInformationFormat.Embedded), embeddedTexts: trees.Select(tree => Microsoft.CodeAnalysis.EmbeddedText.FromSource(tree.FilePath, tree.GetText())))
+            ? compilation.Emit(output, options: new EmitOptions(debugInformationFormat: DebugInformationFormat.Embedded), embeddedTexts: trees.Select(tree => EmbeddedText.FromSource(tree.FilePath, tree.GetText())))
             : compilation.Emit(output);
         if (!result.Success) throw new ScriptCompileException(string.Join(Environment.NewLine,
-            result.Diagnostics.Where(d => d.Severity is Microsoft.CodeAnalysis.DiagnosticSeverity.Error or Microsoft.CodeAnalysis.DiagnosticSeverity.Warning)));
+            result.Diagnostics.Where(d => d.Severity is DiagnosticSeverity.Error or DiagnosticSeverity.Warning)));
         output.Position = 0;
         var context = new ScriptAssemblyLoadContext(assemblies);
         try
@@ -78,8 +84,8 @@ public sealed class ScriptCompilerService : IDisposable
             var components = new Dictionary<string, IReadOnlyList<string>>(StringComparer.OrdinalIgnoreCase);
             foreach (var tree in trees)
             {
-                string[] types = tree.GetRoot().DescendantNodes().OfType<Microsoft.CodeAnalysis.CSharp.Syntax.ClassDeclarationSyntax>()
-                    .Where(c => c.Members.OfType<Microsoft.CodeAnalysis.CSharp.Syntax.MethodDeclarationSyntax>().Any(m => m.Identifier.ValueText == "Run"))
+                string[] types = tree.GetRoot().DescendantNodes().OfType<ClassDeclarationSyntax>()
+                    .Where(c => c.Members.OfType<MethodDeclarationSyntax>().Any(m => m.Identifier.ValueText == "Run"))
                     .Select(GetFullTypeName).ToArray();
                 components[Path.GetRelativePath(projectFolder, tree.FilePath).Replace('\\', '/')] = types;
                 components[Path.GetFileName(tree.FilePath)] = types;
@@ -147,15 +153,15 @@ public sealed class ScriptCompilerService : IDisposable
             }
             var path = Path.GetFullPath(Environment.ExpandEnvironmentVariables(expanded), Path.GetDirectoryName(projectFile)!);
             if (File.Exists(path))
-                yield return new(path, Microsoft.CodeAnalysis.MetadataReference.CreateFromFile(path));
+                yield return new(path, MetadataReference.CreateFromFile(path));
             else
                 messages.Add("Reference HintPath not found: " + path);
         }
     }
-    private static string GetFullTypeName(Microsoft.CodeAnalysis.CSharp.Syntax.ClassDeclarationSyntax type)
+    private static string GetFullTypeName(ClassDeclarationSyntax type)
     {
-        var names = type.AncestorsAndSelf().OfType<Microsoft.CodeAnalysis.CSharp.Syntax.ClassDeclarationSyntax>().Reverse().Select(c => c.Identifier.ValueText);
-        var ns = string.Join(".", type.Ancestors().OfType<Microsoft.CodeAnalysis.CSharp.Syntax.BaseNamespaceDeclarationSyntax>().Reverse().Select(n => n.Name.ToString()));
+        var names = type.AncestorsAndSelf().OfType<ClassDeclarationSyntax>().Reverse().Select(c => c.Identifier.ValueText);
+        var ns = string.Join(".", type.Ancestors().OfType<BaseNamespaceDeclarationSyntax>().Reverse().Select(n => n.Name.ToString()));
         return (ns.Length == 0 ? "" : ns + ".") + string.Join("+", names);
     }
     public void Dispose()

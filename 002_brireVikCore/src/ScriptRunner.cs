@@ -24,13 +24,13 @@ public sealed class ScriptRunner
         var stopwatch = Stopwatch.StartNew();
         lock (compiler.Gate)
         {
-            ScriptRunMethod? m = null;
+            ScriptRunMethod? method = null;
             try
             {
                 var project = compiler.CompileProject(projectFolder);
                 var type = project.ResolveEntryType(entryFile);
-                m = ScriptRunMethod.Find(type);
-            var text = m.Invoke(bag);
+                method = ScriptRunMethod.Find(type);
+            var text = method.Invoke(bag);
             return new RunResult("ok", stopwatch.ElapsedMilliseconds, null, [.. compiler.Messages])
                 {
                     StatusLine = text
@@ -38,9 +38,9 @@ public sealed class ScriptRunner
             }
     catch (Exception ex)
     {
-            if (m is not null)
+            if (method is not null)
             {
-                foreach (var p in m.Outputs)
+                foreach (var p in method.Outputs)
                 {
                     try
                     {
@@ -73,19 +73,19 @@ public sealed class ScriptRunner
         done = false;
         lock (compiler.Gate)
         {
-            ScriptRunMethod? m = null;
+            ScriptRunMethod? method = null;
             try
             {
                 var project = compiler.CompileProject(projectFolder);
                 var type = project.ResolveEntryType(entryFile);
-                m = ScriptRunMethod.Find(type);
-                if (instance is not null && instance.GetType() != m.DeclaringType)
+                method = ScriptRunMethod.Find(type);
+                if (instance is not null && instance.GetType() != method.DeclaringType)
                 {
                     ScriptRunMethod.Release(instance);
                     instance = null;
                 }
-                instance ??= m.CreateInstance();
-            var text = m.Invoke(bag, instance, out done);
+                instance ??= method.CreateInstance();
+            var text = method.Invoke(bag, instance, out done);
             return new RunResult("ok", stopwatch.ElapsedMilliseconds, null, [.. compiler.Messages])
                 {
                     StatusLine = text
@@ -93,9 +93,9 @@ public sealed class ScriptRunner
             }
     catch (Exception ex)
     {
-            if (m is not null)
+            if (method is not null)
             {
-                foreach (var p in m.Outputs)
+                foreach (var p in method.Outputs)
                 {
                     try
                     {
@@ -137,13 +137,13 @@ public sealed class ScriptRunner
     {
         lock (compiler.Gate)
         {
-            var c = compiler.CompileProject(projectFolder);
+            var project = compiler.CompileProject(projectFolder);
             var list = new List<OperationInfo>();
-            foreach (var item in c.EntryCandidates.Where(p => p.Key.StartsWith("Components/", StringComparison.OrdinalIgnoreCase)))
+            foreach (var item in project.EntryCandidates.Where(p => p.Key.StartsWith("Components/", StringComparison.OrdinalIgnoreCase)))
             {
                 foreach (var typeName in item.Value)
                 {
-                    var type = c.Assembly.GetType(typeName, true)!;
+                    var type = project.Assembly.GetType(typeName, true)!;
                     if (type.IsAbstract || type.ContainsGenericParameters || !type.GetMethods(BindingFlags.Public | BindingFlags.Instance).Any(m => m.Name == "Run"))
                     {
                         continue;

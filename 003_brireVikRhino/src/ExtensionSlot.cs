@@ -18,14 +18,14 @@ namespace brireVik.Rhino;
 /// </summary>
 internal sealed class ExtensionSlot
 {
-    private readonly ScriptCompilerService? pd;
+    private readonly ScriptCompilerService compiler;
     private readonly List<WeakReference> retired;
     private CompiledProject? project;
     private Action? retire;
 
     public ExtensionSlot(string folder, ScriptCompilerService compiler)
     {
-        pd = compiler;
+        this.compiler = compiler;
         retired = [];
         Folder = Path.GetFullPath(folder);
     }
@@ -52,7 +52,7 @@ internal sealed class ExtensionSlot
         CompiledProject compiled;
         try
         {
-            compiled = pd!.CompileUncached(Folder);
+            compiled = compiler.CompileUncached(Folder);
         }
         catch (Exception ex)
         {
@@ -146,7 +146,7 @@ public static class GeometryVocabulary
             : Types.GetValueOrDefault(elementTypeName);
 
     /// Pick filters by geometry type; the first assignable entry wins.
-    private static readonly (Type Type, ObjectType Filter)[] Behavior =
+    private static readonly (Type Type, ObjectType Filter)[] Filters =
     [
         (typeof(Curve), ObjectType.Curve),
         (typeof(Brep), ObjectType.Brep | ObjectType.Surface | ObjectType.Extrusion),
@@ -168,7 +168,7 @@ public static class GeometryVocabulary
 
     public static ObjectType FilterFor(Type type)
     {
-        var match = Behavior.FirstOrDefault(entry => entry.Type.IsAssignableFrom(type));
+        var match = Filters.FirstOrDefault(entry => entry.Type.IsAssignableFrom(type));
         if (match.Filter != ObjectType.None) return match.Filter;
         return type == typeof(GeometryBase)
             ? ObjectType.AnyObject & ~(ObjectType.InstanceDefinition | ObjectType.Grip | ObjectType.Cage | ObjectType.Phantom)

@@ -4,5 +4,5 @@ namespace brireVik.Extensions;
 /// Activate.</summary>
 public interface IBrireVikExtension
 {
-    void Activate(ExtensionContext rh);
+    void Activate(ExtensionContext context);
 }

@@ -3,7 +3,6 @@ using Rhino;
 using Rhino.Commands;
 using Rhino.Input;
 using Rhino.Input.Custom;
-using brireVik.Rhino;
 
 namespace brireVik.Rhino;
 

@@ -1,6 +1,5 @@
 using Rhino;
 using Rhino.Commands;
-using brireVik.Rhino;
 
 namespace brireVik.Rhino;
 

@@ -1,7 +1,6 @@
 using System.Runtime.InteropServices;
 using Rhino;
 using Rhino.Commands;
-using brireVik.Rhino;
 
 namespace brireVik.Rhino;
 

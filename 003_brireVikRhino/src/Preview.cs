@@ -72,9 +72,9 @@ public sealed record Preview(IReadOnlyList<PreviewItem> Items) : IDisposable
         get
         {
             var box = BoundingBox.Empty;
-            foreach (var geometry in Items)
+            foreach (var item in Items)
             {
-                switch (geometry.Geometry)
+                switch (item.Geometry)
                 {
                     case GeometryBase geometryBase: box.Union(geometryBase.GetBoundingBox(false)); break;
                     case Point3d point: box.Union(point); break;
@@ -87,7 +87,7 @@ public sealed record Preview(IReadOnlyList<PreviewItem> Items) : IDisposable
 
     public void Dispose()
     {
-        foreach (var geometry in Items)
-            geometry.Dispose();
+        foreach (var item in Items)
+            item.Dispose();
     }
 }

@@ -686,22 +686,22 @@ sealed class SingleScriptHost : IReloadable, IDisposable
             if (port is null || !Compatible(port, value)) omitted.Add(name);
             else session.SetInput(name, value.Restore());
         }
-        foreach (var (name, saved_pick) in saved.Picks)
+        foreach (var (name, savedPick) in saved.Picks)
         {
             var port = session.Selected?.Ports.FirstOrDefault(port => port.Name == name && !port.IsOutput);
-            if (port is null || (port.Access == PortAccess.List) != saved_pick.IsList)
+            if (port is null || (port.Access == PortAccess.List) != savedPick.IsList)
             { omitted.Add(name); continue; }
             var element = PortTypeName.Element(port.TypeName);
             var component = GeometryVocabulary.IsComponentIndex(element);
-            if (saved_pick.Kind == "objects" && document is not null && !component && GeometryVocabulary.CanPick(element))
+            if (savedPick.Kind == "objects" && document is not null && !component && GeometryVocabulary.CanPick(element))
             {
-                picks[name] = new((saved_pick.Ids ?? []).Select(id => new PickEntry(Guid.Parse(id), null)).ToArray(), port.TypeName, port.Access);
+                picks[name] = new((savedPick.Ids ?? []).Select(id => new PickEntry(Guid.Parse(id), null)).ToArray(), port.TypeName, port.Access);
                 changedPicks.Add(name);
             }
-            else if (saved_pick.Kind == "components" && document is not null && component &&
-                     ParseComponents(saved_pick) is { } parts)
+            else if (savedPick.Kind == "components" && document is not null && component &&
+                     ParseComponents(savedPick) is { } parts)
             {
-                picks[name] = new((saved_pick.Ids ?? []).Select((id, i) => new PickEntry(Guid.Parse(id), parts[i])).ToArray(), port.TypeName, port.Access);
+                picks[name] = new((savedPick.Ids ?? []).Select((id, i) => new PickEntry(Guid.Parse(id), parts[i])).ToArray(), port.TypeName, port.Access);
                 changedPicks.Add(name);
             }
             else omitted.Add(name);
@@ -839,7 +839,7 @@ sealed class SingleScriptHost : IReloadable, IDisposable
             doc.Objects.UnselectAll();
             if (chosen.Count == 0)
             { panel?.ShowError("No sub-objects selected: Ctrl/Cmd+Shift-click a vertex, edge, or face, or select them in Rhino first."); return Result.Failure; }
-            var current = picks.TryGetValue(request.Name, out var bag) ? bag.Entries.ToList() : [];
+            var current = picks.TryGetValue(request.Name, out var binding) ? binding.Entries.ToList() : [];
             var entries = request.Mode switch
             {
                 "add" => current.Concat(chosen.Where(entry => !current.Contains(entry))).ToList(),

@@ -110,10 +110,8 @@ public static class SubObjectGeometry
 
         // An n-gon, n > 4: one closed outline, not a fan.
         var closed = new Point3d[corners.Length + 1];
-        int at = 0;
-        new ReadOnlySpan<Point3d>(corners).CopyTo(closed.AsSpan(at, corners.Length));
-        at += corners.Length;
-        closed[at] = corners[0];
+        corners.CopyTo(closed, 0);
+        closed[corners.Length] = corners[0];
         return new PolylineCurve(closed);
     }
 }

@@ -65,15 +65,15 @@ internal sealed class AgentHost
     private readonly OrderedDictionary<string, RepositoryCheckpoint> checkpoints = []; // oldest first: pruning keeps the newest
     private AgentCatalog catalog = new([], [], [], true, true, true);
     private string? repositoryKey;
-    private ValueTuple<string, string>[] initialOptions = [];
+    private (string Id, string Value)[] initialOptions = [];
     private string status = "idle", mode = "ask";
     private IAgentHarness? harness;
     private AgentInfo? info;
     private string? error;
     private string? sessionId, sessionCwd;
     private Conversation[] conversations = [];
-    private ValueTuple<string, string>[] plan = [];
-    private string agentId = Harnesses.Get(RhinoDockPlugin.Instance?.Settings.GetString("AgentId", "opencode")).Id;
+    private (string Status, string Content)[] plan = [];
+    private string agentId = Harnesses.Get(RhinoDockPlugin.Instance?.Settings.GetString("AgentId", Harnesses.DefaultId)).Id;
     private Dictionary<string, string> installed = [];
     // Running, unread, favourites and cache belong to brireVik and survive restarts.
     private bool unread;
@@ -233,7 +233,7 @@ internal sealed class AgentHost
                     docs = h.Docs,
                     activity = views.Where(v => v.AgentId == h.Id && v.Repository == repository && v.Activity is not null).Select(v => v.Activity).ToArray()
                 }).ToArray(),
-                plan = plan.Select(entry => new { status = entry.Item1, content = entry.Item2 }).ToArray(),
+                plan = plan.Select(entry => new { status = entry.Status, content = entry.Content }).ToArray(),
                 items = items.Select(i => new
                 {
                     id = i.Id,
@@ -433,10 +433,10 @@ internal sealed class AgentHost
             var agent = await EnsureStarted(prompt.Repository);
             // Starting may have reset the conversation; bring the visible prompt back.
             lock (gate) { if (!items.Contains(item)) Add(item); for (var index = 0; index < item.Images.Length; index++) Remember(item.Images[index], prompt.Prompt.Images[index].MimeType, prompt.Prompt.Images[index].Data); }
-            string? repository;
-            lock (gate) repository = sessionCwd == prompt.Repository ? sessionId : null;
-            var created = repository is null;             // Only the first exchange is worth naming
-            if (repository is null) { repository = await agent.CreateAsync(prompt.Repository); lock (gate) { sessionId = repository; sessionCwd = prompt.Repository; } }
+            string? session;
+            lock (gate) session = sessionCwd == prompt.Repository ? sessionId : null;
+            var created = session is null;             // Only the first exchange is worth naming
+            if (session is null) { session = await agent.CreateAsync(prompt.Repository); lock (gate) { sessionId = session; sessionCwd = prompt.Repository; } }
             var checkpoint = RepositoryCheckpoint.Capture(prompt.Repository);
             lock (gate)
             {
@@ -460,8 +460,8 @@ internal sealed class AgentHost
                     sendingMode = mode;
                     native = NativeMode(catalog.Options.FirstOrDefault(o => o.Id == "mode"), sendingMode);
                 }
-                if (native is not null) await agent.SetOptionAsync(prompt.Repository, repository, "mode", native);
-                result = await agent.PromptAsync(prompt.Repository, repository, prompt.Prompt with { Mode = sendingMode });
+                if (native is not null) await agent.SetOptionAsync(prompt.Repository, session, "mode", native);
+                result = await agent.PromptAsync(prompt.Repository, session, prompt.Prompt with { Mode = sendingMode });
             }
             finally
             {
@@ -475,24 +475,24 @@ internal sealed class AgentHost
             RefreshChanges();
 
             await ListConversations();
-            if (created && result.Stop == "end_turn" && prompt.Prompt is { Compact: false, Command: null }) NameNew(agent, prompt.Repository, repository, prompt.Prompt.Text);
+            if (created && result.Stop == "end_turn" && prompt.Prompt is { Compact: false, Command: null }) NameNew(agent, prompt.Repository, session, prompt.Prompt.Text);
         });
     }
 
     // Naming runs only after the first answer is drawn, on a separate request. Harnesses that do
     // not expose a title channel answer null and keep the prompt snippet used before.
-    private void NameNew(IAgentHarness agent, string repository, string repositoryId, string message)
+    private void NameNew(IAgentHarness agent, string repository, string session, string message)
     {
         lock (gate) if (title is not null || message.Trim().Length == 0) return;
         _ = Task.Run(async () =>
         {
             try
             {
-                var named = await agent.TitleAsync(repository, repositoryId, message);
+                var named = await agent.TitleAsync(repository, session, message);
                 if (named is null) return;
                 lock (gate)
                 {
-                    if (sessionId == repositoryId && title is null) title = named;
+                    if (sessionId == session && title is null) title = named;
                 }
                 Changed();
                 await ListConversations();
@@ -530,12 +530,12 @@ internal sealed class AgentHost
         host.LoadStored(repository, id);
     }
 
-    private void LoadStored(string repository, string repositoryId) => Run(async () =>
+    private void LoadStored(string repository, string session) => Run(async () =>
         {
             var agent = await EnsureStarted(repository);
-            lock (gate) { ResetConversation(); sessionId = repositoryId; sessionCwd = repository; title = conversations.FirstOrDefault(c => c.Id == repositoryId)?.Title; }
+            lock (gate) { ResetConversation(); sessionId = session; sessionCwd = repository; title = conversations.FirstOrDefault(c => c.Id == session)?.Title; }
             Changed();
-            await agent.LoadAsync(repository, repositoryId);
+            await agent.LoadAsync(repository, session);
             await RefreshCatalog(repository);
         });
 
@@ -564,10 +564,10 @@ internal sealed class AgentHost
             if (question is not null) questions.RemoveAt(0);
         }
         Changed();
-        if (open is not { } open2 || harness is not { } agent) return;
+        if (open is not { } asked || harness is not { } agent) return;
         var values = answers.ValueKind == JsonValueKind.Object
             ? answers.EnumerateObject().ToDictionary(p => p.Name, p => JsonNode.Parse(p.Value.GetRawText())!) : null;
-        Background(() => agent.ReplyQuestionAsync(open2.SessionId, open2.RequestId, values));
+        Background(() => agent.ReplyQuestionAsync(asked.SessionId, asked.RequestId, values));
     }
 
     // Changing the model or reasoning level applies to the running process.
@@ -784,7 +784,7 @@ internal sealed class AgentHost
         if (agent is not null)
         {
             agent.Event -= OnEvent;
-            ((IDisposable)agent).Dispose();
+            agent.Dispose();
         }
     }
 

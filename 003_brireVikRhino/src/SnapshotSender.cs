@@ -16,14 +16,14 @@ namespace brireVik.Rhino;
 sealed class SnapshotSender
 {
     readonly Func<string, Task> execute;
-    readonly Action<System.Exception> reportError;
+    readonly Action<Exception> reportError;
     readonly Action<Action> dispatch;
     bool sending;
     string? pending;
 
     public SnapshotSender(
         Func<string, Task> execute,
-        Action<System.Exception> reportError,
+        Action<Exception> reportError,
         Action<Action> dispatch)
     {
         this.execute = execute;
@@ -52,12 +52,12 @@ sealed class SnapshotSender
 
     async Task Deliver(string script)
     {
-        System.Exception? error = null;
+        Exception? error = null;
         try
         {
             await execute(script);
         }
-        catch (System.Exception exception)
+        catch (Exception exception)
         {
             error = exception;
         }

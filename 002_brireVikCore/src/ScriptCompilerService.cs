@@ -31,7 +31,7 @@ public sealed class ScriptCompilerService : IDisposable
             if (cache.TryGetValue(projectFolder, out var compiled) && compiled.LastWriteUtc == stamp &&
                 compiled.Sources.SequenceEqual(sources)) return compiled;
             if (cache.Remove(projectFolder, out var stale)) stale.Dispose();
-            var fresh = Compile(projectFolder, projectFile, stamp);
+            var fresh = Compile(projectFolder, projectFile, sources, stamp);
             cache[projectFolder] = fresh;
             return fresh;
         }
@@ -43,13 +43,13 @@ public sealed class ScriptCompilerService : IDisposable
             ObjectDisposedException.ThrowIf(disposed, this);
             projectFolder = Path.GetFullPath(projectFolder);
             var projectFile = FindProjectFile(projectFolder);
-            return Compile(projectFolder, projectFile, GetProjectStamp(projectFile, Sources(projectFolder)));
+            var sources = Sources(projectFolder);
+            return Compile(projectFolder, projectFile, sources, GetProjectStamp(projectFile, sources));
         }
     }
     private static string FindProjectFile(string projectFolder) => Directory.GetFiles(projectFolder, "*.csproj").FirstOrDefault() ?? throw new FileNotFoundException("No .csproj found in project folder.", projectFolder);
-    private CompiledProject Compile(string projectFolder, string projectFile, DateTime stamp)
+    private CompiledProject Compile(string projectFolder, string projectFile, string[] files, DateTime stamp)
     {
-        var files = Sources(projectFolder);
         if (files.Length == 0) throw new InvalidOperationException("Project contains no .cs files.");
         var options = CSharpParseOptions.Default.WithLanguageVersion(LanguageVersion.Latest);
         var trees = files.Select(p =>
@@ -102,7 +102,10 @@ public sealed class ScriptCompilerService : IDisposable
     {
         var stamp = File.GetLastWriteTimeUtc(projectFile);
         foreach (var file in sources)
-            if (File.GetLastWriteTimeUtc(file) > stamp) stamp = File.GetLastWriteTimeUtc(file);
+        {
+            var written = File.GetLastWriteTimeUtc(file);
+            if (written > stamp) stamp = written;
+        }
         return stamp;
     }
     private static string[] Sources(string folder) => Directory.GetFiles(folder, "*.cs", SearchOption.AllDirectories).Where(p => !IsBuildOutput(folder, p)).ToArray();

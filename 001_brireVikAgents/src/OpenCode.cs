@@ -111,7 +111,7 @@ public sealed class OpenCode : IAgentHarness, IDisposable
                     version = Json.Str(body.RootElement, "version");
             }
             if (version is null)
-            { Stop(); throw new InvalidOperationException($"brireVik needs OpenCode 1.18 or later. The OpenCode at {executable} does not offer the version 2 server; update it and try again."); }
+                throw new InvalidOperationException($"brireVik needs OpenCode 1.18 or later. The OpenCode at {executable} does not offer the version 2 server; update it and try again.");
             await Listen(repository);
         }
         catch { Stop(); throw; }
